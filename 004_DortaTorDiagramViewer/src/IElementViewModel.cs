@@ -23,6 +23,7 @@ public interface IElementViewModel<T> : IElementViewModel
     /// For example, Category "Logic" and Name "And" give "Logic.And".
     /// </summary>
     public static virtual string StaticKey => $"{T.Category}.{T.Name}";
+    string IElementViewModel.Key => T.StaticKey;
 
     static abstract string Category { get; }
     static abstract string Name { get; }

@@ -5,6 +5,7 @@ using DortaTor.DiagramViewer;
 using DortaTor.DiagramViewer.Attribute;
 using DortaTor.DiagramViewer.Elements;
 using DortaTor.DiagramViewer.ViewModels;
+using DortaTor.DiagramViewer.ViewModels.Elements;
 using DortaTor.EvalStudioDiagramViewer.Binding;
 using DortaTor.EvalStudioDiagramViewer.Data;
 using DortaTor.EvalStudioDiagramViewer.Elements;
@@ -131,7 +132,7 @@ namespace DortaTor.EvalStudioDiagramViewer
 					{
 						attribute.Value = configAttribute.Value;
 
-						if (configAttribute.State != AttributeState.Default)
+						if (configAttribute.State != AttributeState.Static)
 						{
 							attribute.Promote();
 						}

@@ -80,29 +80,29 @@ public class IIOChannelDataProvider : DataProviderBase
     channels = channels.Where(c => c.Enabled).ToArray();
 
     var reader = new DataCaptureHandler() { Context = Parent! };
-    var device = (((ControllerAwareTransaction<DataCaptureHandler.DataCaptureParameters, IIODevice?>)reader)
+    var device = (((ControllerAwareTransaction<DataCaptureHandler.ReadBufferParameters, byte[]>)reader)
       .Controller as IIOController)!.Context!.Devices.FirstOrDefault(d => d.Name.EqualsOrdinal(iioDeviceName)) ?? throw new InvalidOperationException("iio device not found.");
-    var attrTransaction = new ReadDeviceAttributeHandler() { Context = Parent! };
+    var attrTransaction = new ReadAttributeHandler() { Context = Parent! };
     var osfAttribAvailable = false;
     // Reading oversampling_frequency only checks whether it exists. Its value is never used, and a
     // TransactionException just means the attribute is absent.
     try
     {
-      var osf = (await ((Transaction<ReadDeviceAttributeHandler.ReadDeviceAttributeParameters, ReadDeviceAttributeHandler.ReadDeviceAttributeResult>)attrTransaction)
-        .ExecuteAsync(new ReadDeviceAttributeHandler.ReadDeviceAttributeParameters(device, "oversampling_frequency"))).Value;
+      var osf = await ((Transaction<ReadAttributeHandler.ReadAttributeParameters, string>)attrTransaction)
+        .ExecuteAsync(new ReadAttributeHandler.ReadAttributeParameters(device.Attributes.FirstOrDefault(a => a.Name.EqualsOrdinal("oversampling_frequency"))));
       osfAttribAvailable = true;
     }
     catch (TransactionException) 
     {
     }
     
-    var samplingFrequency = (deviceInfo!.Attributes?.Values.FirstOrDefault(a => a.UniqueId.EqualsOrdinal("sampling_frequency", true)) as IConfigurable<string?>)?.Value;
+    var samplingFrequency = deviceInfo!.Attributes?.Values.FirstOrDefault(a => a.UniqueId.EqualsOrdinal("sampling_frequency", true))?.SoftwareValue;
     // A capture needs either a non-blank sampling_frequency attribute on the device info or an
     // oversampling_frequency attribute on the device.
     if (string.IsNullOrWhiteSpace(samplingFrequency) && !osfAttribAvailable)
       throw new InvalidOperationException("No 'sampling_frequency' node found.");
 
-    device.Buffer.SamplesPerChannel = (SampleCountPerChannel > 0)
+    _ = (SampleCountPerChannel > 0)
       ? SampleCountPerChannel
       : throw new InvalidOperationException($"{nameof(SampleCountPerChannel)} must be greater than 0.");
     
@@ -136,50 +136,53 @@ public class IIOChannelDataProvider : DataProviderBase
     foreach (var (channel, i) in enabledChannels.Select((channel, i) => (channel, i)))
     {
       var iioChannel = device.Channels.Where(c => c.Index == channelIndexes[i]).First();
-      var iioChannelDataFormat = iioChannel.ChannelDataFormat;
-      var scaleAttr = iioChannel.Attributes.FirstOrDefault(i => i.UniqueId.EqualsOrdinal("scale")) ??
+      var iioChannelDataFormat = iioChannel.Format;
+      var scaleAttr = iioChannel.Attributes.FirstOrDefault(i => i.Name.EqualsOrdinal("scale")) ??
         throw new InvalidOperationException("No 'scale' attribute available on iio channel");
-      var scale = (double.TryParse((string?)scaleAttr.Value, out var value))
+      var scale = (double.TryParse(scaleAttr.Read(), out var value))
         ? value
-        : throw new InvalidOperationException($"Failed to parse value of attribute '{scaleAttr.Value}'.");
+        : throw new InvalidOperationException($"Failed to parse value of attribute '{scaleAttr.Name}'.");
       // Turns one LSB into a scaled value. For example, a scale of 2.5 with a resolution of 12
       // gives 2.5 / 4096 ≈ 0.00061 per count.
       channelScaleFactor[i] = scale / (1 << channel.Resolution);
-      isBigEndian[i] = iioChannelDataFormat.Endianness.EqualsOrdinal("be");
-      var missingBitsQuirk = (iioChannelDataFormat.Length - iioChannelDataFormat.BitCount) > 0;
-      var shrinkBits = iioChannelDataFormat.IIOChannel?.TotalNumberOfBits - iioChannelDataFormat.Length;
+      isBigEndian[i] = iioChannelDataFormat.IsBigEndian;
+      var missingBitsQuirk = iioChannelDataFormat.Length > iioChannelDataFormat.Bits;
+      var shrinkBits = (int?)iioChannelDataFormat.Shift;
       shrink[i] = shrinkBits.GetValueOrDefault();
       if (missingBitsQuirk)
       {
-        offsets[i] = (int)(mask << (iioChannelDataFormat.BitCount % (8 * BytesPerSample)));
-        signMask[i] = (long)((1u << iioChannelDataFormat.Length+shrinkBits.GetValueOrDefault()) - 1);
+        offsets[i] = (int)(mask << (int)(iioChannelDataFormat.Bits % (8 * BytesPerSample)));
+        signMask[i] = (long)((1u << (int)iioChannelDataFormat.Length+shrinkBits.GetValueOrDefault()) - 1);
       }
       else
       {
         offsets[i] = 0;
-        signMask[i] = (long)(uint)((1u << iioChannelDataFormat.Length-shrinkBits.GetValueOrDefault()) - 1);
+        signMask[i] = (long)(uint)((1u << (int)iioChannelDataFormat.Length-shrinkBits.GetValueOrDefault()) - 1);
       }
       // Position of the sign bit. For example, a length of 16 with no shrink puts it at bit 15.
-      signBit[i] = 1L << (iioChannelDataFormat.Length + shrinkBits.GetValueOrDefault() - 1);
+      signBit[i] = 1L << ((int)iioChannelDataFormat.Length + shrinkBits.GetValueOrDefault() - 1);
 
       strides[i] = commonStrides[(BytesPerSample, IsInterleaved)];
 
       (channel as GenericChannel)?.UpdateDataMap((channel as GenericChannel)!.DataMap with { ConversionFactor = channelScaleFactor[i] });
     }
 
-    using (var transaction = new CycleCaptureHandler() { Context = Parent! })
+    using (var transaction = new DataCaptureHandler() { Context = Parent! })
     {
-      var cache = (CycleCaptureCache?)null;
       var commit = true;
       byte[]? result = null;
       // The sample count is capped by both the configured count and the largest channel's
       // SampleCount.
-      var transactionStub = ((Transaction<CycleCaptureHandler.CycleCaptureParameters, byte[]>)transaction).ExecuteAsync(
-        new CycleCaptureHandler.CycleCaptureParameters
+      var transactionStub = ((Transaction<DataCaptureHandler.ReadBufferParameters, byte[]>)transaction).ExecuteAsync(
+        new DataCaptureHandler.ReadBufferParameters
         (
-          iioDevice: device,
-          samples: Math.Min(SampleCountPerChannel, Channels.Max(c => c.SampleCount)),
-          cache: cache
+          Device: device,
+          EnabledchannelIndexes: channelIndexes,
+          CaptureSizeBytes: Math.Min(SampleCountPerChannel, Channels.Max(c => c.SampleCount)) * BytesPerSample * channelIndexes.Length,
+          BytesPerSample: BytesPerSample,
+          UseCircularBuffer: CircularBuffer,
+          DisposeBufferAfterCapture: !CircularBuffer,
+          CanDisableChannels: CanDisableChannels
         ),
       onCommit: _ =>
       {
@@ -207,7 +210,7 @@ public class IIOChannelDataProvider : DataProviderBase
           Array.Copy(dest, 0, enabledChannel.Samples, 0, enabledChannel.SampleCount);
           enabledChannel.HasSamples = true;
         }
-      }, ct: cache?.CancellationTokenSource.Token ?? default);
+      }, ct: default);
 
       await transactionStub;
       if (transactionStub.Outcome is TransactionOutcome.Success)

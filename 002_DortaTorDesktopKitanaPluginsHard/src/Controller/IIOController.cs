@@ -4,7 +4,6 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using DortaTor.Desktop.Kitana.Plugin.Interfaces;
 using DortaTor.Desktop.Kitana.Hardware.Interfaces;
-using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Attachment;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Exceptions;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Transactions;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Wrappers;

@@ -1,7 +1,6 @@
 using System.Reactive.Linq;
 using System.Text.RegularExpressions;
 using DynamicData;
-using libiio.NET;
 using DortaTor.Desktop.Kitana.Extensions;
 using DortaTor.Desktop.Kitana.Hardware;
 using DortaTor.Desktop.Kitana.Hardware.Utility;

@@ -15,6 +15,18 @@ public class AttributeParameter : SyncableParameter<string>
     private IIOAttribute attribute;
 
     /// <summary>
+    /// The parameter reads and writes the attribute through the given node's controller; it is
+    /// keyed by the attribute's unique id and named after the attribute.
+    /// </summary>
+    public AttributeParameter(IIOAttribute attribute, IIODeviceNode node)
+        : base(GetUniqueId(attribute), attribute.Name, string.Empty)
+    {
+        this.attribute = attribute;
+        reader = new ReadAttributeHandler { Context = node };
+        writer = new WriteAttributeHandler { Context = node };
+    }
+
+    /// <summary>
     /// On Connected, a device read refreshes SyncedValue first; if the read fails the warning is
     /// logged and the previous synced value is returned by the base.
     /// </summary>

@@ -14,6 +14,20 @@ public class IIODataSource : Channel
     public IList<string> AttributeKeys { get; internal set; }
 
     /// <summary>
+    /// The data source takes the channel's name, index and bit count; its attribute parameters are
+    /// looked up in the given collection by AttributeKeys.
+    /// </summary>
+    public IIODataSource(IIOChannel channel, IParameterCollection parameters)
+    {
+        InnerChannel = channel;
+        this.parameters = parameters;
+        Name = GetChannelName(channel);
+        Index = channel.Index;
+        Resolution = (int)channel.Format.Bits;
+        AttributeKeys = [];
+    }
+
+    /// <summary>
     /// Keys that are missing from the collection or hold a different parameter type are dropped
     /// instead of throwing, so the result can be shorter than AttributeKeys.
     /// </summary>

@@ -52,6 +52,8 @@ namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.PluginSupport
             .Select(key => Parameters.TryGetParameter(key, out var p) ? p as AttributeParameter : null)
             .Where(p => p != null);
 
+        IReadOnlyDictionary<string, AttributeParameter>? IDeviceInfoIIO.Attributes => DeviceAttributes.ToDictionary(a => a.UniqueId);
+
         public IParameterCollection Parameters { get; } = new ParameterCollection("IIO Parameters");
 
         protected IIODeviceNode() : base()

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using DortaTor.Desktop.Kitana.Extensions;
 using DortaTor.Desktop.Kitana.Hardware.Transactions;
@@ -25,6 +26,13 @@ public class LRCSetupTransaction : ControllerAwareTransaction<LRCParameters, Not
     private string pluginResourcesPath = string.Empty;
     private string embeddedCarrierLocation = string.Empty;
     private LinuxIIOController? LinuxController;
+
+    // TODO(issue 8): the setup body is written by the SSH board issue; until then every LRC setup
+    // ends with Outcome Failure.
+    protected override Task<Nothing> DoTransactionAsync(LRCParameters parameters, CancellationToken cancellation)
+    {
+        throw new NotImplementedException("The LRC setup transaction has no body yet.");
+    }
 
     /// <summary>
     /// Resolves the plugin folder, carrier name, local resource folder and SSH client. Any missing

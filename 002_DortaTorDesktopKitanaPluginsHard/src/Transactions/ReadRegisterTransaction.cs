@@ -19,6 +19,18 @@ internal class ReadRegisterTransaction : TransactionWithResult<uint>, IContextTr
 
     public IObjectNode? Context { get; set; }
 
+    /// <summary>
+    /// Reads the register at getAddress() from the node's device and hands the value to
+    /// onReadRegister.
+    /// </summary>
+    internal ReadRegisterTransaction(IIODeviceNode node, Func<uint> getAddress, Func<uint, Task> onReadRegister)
+    {
+        this.node = node;
+        this.getAddress = getAddress;
+        this.onReadRegister = onReadRegister;
+        Context = node;
+    }
+
     protected override async Task<uint> DoTransactionAsync(CancellationToken cancellation)
     {
         // With no device attached the read is skipped and 0 is returned without calling the

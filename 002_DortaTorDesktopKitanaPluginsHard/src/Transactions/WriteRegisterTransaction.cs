@@ -18,6 +18,17 @@ internal class WriteRegisterTransaction : TransactionWithResult<bool>, IContextT
     private Func<uint>? getAddress;
     public IObjectNode? Context { get; set; }
 
+    /// <summary>
+    /// Writes getValue() to the register at getAddress() of the node's device.
+    /// </summary>
+    internal WriteRegisterTransaction(IIODeviceNode node, Func<uint> getAddress, Func<uint> getValue)
+    {
+        this.node = node;
+        this.getAddress = getAddress;
+        this.getValue = getValue;
+        Context = node;
+    }
+
     protected override async Task<bool> DoTransactionAsync(CancellationToken cancellation)
     {
         // False means no device was attached and nothing was written.

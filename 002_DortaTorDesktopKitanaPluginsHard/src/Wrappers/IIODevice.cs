@@ -1,5 +1,6 @@
 using DortaTor.Desktop.Toolbox.Extensions;
 using iio;
+using Stream = iio.Stream;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -18,7 +18,7 @@ public partial class EllipseViewModel : ReactiveObject, IElementViewModel<Ellips
 
     public uint Id { get; set; }
     public IReadOnlyDictionary<string, ElementAttribute> Attributes { get; } =
-        IElementViewModel<EllipseViewModel>.MakeInstanceAttributes();
+        IElementViewModel<EllipseViewModel>.EmptyAttributes;
 
     [Reactive]
     private string borderColor = "layout-divider-strong";
@@ -107,13 +107,13 @@ public partial class EllipseViewModel : ReactiveObject, IElementViewModel<Ellips
     /// </summary>
     public static IReadOnlyDictionary<string, AttributeDescriptor> Descriptors { get; } = new Dictionary<string, AttributeDescriptor>
     {
-        [nameof(BorderColor)] = new(nameof(BorderColor), "Border Color", typeof(string), ColorHelper.BorderColors[0], validateValue: ColorHelper.ValidateBorderColor),
+        [nameof(BorderColor)] = new(nameof(BorderColor), "Border Color", typeof(string), ColorHelper.BorderColors[0], Validator: ColorHelper.ValidateBorderColor),
         [nameof(BorderStyle)] = new(nameof(BorderStyle), "Border Style", typeof(string), "Solid", InputFieldType.ComboBox, ["Solid", "Dashed"]),
-        [nameof(BorderThickness)] = new(nameof(BorderThickness), "Border Thickness", typeof(double), "2", InputFieldType.NumericUpDown, validateValue: v => double.TryParse(v, System.Globalization.CultureInfo.InvariantCulture, out var d) ? Math.Max(0d, Math.Min(16d, Math.Round(d))).ToString(System.Globalization.CultureInfo.InvariantCulture) : null),
+        [nameof(BorderThickness)] = new(nameof(BorderThickness), "Border Thickness", typeof(double), "2", InputFieldType.NumericUpDown, Validator: v => double.TryParse(v, System.Globalization.CultureInfo.InvariantCulture, out var d) ? Math.Max(0d, Math.Min(16d, Math.Round(d))).ToString(System.Globalization.CultureInfo.InvariantCulture) : null),
         [nameof(BottomText)] = new(nameof(BottomText), "Bottom Text", typeof(string), ""),
         [nameof(CenterText)] = new(nameof(CenterText), "Center Text", typeof(string), ""),
-        [nameof(FillColor)] = new(nameof(FillColor), "Fill Color", typeof(string), ColorHelper.FillColors[0], validateValue: ColorHelper.ValidateFillColor),
-        [nameof(FontColor)] = new(nameof(FontColor), "Font Color", typeof(string), "Theme", validateValue: ColorHelper.ValidateFontColor),
+        [nameof(FillColor)] = new(nameof(FillColor), "Fill Color", typeof(string), ColorHelper.FillColors[0], Validator: ColorHelper.ValidateFillColor),
+        [nameof(FontColor)] = new(nameof(FontColor), "Font Color", typeof(string), "Theme", Validator: ColorHelper.ValidateFontColor),
         [nameof(TopText)] = new(nameof(TopText), "Top Text", typeof(string), ""),
     };
 }

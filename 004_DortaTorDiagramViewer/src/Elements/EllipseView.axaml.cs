@@ -5,7 +5,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
 using Avalonia.Media;
 using Avalonia.VisualTree;
-using DiagramSerializeable.Elements;
 using ReactiveUI;
 
 namespace DortaTor.DiagramViewer.Elements

@@ -16,7 +16,7 @@ public partial class LabelViewModel : ReactiveObject, IElementViewModel<LabelVie
 
     public uint Id { get; set; }
     public IReadOnlyDictionary<string, ElementAttribute> Attributes { get; } =
-        IElementViewModel<LabelViewModel>.MakeInstanceAttributes();
+        IElementViewModel<LabelViewModel>.EmptyAttributes;
 
     [Reactive]
     private string text = "Label";
@@ -71,6 +71,6 @@ public partial class LabelViewModel : ReactiveObject, IElementViewModel<LabelVie
     public static IReadOnlyDictionary<string, AttributeDescriptor> Descriptors { get; } = new Dictionary<string, AttributeDescriptor>
     {
         [nameof(Text)] = new(nameof(Text), "Text", typeof(string), "Label"),
-        [nameof(FontColor)] = new(nameof(FontColor), "Font Color", typeof(string), "Theme", validateValue: ColorHelper.ValidateFontColor),
+        [nameof(FontColor)] = new(nameof(FontColor), "Font Color", typeof(string), "Theme", Validator: ColorHelper.ValidateFontColor),
     };
 }

@@ -24,8 +24,8 @@ public class GenericIIODebugger : ObjectNode
   protected override async Task DoLoadAsync()
   {
     var transaction = new GetIIOContextHandler() { Context = this };
-    // reset: false asks for the context without resetting it.
-    var stub = transaction.ExecuteAsync(new GetIIOContextHandler.GetContextParameters(reset: false));
+    // RecreateContext: false asks for the existing context without recreating it.
+    var stub = transaction.ExecuteAsync(new GetIIOContextHandler.GetContextParameters(RecreateContext: false));
     
     var result = await stub;
     // Loading fails if the transaction failed, if the result reports failure, or if no context

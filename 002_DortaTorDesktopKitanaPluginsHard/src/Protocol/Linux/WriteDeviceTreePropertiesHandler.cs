@@ -6,7 +6,7 @@ using DortaTor.Desktop.Kitana.Hardware.Protocol;
 using DortaTor.Desktop.Kitana.Parameter;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Controller;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Utility.Linux;
-using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Utility.Linux.EmbeddedPaths;
+using static DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Utility.Linux.EmbeddedPaths;
 using DortaTor.Desktop.Kitana.Transactions;
 using DortaTor.Desktop.Toolbox.Extensions;
 using Renci.SshNet;

@@ -24,6 +24,22 @@ namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Utility.Linux
         public string CurrentValueDisplayName => Options?[SoftwareValue] ?? SoftwareValue;
         public Dictionary<string, string> Options { get; set; }
 
+        /// <summary>
+        /// Keyed "nodeName.name"; starts at the first option, whose values are offered as items.
+        /// </summary>
+        public DeviceTreeProperty(string? nodeName, string? name, string? displayName, Dictionary<string, string>? options, DtDataType? propertyType)
+            : base($"{nodeName}.{name}", displayName ?? name, getDefaultValue(options))
+        {
+            NodeName = nodeName;
+            Name = name;
+            Options = options;
+            PropertyType = propertyType;
+            if (options != null)
+            {
+                ItemsSource = getDropDownItems(options);
+            }
+        }
+
         public enum DtDataType
         {
             Hex,

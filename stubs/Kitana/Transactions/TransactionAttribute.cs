@@ -1,0 +1,40 @@
+// Stand-in for the Kitana host's transaction metadata attributes (names and tool descriptions; the stand-in only keeps them).
+namespace DortaTor.Desktop.Kitana.Transactions;
+
+[AttributeUsage(AttributeTargets.Class)]
+public class TransactionAttribute : Attribute
+{
+    public TransactionAttribute()
+    {
+    }
+
+    public TransactionAttribute(string name, bool cancellable = true)
+    {
+        Name = name;
+        Cancellable = cancellable;
+    }
+
+    public TransactionAttribute(bool isScriptable, string? name, string? description, bool cancellable)
+    {
+        IsScriptable = isScriptable;
+        Name = name;
+        Description = description;
+        Cancellable = cancellable;
+    }
+
+    public string? Name { get; }
+    public string? Description { get; }
+    public bool Cancellable { get; } = true;
+    public bool IsScriptable { get; set; } = true;
+    public string? ToolName { get; set; }
+    public string? ToolTitle { get; set; }
+    public string? ToolDescription { get; set; }
+    public bool IsReadOnly { get; set; }
+    public bool IsIdempotent { get; set; }
+}
+
+/// <summary>Marks a property of a transaction's parameters as one a user or script supplies.</summary>
+[AttributeUsage(AttributeTargets.Property)]
+public class TransactionParameterAttribute : Attribute
+{
+}

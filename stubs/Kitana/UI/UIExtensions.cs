@@ -1,0 +1,21 @@
+// Stand-in for the Kitana host's UI registration helpers: which view shows a view model.
+using Avalonia.Controls;
+using Splat;
+
+namespace DortaTor.Desktop.Kitana.UI.Extensions;
+
+public static class ViewRegistrationExtensions
+{
+    /// <summary>Registers TView as the view of TViewModel (a Control service under the view model's full name).</summary>
+    public static void RegisterViewForViewModel<TViewModel, TView>(this IMutableDependencyResolver resolver)
+        where TView : Control, new() =>
+        resolver.Register(() => new TView(), typeof(Control), typeof(TViewModel).FullName);
+
+    /// <summary>Creates the registered view of a view model, with the view model as its data context; null when none is registered.</summary>
+    public static Control? CreateViewFor(this IReadonlyDependencyResolver resolver, object viewModel)
+    {
+        var view = resolver.GetService<Control>(viewModel.GetType().FullName);
+        if (view != null) view.DataContext = viewModel;
+        return view;
+    }
+}
