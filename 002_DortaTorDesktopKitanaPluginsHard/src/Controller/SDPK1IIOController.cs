@@ -17,7 +17,7 @@ public class SDPK1IIOController : TinyIIOController
     /// </summary>
     public override string HardwareId => Context?.Uri ?? K1Info.MacAddress.ToString();
 
-    public override ISystemBuilder SystemBuilder => base.SystemBuilder ?? systemBuilder ??= new SimpleSystemBuilder(K1Info.MacAddress.ToString(), GetType());
+    public override ISystemBuilder SystemBuilder => base.SystemBuilder ?? (systemBuilder ??= new SimpleSystemBuilder(K1Info.MacAddress.ToString(), GetType()));
 
     private ISystemBuilder? systemBuilder;
 
