@@ -50,7 +50,7 @@ namespace KitanaHost
             that node, P its number or id; quote words with spaces: "First Fundamental"):
               help | settings | settings add serial PORT BAUD | settings add ethernet HOST | settings disable N
               settings clear | refresh | list | open N | action N NAME | tree [PATH] | set PATH:P VALUE | press PATH:P
-              capture PATH | stop PATH | doc PATH | unload | quit
+              capture PATH | stop PATH | regs PATH [REGISTER [VALUE]] | doc PATH | unload | quit
             """;
         private PluginManager plugins;
         private IHardwareService hardware;
@@ -65,10 +65,11 @@ namespace KitanaHost
             plugins = HostServices.Register(settingsPath, input, o);
             hardware = Locator.Current.GetService<IHardwareService>()!;
             settings = Locator.Current.GetService<CustomUserSettingsService>()!;
-            foreach (var plugin in new[] { await plugins.LoadAsync<HardwareIIOPlugin>(), await plugins.LoadAsync<ADAQ776XPlugin>() })
+            foreach (var plugin in new[] { await plugins.LoadAsync<HardwareIIOPlugin>(), await plugins.LoadAsync<ADAQ776XPlugin>(), await plugins.LoadAsync<TinyBoardPlugin>() })
                 o.WriteLine($"loaded plugin {plugin.Metadata.Id} {plugin.Metadata.Version} ({plugin.Metadata.Name})");
             o.WriteLine($"tiny boards: {string.Join(", ", Locator.Current.GetServices<ITinyIIOControllerBoard>().Select(b => $"{b.GetType().Name} '{b.Carrier}' {b.VidPid}"))}");
             o.WriteLine($"settings tabs: {string.Join(", ", settings.GetCustomSettingsTabs().Select(t => t.Header))} (file {Path.GetFullPath(settingsPath)})");
+            Settings([]);
             o.WriteLine("type `help` for the commands");
             while (true)
             {
@@ -77,7 +78,7 @@ namespace KitanaHost
                 if (line is null) break;
                 if (line.Trim().Length == 0 || line.TrimStart().StartsWith('#')) continue;
                 if (Console.IsInputRedirected) o.WriteLine($"> {line}");
-                var words = Regex.Matches(line, "\"([^\"]*)\"|(\\S+)").Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Value).ToArray();
+                var words = Regex.Matches(line, "(?:\"[^\"]*\"|[^\\s\"])+").Select(m => m.Value.Replace("\"", "")).ToArray();
                 if (words[0] is "quit" or "exit") break;
                 try { await RunCommandAsync(words); }
                 catch (Exception e) { o.WriteLine($"error: {e.GetType().Name}: {e.Message}"); }
@@ -127,6 +128,13 @@ namespace KitanaHost
                     foreach (var r in results) o.WriteLine($"  {r.Channel} {r.Analyzer.Title}: {string.Join("; ", r.Values)}");
                     break;
                 case "stop": await ((Node(Arg(1)) as AnalysisNode) ?? throw new ArgumentException($"{w[1]} is not an analysis node")).StopCaptureAsync(); o.WriteLine("stopped"); break;
+                case "regs":
+                    var map = Node(Arg(1)) as MemoryMapNode ?? throw new ArgumentException($"{w[1]} is not a memory map node");
+                    var registers = map.Registers.Where(r => w.Length < 3 || r.Name.Equals(w[2], StringComparison.OrdinalIgnoreCase) || r.Address == w[2]).ToArray();
+                    if (w.Length > 3) await map.Controller!.WriteRegistersAsync(registers, [.. registers.Select(_ => ParseNumber(w[3]))]);
+                    var values = await map.Controller!.ReadRegistersAsync(registers);
+                    for (var r = 0; r < registers.Length; r++) o.WriteLine($"  {registers[r].Name} @{registers[r].Address} = 0x{values[r]:X}");
+                    break;
                 case "doc":
                     var doc = Node(Arg(1)) as MarkdownNode ?? throw new ArgumentException($"{w[1]} is not a documentation node");
                     o.WriteLine($"{doc.FilePath}:\n{doc.Content}");
@@ -249,7 +257,7 @@ namespace KitanaHost
             AnalysisNode a => $"\n      provider {a.DataProvider.GetType().Name} {{{Scalars(a.DataProvider)}}}; analyzers: {string.Join(", ", a.Analyzers.Select(x => x.GetType().Name))}; channels: {string.Join(", ", a.Channels)}",
             MarkdownNode m => $" file={m.FilePath}",
             MemoryMapNode m => $" {m.Registers.Count} registers, controller {m.Controller?.GetType().Name}",
-            DiagramNode d => d.Error is null ? $" {d.ViewModel.Elements.Count} elements, view {d.View?.GetType().Name}" : $" error: {d.Error}",
+            DiagramNode d => d.Error is null ? $" {d.Result?.Elements.Count} elements, view {d.View?.GetType().Name}" : $" error: {d.Error}",
             _ => "",
         };
 
@@ -286,6 +294,10 @@ namespace KitanaHost
             return type == typeof(string) ? text : type.IsEnum ? Enum.Parse(type, text, true) : TypeDescriptor.GetConverter(type).ConvertFromInvariantString(text);
         }
 
+        private static System.Numerics.BigInteger ParseNumber(string text) => text.StartsWith("0x", StringComparison.OrdinalIgnoreCase)
+            ? System.Numerics.BigInteger.Parse("0" + text[2..], NumberStyles.HexNumber, CultureInfo.InvariantCulture)
+            : System.Numerics.BigInteger.Parse(text, CultureInfo.InvariantCulture);
+
         private void PrintStub(TransactionStub stub)
         {
             var result = stub.GetType().GetProperty("Result")?.GetValue(stub);
@@ -298,7 +310,7 @@ namespace KitanaHost
     public class ConsoleLog(TextWriter o, LogLevel level) : ILogger
     {
         public LogLevel Level { get; } = level;
-        public void Write(string message, LogLevel logLevel) { if (logLevel >= Level) o.WriteLine($"  [log {logLevel}] {message}"); }
+        public void Write(string message, LogLevel logLevel) { if (logLevel >= Level) o.WriteLine($"  [log {logLevel}] {message.Split('\n')[0].TrimEnd()}"); }
         public void Write(Exception exception, string message, LogLevel logLevel) => Write($"{message} {exception.GetType().Name}: {exception.Message}", logLevel);
         public void Write(string message, Type type, LogLevel logLevel) => Write(message, logLevel);
         public void Write(Exception exception, string message, Type type, LogLevel logLevel) => Write(exception, message, logLevel);

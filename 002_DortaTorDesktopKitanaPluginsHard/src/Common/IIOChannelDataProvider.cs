@@ -82,6 +82,7 @@ public class IIOChannelDataProvider : DataProviderBase
     var reader = new DataCaptureHandler() { Context = Parent! };
     var device = (((ControllerAwareTransaction<DataCaptureHandler.ReadBufferParameters, byte[]>)reader)
       .Controller as IIOController)!.Context!.Devices.FirstOrDefault(d => d.Name.EqualsOrdinal(iioDeviceName)) ?? throw new InvalidOperationException("iio device not found.");
+    iioDevice = device;
     var attrTransaction = new ReadAttributeHandler() { Context = Parent! };
     var osfAttribAvailable = false;
     // Reading oversampling_frequency only checks whether it exists. Its value is never used, and a
@@ -96,7 +97,7 @@ public class IIOChannelDataProvider : DataProviderBase
     {
     }
     
-    var samplingFrequency = deviceInfo!.Attributes?.Values.FirstOrDefault(a => a.UniqueId.EqualsOrdinal("sampling_frequency", true))?.SoftwareValue;
+    var samplingFrequency = (deviceInfo!.Attributes?.Values.FirstOrDefault(a => a.UniqueId.EqualsOrdinal("sampling_frequency", true)) as IConfigurable<string?>)?.Value;
     // A capture needs either a non-blank sampling_frequency attribute on the device info or an
     // oversampling_frequency attribute on the device.
     if (string.IsNullOrWhiteSpace(samplingFrequency) && !osfAttribAvailable)
@@ -116,6 +117,8 @@ public class IIOChannelDataProvider : DataProviderBase
       { (BytesPerSample : 2, IsInterleaved : false), 2 * 1 },
       { (BytesPerSample : 4, IsInterleaved : false), 4 * 1 },
       { (BytesPerSample : 8, IsInterleaved : false), 8 * 1 },
+      { (BytesPerSample : 2, IsInterleaved : true), 2 * channels.Count() },
+      { (BytesPerSample : 4, IsInterleaved : true), 4 * channels.Count() },
       { (BytesPerSample : 8, IsInterleaved : true), 8 * channels.Count() },
     };
 
@@ -128,6 +131,7 @@ public class IIOChannelDataProvider : DataProviderBase
     var signMask = new long[channels.Count()];
     var signBit = new long[channels.Count()];
     var isBigEndian = new bool[channels.Count()];
+    var isSigned = new bool[channels.Count()];
     // Only channels that exist on the device and are also requested take part. Position i in the
     // arrays below follows this filtered order.
     IEnumerable<IIOChannel> intersection = device.Channels.Where(c => channels.Any(c1 => c.Index == c1.Index)).ToArray();
@@ -146,21 +150,23 @@ public class IIOChannelDataProvider : DataProviderBase
       // gives 2.5 / 4096 ≈ 0.00061 per count.
       channelScaleFactor[i] = scale / (1 << channel.Resolution);
       isBigEndian[i] = iioChannelDataFormat.IsBigEndian;
+      isSigned[i] = iioChannelDataFormat.IsSigned;
+      channel.SampleCount = SampleCountPerChannel;
       var missingBitsQuirk = iioChannelDataFormat.Length > iioChannelDataFormat.Bits;
       var shrinkBits = (int?)iioChannelDataFormat.Shift;
       shrink[i] = shrinkBits.GetValueOrDefault();
       if (missingBitsQuirk)
       {
         offsets[i] = (int)(mask << (int)(iioChannelDataFormat.Bits % (8 * BytesPerSample)));
-        signMask[i] = (long)((1u << (int)iioChannelDataFormat.Length+shrinkBits.GetValueOrDefault()) - 1);
+        signMask[i] = (1L << (int)iioChannelDataFormat.Bits) - 1;
       }
       else
       {
         offsets[i] = 0;
-        signMask[i] = (long)(uint)((1u << (int)iioChannelDataFormat.Length-shrinkBits.GetValueOrDefault()) - 1);
+        signMask[i] = (1L << (int)iioChannelDataFormat.Bits) - 1;
       }
-      // Position of the sign bit. For example, a length of 16 with no shrink puts it at bit 15.
-      signBit[i] = 1L << ((int)iioChannelDataFormat.Length + shrinkBits.GetValueOrDefault() - 1);
+      // Position of the sign bit once shifted. For example, 24 bits (le:s24/32>>8) put it at bit 23.
+      signBit[i] = 1L << ((int)iioChannelDataFormat.Bits - 1);
 
       strides[i] = commonStrides[(BytesPerSample, IsInterleaved)];
 
@@ -184,24 +190,24 @@ public class IIOChannelDataProvider : DataProviderBase
           DisposeBufferAfterCapture: !CircularBuffer,
           CanDisableChannels: CanDisableChannels
         ),
-      onCommit: _ =>
+      onCommit: captured =>
       {
         // The commit callback fills every enabled channel from the captured byte buffer.
         if (!commit)
           return;
 
         var dest = new double[SampleCountPerChannel];
-        foreach (var enabledChannel in enabledChannels)
+        foreach (var (enabledChannel, i) in enabledChannels.Select((channel, i) => (channel, i)))
         {
-          ConvertSamples(result!, dest, 
-            start: IsInterleaved ? 0 : offsets[enabledChannel.Index],
-            stride: strides[enabledChannel.Index],
+          ConvertSamples(captured, dest, 
+            start: IsInterleaved ? i * BytesPerSample : offsets[i],
+            stride: strides[i],
             bytesPerSample: BytesPerSample,
-            isBigEndian: isBigEndian[enabledChannel.Index],
-            shift: shrink[enabledChannel.Index],
-            mask: signMask[enabledChannel.Index],
-            signBit: signBit[enabledChannel.Index],
-            isSigned: false,
+            isBigEndian: isBigEndian[i],
+            shift: shrink[i],
+            mask: signMask[i],
+            signBit: signBit[i],
+            isSigned: isSigned[i],
             count: enabledChannel.SampleCount);
           
           // The samples are cleared first, so any part beyond SampleCount reads as zero instead of

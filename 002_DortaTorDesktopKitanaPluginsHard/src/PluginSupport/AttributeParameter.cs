@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using DortaTor.Desktop.Kitana.Parameter;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Protocol;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Wrappers;
+using DortaTor.Desktop.Kitana.Transactions;
 using Splat;
 
 namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.PluginSupport;
@@ -28,7 +29,7 @@ public class AttributeParameter : SyncableParameter<string>
 
     /// <summary>
     /// On Connected, a device read refreshes SyncedValue first; if the read fails the warning is
-    /// logged and the previous synced value is returned by the base.
+    /// logged and the failure passed on, so a new parameter is left out and a read transaction fails.
     /// </summary>
     protected override async Task<string> DoGetDataAsync(DataLevel level, CancellationToken cancellationToken = default)
     {
@@ -36,11 +37,15 @@ public class AttributeParameter : SyncableParameter<string>
         {
             try
             {
-                this.SyncedValue = await reader.ExecuteAsync(new ReadAttributeHandler.ReadAttributeParameters(attribute));
+                var read = reader.ExecuteAsync(new ReadAttributeHandler.ReadAttributeParameters(attribute));
+                var value = await read;
+                if (read.Outcome is not TransactionOutcome.Success) throw read.Exceptions.First();
+                this.SyncedValue = value;
             }
             catch (Exception e)
             {
                 this.Log().Warn($"Failed to read attribute {this.UniqueId}: {e.Message}");
+                throw;
             }
         }
 

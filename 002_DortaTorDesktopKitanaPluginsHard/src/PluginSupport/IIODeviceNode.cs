@@ -281,7 +281,7 @@ namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.PluginSupport
                         // Channel attribute ids are qualified as "channelName.id", so the
                         // configured read-only ids are prefixed with the channel name before
                         // matching.
-                        parameters.Where(a => readOnlyProvider.ReadOnlyChannelAttributeIds.Select(id => channel.Name + "." + id).Contains(a.UniqueId))
+                        parameters.Where(a => readOnlyProvider.ReadOnlyChannelAttributeIds.Select(id => channel.GetName() + "." + id).Contains(a.UniqueId))
                             .ToList()
                             .ForEach(a => a.IsWriteEnabled = false);
                     }
@@ -383,8 +383,9 @@ namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.PluginSupport
                 //Create parameter, read throughly and synchronize both the cache and model
                 parameter = new AttributeParameter(attr, this);
                 // The value is read from hardware first, then copied into the cache and the model,
-                // so all three levels start out equal.
+                // so all three levels start out equal; it is also the default that Reset returns to.
                 var data = await parameter.GetDataAsync(DataLevel.Hardware);
+                parameter.DefaultValue = data;
                 await parameter.SetDataAsync(DataLevel.Cache, data);
                 await parameter.SetDataAsync(DataLevel.Model, data);
             }

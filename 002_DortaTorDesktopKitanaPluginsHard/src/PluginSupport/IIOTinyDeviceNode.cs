@@ -9,7 +9,7 @@ namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.PluginSupport;
 
 /// <summary>
 /// Device node of a board running tiny IIO firmware. Beside the node's own device, the board's
-/// system configuration device (by default "system_config") holds the firmware's settings: its
+/// system configuration device "system_config" holds the firmware's settings: its
 /// device attributes form one group named after it, each of its channels one more group named after
 /// the channel (keyed "channel.attribute"), and writing its reconfigure_system attribute applies
 /// them.
@@ -17,11 +17,7 @@ namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.PluginSupport;
 public abstract class IIOTinyDeviceNode : IIODeviceNode
 {
     private const string ReconfigureSystemAttributeName = "reconfigure_system";
-
-    /// <summary>
-    /// The IIO device that holds the system configuration.
-    /// </summary>
-    public virtual string SystemConfigIIODeviceName => "system_config";
+    private const string SystemConfigIIODeviceName = "system_config";
 
     /// <summary>
     /// Group name to the unique ids of its parameters in Parameters; empty when the board has no

@@ -27,11 +27,69 @@ public class LRCSetupTransaction : ControllerAwareTransaction<LRCParameters, Not
     private string embeddedCarrierLocation = string.Empty;
     private LinuxIIOController? LinuxController;
 
-    // TODO(issue 8): the setup body is written by the SSH board issue; until then every LRC setup
-    // ends with Outcome Failure.
-    protected override Task<Nothing> DoTransactionAsync(LRCParameters parameters, CancellationToken cancellation)
+    /// <summary>
+    /// Brings the board in line with the plugin: the carrier Resources folder is uploaded when the
+    /// board's copy differs by SHA-1, a differing kernel is copied to /boot and the board rebooted,
+    /// the overlays and config go to the active folder and are reloaded when something changed (or
+    /// ForceReloadOverlay), then CustomSetup runs and the context is re-opened.
+    /// </summary>
+    protected override async Task<Nothing> DoTransactionAsync(LRCParameters parameters, CancellationToken cancellation)
     {
-        throw new NotImplementedException("The LRC setup transaction has no body yet.");
+        SetupParameters();
+        var resources = parameters.Resources;
+
+        var localFiles = Directory.GetFiles(pluginResourcesPath, "*", SearchOption.AllDirectories);
+        var boardFiles = localFiles.Select(f =>
+            $"{embeddedCarrierLocation}/{Path.GetRelativePath(pluginResourcesPath, f).Replace('\\', '/')}").ToArray();
+        bool changed = !LinuxHelpers.CompareFilesToHash(SSHClient!, boardFiles, localFiles.Select(GetSha1).ToArray());
+        if (changed)
+        {
+            toast.Show("LRC Setup", $"Copying {hwCarrier} resources to the board");
+            LinuxHelpers.WriteFolderToEvb(new DirectoryInfo(pluginResourcesPath), embeddedCarrierLocation,
+                SSHClient!.ConnectionInfo.Host);
+        }
+
+        if (!CheckKernel(resources, out string kernelPath))
+        {
+            toast.Show("LRC Setup", $"Loading kernel {kernelPath}, the board reboots");
+            LinuxHelpers.WriteRead(SSHClient!, $"cp {kernelPath} /boot/uImage", false);
+            LinuxHelpers.WriteRead(SSHClient!, "reboot", true);
+            var (success, error) = await TryWaitForRebootAsync(120000);
+            if (!success)
+            {
+                throw new TimeoutException(error);
+            }
+
+            changed = true;
+        }
+
+        CopyDtboToActiveDir(resources);
+
+        if (changed || parameters.ForceReloadOverlay)
+        {
+            if (!string.IsNullOrEmpty(resources.ConfigFilePath))
+            {
+                CopyCfgToActiveDir(resources.ConfigFilePath, EmbeddedPaths.ActiveLocation);
+            }
+
+            await ReloadOverlaysAsync(resources, parameters.BitstreamFilePathLocator);
+        }
+
+        parameters.CustomSetup?.Invoke();
+
+        if (!await LinuxController!.Context.TrySetURIAsync(LinuxController.Context.Uri))
+        {
+            throw new InvalidOperationException($"Could not re-open the IIO context {LinuxController.Context.Uri}");
+        }
+
+        var missing = (parameters.ContextDeviceNames ?? [])
+            .Where(name => !LinuxController.Context.Devices.Any(d => d.Name == name)).ToList();
+        if (missing.Any())
+        {
+            throw new InvalidOperationException($"IIO context lacks the devices {string.Join(", ", missing)}");
+        }
+
+        return Nothing.Default;
     }
 
     /// <summary>
@@ -60,11 +118,10 @@ public class LRCSetupTransaction : ControllerAwareTransaction<LRCParameters, Not
         // folder and the carrier folder on the board.
         hwCarrier = linuxController.Context.Attributes["hw_carrier"].Replace(" ", "_")
             .ToLowerInvariant();
-        // The backslash separator means the match works only on Windows-style local paths.
-        string resourceDirPattern = "Resources\\" + hwCarrier;
+        string resourceDirPattern = "Resources" + Path.DirectorySeparatorChar + hwCarrier;
 
-        // Searches the whole plugin tree and takes the first folder ending in Resources\<carrier>,
-        // ignoring case. If several match, enumeration order picks one.
+        // Searches the whole plugin tree and takes the first folder ending in Resources/<carrier>
+        // (with the platform's separator), ignoring case. If several match, enumeration order picks one.
         string? pluginResourcePath = Directory
            .EnumerateDirectories(pluginDir, "*", SearchOption.AllDirectories)
            .FirstOrDefault(d => d.EndsWith(resourceDirPattern, StringComparison.OrdinalIgnoreCase));

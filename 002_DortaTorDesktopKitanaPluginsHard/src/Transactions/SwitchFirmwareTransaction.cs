@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using DortaTor.Desktop.Kitana.Plugin.Interfaces;
@@ -9,7 +10,8 @@ namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Transactions;
 
 /// <summary>
 /// Loads the selected firmware file onto the tiny board behind the context node; true when the
-/// controller reports the board back on the new firmware.
+/// controller reports the board back on the new firmware. A failed load fails the transaction with
+/// the load's exception.
 /// </summary>
 public class SwitchFirmwareTransaction : TransactionWithResult<bool>, IContextTransaction
 {
@@ -22,7 +24,10 @@ public class SwitchFirmwareTransaction : TransactionWithResult<bool>, IContextTr
 
     protected override async Task<bool> DoTransactionAsync(CancellationToken cancellation)
     {
-        return await new FirmwareLoadHandler { Context = Context }
+        var load = new FirmwareLoadHandler { Context = Context }
             .ExecuteAsync(new FirmwareLoadHandler.FirmwareLoadParameters(FirmwareFileSelector()));
+        var loaded = await load;
+        if (load.Outcome is not TransactionOutcome.Success) throw load.Exceptions.First();
+        return loaded;
     }
 }

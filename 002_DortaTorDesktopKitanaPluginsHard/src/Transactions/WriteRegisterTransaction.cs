@@ -38,8 +38,10 @@ internal class WriteRegisterTransaction : TransactionWithResult<bool>, IContextT
         }
 
         // Value and address are both read at execution time.
-        await new WriteRegisterHandler { Context = node }.ExecuteAsync(
-            new WriteRegisterHandler.WriteRegisterParameters(node.Device, getValue(), getAddress()));
+        var write = new WriteRegisterHandler { Context = node }.ExecuteAsync(
+            new WriteRegisterHandler.WriteRegisterParameters(node.Device, getAddress(), getValue()));
+        await write;
+        if (write.Outcome is not TransactionOutcome.Success) throw write.Exceptions.First();
 
         return true;
     }

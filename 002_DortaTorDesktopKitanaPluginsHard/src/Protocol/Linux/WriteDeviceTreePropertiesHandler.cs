@@ -74,6 +74,12 @@ public class WriteDeviceTreePropertiesHandler : ProtocolHandler<WriteDeviceTreeP
             _ => throw new ArgumentException($"Unsupported property type: {property.PropertyType}")
         };
 
+        // The read handler shows hex properties in decimal, so they go back to the board in hex.
+        if (property.PropertyType == DeviceTreeProperty.DtDataType.Hex)
+        {
+            dtValue = int.Parse(dtValue).ToString("x");
+        }
+
         return $"{ScriptPaths.SetDtProperty} -t {typeFlag} {property.NodeName} {property.Name} {dtValue}";
     }
 

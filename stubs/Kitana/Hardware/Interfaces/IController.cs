@@ -8,7 +8,8 @@ public enum ControllerAttachmentState
     Missing,
     Ready,
     Error,
-    Detached,
+    /// <summary>The board no longer answers: what a controller in <see cref="Error"/> reports, so the host detaches it.</summary>
+    Detached = Error,
 }
 
 public enum TransportMode

@@ -1,0 +1,216 @@
+using System.Diagnostics;
+using DortaTor.Desktop.Kitana;
+using DortaTor.Desktop.Kitana.EvalSystem;
+using DortaTor.Desktop.Kitana.Extension;
+using DortaTor.Desktop.Kitana.Hardware;
+using DortaTor.Desktop.Kitana.Hardware.Interfaces;
+using DortaTor.Desktop.Kitana.Parameter;
+using DortaTor.Desktop.Kitana.Plugin.Common.Configuration;
+using DortaTor.Desktop.Kitana.Plugin.Common.MemoryMap;
+using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO;
+using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Common;
+using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Common.AttributeWizardsNode;
+using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Controller;
+using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.PluginSupport;
+using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Protocol;
+using DortaTor.Desktop.Kitana.Transactions;
+using DortaTor.Desktop.Toolbox.Enumerations.Numerics;
+using EvalStudio.Plugins.ADAQ776X;
+using Splat;
+using Xunit;
+
+namespace Tests;
+
+/// <summary>An ADAQ7769 device node with the attributes tab, the memory map and read-only ids.</summary>
+[IIOLite("Attributes")]
+[MemoryMap("ADAQ7769.space", typeof(IIORegisterController), "Memory Map")]
+public class TestAdaq : IIODeviceNode, IReadOnlyAttributesProvider
+{
+    public override string Title { get; set; } = "ADAQ7769";
+    public override string IIODeviceName => "adaq7769-1";
+    public IEnumerable<string> ReadOnlyDeviceAttributeIds => ["filter_type"];
+    public IEnumerable<string> ReadOnlyChannelAttributeIds => ["offset"];
+}
+
+public class TestMissingDevice : TestAdaq
+{
+    public override string IIODeviceName => "adaq7769-9";
+}
+
+public class NoContextController : IIOController
+{
+}
+
+static class Rig
+{
+    const string Uri = "usb:3.2.5";
+
+    /// <summary>A copy of the emulated ADAQ7769 (edited as given) in a folder of its own, so its state stays with the test.</summary>
+    public static string Board(Func<string, string>? edit = null)
+    {
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "Kitana.slnx"))) root = Path.GetDirectoryName(root)!;
+        var xml = File.ReadAllText(Path.Combine(root, "stubs", "iio", "boards", "adaq7769.xml"));
+        var folder = Directory.CreateTempSubdirectory("attr-board-").FullName;
+        File.WriteAllText(Path.Combine(folder, "adaq7769.xml"), edit?.Invoke(xml) ?? xml);
+        Environment.SetEnvironmentVariable("IIO_BOARDS", folder);
+        return folder;
+    }
+
+    /// <summary>Opens a system of the node type on the controller (by default a controller on the board), as the host does.</summary>
+    public static async Task<T> OpenAsync<T>(IController? controller = null) where T : ObjectNode
+    {
+        var plugins = HostServices.Register(Path.GetTempFileName(), TextReader.Null, TextWriter.Null);
+        await plugins.LoadAsync<HardwareIIOPlugin>();
+        var adaq = await plugins.LoadAsync<ADAQ776XPlugin>();
+        controller ??= await IIOController.CreateAsync(Uri);
+        var node = SimpleSystemBuilder.CreateNode(typeof(T));
+        await Locator.Current.GetService<IHardwareService>()!.OpenSystemAsync(controller!,
+            new EvalSystem(new EvalSystemInfo([]) { Metadata = adaq.Metadata }, Uri, [node]));
+        return (T)node;
+    }
+
+    /// <summary>The board seen through a second context of its own.</summary>
+    public static iio.Device Device() => new iio.Context(Uri).devices.Single();
+
+    public static T Tab<T>(ObjectNode node) => node.Children.OfType<IIODefaultObjectNode>().Single().Children.OfType<T>().Single();
+
+    public static Task<TransactionStub> PressAsync(BentoBoxNode tab, string id) =>
+        ((ButtonParameter)tab.Toolbars.SelectMany(t => t).Single(p => p.UniqueId == id)).PressAsync();
+
+    public static AttributeParameter Attribute(IIODeviceNode node, string id) =>
+        (AttributeParameter)node.Parameters.Single(p => p.UniqueId == id);
+}
+
+public class AttributeTests
+{
+    [Fact] // H4
+    public async Task InitializationMakesParametersFromTheBoard()
+    {
+        Rig.Board();
+        var node = await Rig.OpenAsync<TestAdaq>();
+
+        Assert.Equal(["sampling_frequency", "power_mode", "filter_type", "direct_reg_access", "voltage0.scale", "voltage0.offset"],
+            node.Parameters.Select(p => p.UniqueId));
+        var rate = Rig.Attribute(node, "sampling_frequency");
+        Assert.Equal(("32000", "32000", false), (rate.SoftwareValue, rate.SyncedValue, rate.IsDirty));
+        Assert.Equal(["low", "median", "fast"], Rig.Attribute(node, "power_mode").ItemsSource!.Select(i => i.RawValue));
+        Assert.Equal(Widget.MultiSelect, Rig.Attribute(node, "power_mode").WidgetType);
+        Assert.Equal([false, false, true], new[] { "filter_type", "voltage0.offset", "voltage0.scale" }.Select(id => Rig.Attribute(node, id).IsWriteEnabled));
+        var source = node.Channels.Single();
+        Assert.Equal(("voltage0", 24), (source.Name, source.Resolution));
+        Assert.Equal(["voltage0.scale", "voltage0.offset"], source.Attributes.Select(a => a.UniqueId));
+    }
+
+    [Fact] // H4: the context is asked three times, then the node stays empty
+    public async Task NoContextAfterTheRetriesLeavesTheNodeEmpty()
+    {
+        Rig.Board();
+        var watch = Stopwatch.StartNew();
+        var node = await Rig.OpenAsync<TestAdaq>(new NoContextController());
+        Assert.True(watch.ElapsedMilliseconds >= 300);
+        Assert.Null(node.Context);
+        Assert.Empty(node.Parameters);
+        Assert.Empty(node.Channels);
+    }
+
+    [Fact] // H4
+    public async Task MissingDeviceNameLeavesTheNodeEmpty()
+    {
+        Rig.Board();
+        var node = await Rig.OpenAsync<TestMissingDevice>();
+        Assert.NotNull(node.Context);
+        Assert.Null(node.Device);
+        Assert.Empty(node.Parameters);
+    }
+
+    [Fact] // H4: direct_reg_access reads register 0, which this board lacks
+    public async Task AttributeWhoseReadFailsIsLeftOut()
+    {
+        Rig.Board(xml => xml.Replace("<register address=\"0x00\" value=\"0x10\"/>", ""));
+        var node = await Rig.OpenAsync<TestAdaq>();
+        Assert.Equal(["sampling_frequency", "power_mode", "filter_type", "voltage0.scale", "voltage0.offset"], node.Parameters.Select(p => p.UniqueId));
+        Assert.DoesNotContain("direct_reg_access", node.DeviceAttributeKeys);
+    }
+
+    [Fact] // H5
+    public async Task WriteSendsTheEditedAttributesToTheBoard()
+    {
+        Rig.Board();
+        var node = await Rig.OpenAsync<TestAdaq>();
+        var tab = Rig.Tab<IIOAttributesBentoBoxNode>(node);
+        Assert.Equal(["Device adaq7769-1", "voltage0"], tab.ParameterCollections.Select(c => c.Name));
+        var rate = Rig.Attribute(node, "sampling_frequency");
+        Assert.True(await rate.TrySetDataAsync("64000"));
+        Assert.True(rate.IsDirty);
+
+        Assert.Equal(TransactionOutcome.Success, (await Rig.PressAsync(tab, "iioWriteAttributesButton")).Outcome);
+        Assert.Equal("64000", Rig.Device().attrs["sampling_frequency"].read());
+        Assert.False(rate.IsDirty);
+        for (var i = 0; i < 50 && node.Channels.Single().SampleFrequencyHz != 64000; i++) await Task.Delay(10);
+        Assert.Equal(64000, node.Channels.Single().SampleFrequencyHz);
+    }
+
+    [Fact] // H5
+    public async Task ReadBringsABoardSideChange()
+    {
+        Rig.Board();
+        var node = await Rig.OpenAsync<TestAdaq>();
+        Rig.Device().attrs["power_mode"].write("low");
+        Rig.Device().channels[0].attrs["offset"].write("5");
+        Assert.Equal(TransactionOutcome.Success, (await Rig.PressAsync(Rig.Tab<IIOAttributesBentoBoxNode>(node), "iioReadAttributesButton")).Outcome);
+        Assert.Equal(["low", "5"], new[] { "power_mode", "voltage0.offset" }.Select(id => Rig.Attribute(node, id).SoftwareValue));
+    }
+
+    [Fact] // H5
+    public async Task ResetWritesTheDefaultsBack()
+    {
+        Rig.Board();
+        var node = await Rig.OpenAsync<TestAdaq>();
+        var tab = Rig.Tab<IIOAttributesBentoBoxNode>(node);
+        await Rig.Attribute(node, "sampling_frequency").TrySetDataAsync("8000");
+        await Rig.Attribute(node, "power_mode").TrySetDataAsync("low");
+        await Rig.PressAsync(tab, "iioWriteAttributesButton");
+        Assert.Equal("low", Rig.Device().attrs["power_mode"].read());
+
+        Assert.Equal(TransactionOutcome.Success, (await Rig.PressAsync(tab, "iioResetAttributesButton")).Outcome);
+        var board = Rig.Device();
+        Assert.Equal(["32000", "fast", "wideband"], new[] { "sampling_frequency", "power_mode", "filter_type" }.Select(a => board.attrs[a].read()));
+        Assert.Equal("32000", Rig.Attribute(node, "sampling_frequency").SoftwareValue);
+    }
+
+    [Fact] // H5: one attribute; a write the board refuses is only logged
+    public async Task OneAttributeReadsAndWritesTheBoard()
+    {
+        Rig.Board();
+        var node = await Rig.OpenAsync<TestAdaq>();
+        var mode = Rig.Attribute(node, "power_mode");
+        await mode.SetDataAsync(DataLevel.Device, "median");
+        Assert.Equal("median", Rig.Device().attrs["power_mode"].read());
+        Rig.Device().attrs["power_mode"].write("fast");
+        Assert.Equal("fast", await mode.GetDataAsync(DataLevel.Device));
+
+        await Rig.Attribute(node, "direct_reg_access").SetDataAsync(DataLevel.Device, "no-address");
+        Assert.Equal("0x10", Rig.Device().attrs["direct_reg_access"].read());
+    }
+
+    [Fact] // H11
+    public async Task HandshakeAnswersAndTimeoutApplies()
+    {
+        Rig.Board(xml => xml.Replace("<emulation>", "<emulation response-ms=\"30\">"));
+        var node = await Rig.OpenAsync<TestAdaq>();
+        Assert.True(await new HandshakeHandler { Context = node }.ExecuteAsync(NoParameters.Default));
+
+        var timeout = new SetTimeoutHandler { Context = node };
+        Assert.Equal(TransactionOutcome.Success, await Outcome(timeout.ExecuteAsync(new(TimeSpan.FromMilliseconds(10)))));
+        Assert.False(await new HandshakeHandler { Context = node }.ExecuteAsync(NoParameters.Default));
+        await timeout.ExecuteAsync(new(TimeSpan.FromSeconds(1)));
+        Assert.True(await new HandshakeHandler { Context = node }.ExecuteAsync(NoParameters.Default));
+    }
+
+    static async Task<TransactionOutcome> Outcome<T>(TransactionStub<T> stub)
+    {
+        await stub;
+        return stub.Outcome;
+    }
+}

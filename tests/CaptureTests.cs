@@ -1,0 +1,169 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using Avalonia.Headless.XUnit;
+using DortaTor.Desktop.Kitana;
+using DortaTor.Desktop.Kitana.Analysis;
+using DortaTor.Desktop.Kitana.Hardware.Interfaces;
+using DortaTor.Desktop.Kitana.Extension;
+using DortaTor.Desktop.Kitana.Parameter;
+using DortaTor.Desktop.Kitana.Plugin.Common.Analysis;
+using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO;
+using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Common;
+using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Controller;
+using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.ControllerFinder;
+using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.PluginSupport;
+using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Settings;
+using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Wrappers;
+using DortaTor.Desktop.Kitana.Settings.UI.CustomUserSettings;
+using DortaTor.Shared.FftAnalysis;
+using EvalStudio.Plugins.ADAQ776X;
+using EvalStudio.Plugins.ADAQ776X.Analyzers;
+using Splat;
+using Xunit;
+
+namespace Tests;
+
+/// <summary>H7, A2, A3: captures from the emulated boards (stubs/iio/boards) into the analysis channels and their analyzers.</summary>
+public class CaptureTests
+{
+    /// <summary>Starts the host, finds the boards (COM7: the tiny board) and opens the system of the controller at <paramref name="uri"/>.</summary>
+    private static async Task<ObjectNode> OpenAsync(string uri, [CallerFilePath] string file = "")
+    {
+        Environment.SetEnvironmentVariable("IIO_BOARDS", Path.Combine(Path.GetDirectoryName(file)!, "..", "stubs", "iio", "boards"));
+        var plugins = HostServices.Register(Path.Combine(Path.GetTempPath(), $"capture-{Guid.NewGuid()}.json"), TextReader.Null, TextWriter.Null);
+        await plugins.LoadAsync<HardwareIIOPlugin>();
+        await plugins.LoadAsync<ADAQ776XPlugin>();
+        var settings = Locator.Current.GetService<CustomUserSettingsService>()!;
+        var tab = settings.GetCustomSettingsTabs().Single(t => t.Header == HardwareIIOPlugin.IIODevicesSettingsHeader);
+        tab.Items.OfType<SerialPortDevicesSettingsParameter>().Single().Devices.Add(new() { PortName = "COM7", BaudRate = 230400 });
+        settings.Save(tab);
+        await Locator.Current.GetService<IIOControllerFinder>()!.RefreshAsync();
+        var hardware = Locator.Current.GetService<IHardwareService>()!;
+        var controller = hardware.Controllers.OfType<IIOController>().Single(c => c.Context!.Uri == uri);
+        var system = (await controller.SystemBuilder!.BuildSystemAsync(controller.SystemInfo!))!;
+        await hardware.OpenSystemAsync(controller, system);
+        return system.Nodes.Single();
+    }
+
+    private static async Task<(ADAQ7769Device Board, AnalysisNode Analysis)> OpenAdaqAsync()
+    {
+        var board = (ADAQ7769Device)await OpenAsync("ip:127.0.0.1");
+        return (board, board.Children.OfType<AnalysisNode>().Single());
+    }
+
+    private static double Result(AnalysisNode analysis, string analyzer, string name) =>
+        (double)analysis.Results.Single(r => r.Analyzer.Title == analyzer).Values[name]!.Value!;
+
+    [AvaloniaFact] // H7: the board's le:s24/32>>8 tone of 4,000,000 codes, signed; a circular buffer is kept until the stop.
+    public async Task Adaq7769CaptureFillsTheChannel_StopDisposesTheBuffer()
+    {
+        var (board, analysis) = await OpenAdaqAsync();
+        ((IIOChannelDataProvider)analysis.DataProvider).CircularBuffer = true;
+        await analysis.CaptureAsync();
+
+        var raw = analysis.Channels.Single().RawData;
+        Assert.Equal(1000, raw.Length);
+        Assert.InRange(raw.Max(), 3_999_000, 4_001_000);
+        Assert.InRange(raw.Min(), -4_001_000, -3_999_000);
+        var block = typeof(IIODevice).GetProperty("CurrentBlock", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        Assert.NotNull(block.GetValue(board.Device));
+        await analysis.StopCaptureAsync();
+        Assert.Null(block.GetValue(board.Device));
+    }
+
+    [AvaloniaFact] // H7: two 2-byte interleaved channels each get their own tone (12,000 codes at 50 Hz, 8,000 at 120 Hz).
+    public async Task TinyBoardsTwoInterleavedChannelsEachGetTheirOwnSamples()
+    {
+        var debugger = await OpenAsync("serial:COM7,230400");
+        Assert.Equal("", string.Join(",", debugger.Children.Select(c => c.Title + c.GetType().Name)));
+        var device = debugger.Children.Single();
+        var analysis = device.Children.OfType<AnalysisNode>().Single();
+        Assert.True(await ((IParameter<int>)analysis.Parameters.Single(p => p.UniqueId == "samplecountperchannel")).TrySetDataAsync(1000));
+        await analysis.CaptureAsync();
+
+        var ranges = analysis.Channels.Select(c => c.RawData.Max() - c.RawData.Min()).ToArray();
+        Assert.InRange(ranges[0], 23_900, 24_100);
+        Assert.InRange(ranges[1], 15_900, 16_100);
+    }
+
+    [AvaloniaFact] // A2: volts through voltage0.scale (0.000488281 mV/code): a 1.953 V amplitude.
+    public async Task WaveformVoltsFollowTheChannelsScale()
+    {
+        var (_, analysis) = await OpenAdaqAsync();
+        await analysis.CaptureAsync();
+
+        Assert.InRange(Result(analysis, "Waveform", "Max"), 3_999_000, 4_001_000);
+        Assert.InRange(Result(analysis, "Waveform", "Max (V)"), 1.952, 1.954);
+        Assert.InRange(Result(analysis, "Waveform", "Min (V)"), -1.954, -1.952);
+        Assert.InRange(Result(analysis, "Waveform", "RMS (V)"), 1.375, 1.385);
+        Assert.InRange(Result(analysis, "Histogram", "Max Code"), 3_999_000, 4_001_000);
+    }
+
+    [AvaloniaFact] // A2's early returns: no scale attribute, a scale that is no number, no samples.
+    public async Task WaveformHasNoVoltsWithoutAScaleANumberOrSamples()
+    {
+        var (board, analysis) = await OpenAdaqAsync();
+        var analyzer = analysis.Analyzers.OfType<ADAQ776XWaveformAnalyzer>().Single();
+        var noScale = new IIODataSource(board.Device!.Channels.Single(), new ParameterCollection("none")) { SampleCount = 2, HasSamples = true };
+        noScale.Samples[0] = 100;
+        analyzer.ProcessData(noScale);
+        Assert.Equal(100.0, noScale.AnalyzedData["Waveform"]["Max"]!.Value);
+        Assert.Null(noScale.AnalyzedData["Waveform"]["Max (V)"]!.Value);
+
+        var channel = board.Channels.Single();
+        analyzer.ProcessData(channel);
+        Assert.Null(channel.AnalyzedData["Waveform"]["Max"]!.Value);
+        Assert.Null(channel.AnalyzedData["Waveform"]["Max (V)"]!.Value);
+
+        Assert.True(await channel.Attributes.Single(a => a.UniqueId == "voltage0.scale").TrySetDataAsync("n/a"));
+        await analysis.CaptureAsync();
+        Assert.InRange(Result(analysis, "Waveform", "Max"), 3_999_000, 4_001_000);
+        Assert.Null(analysis.Results.Single(r => r.Analyzer.Title == "Waveform").Values["Max (V)"]!.Value);
+    }
+
+    [AvaloniaFact] // A3: F1 is the board's 1000 Hz tone at the written sampling rate; an FFT Settings edit changes the next result.
+    public async Task FftF1IsTheTone_FftSettingsEditReachesTheAnalyzer()
+    {
+        var (board, analysis) = await OpenAdaqAsync();
+        var rate = board.DeviceAttributes.Single(a => a.UniqueId == "sampling_frequency");
+        await rate.SetDataAsync(DataLevel.Device, "64000");
+        for (var i = 0; i < 200 && analysis.Channels.Single().SampleFrequencyHz != 64000; i++) await Task.Delay(10);
+        await analysis.CaptureAsync();
+        await rate.SetDataAsync(DataLevel.Device, "32000"); // the emulated board keeps it for the other tests
+        Assert.InRange(Result(analysis, "CommonFFT", "F1 Frequency"), 999, 1001);
+        Assert.InRange(Result(analysis, "CommonFFT", "SNR"), 80, 100);
+        Assert.InRange(Result(analysis, "CommonFFT", "5F1 Frequency"), 4990, 5010);
+
+        var fftSettings = board.Children.OfType<FFTSettingsNode>().Single();
+        var groups = fftSettings.ParameterCollections.ToDictionary(g => g.Name);
+        Assert.Equal(["General Settings", "Windowing", "Single Tone Analysis", "Two Tone Analysis"], groups.Keys);
+        Assert.True(await ((IParameter<WindowType>)groups["Windowing"].Single(p => p.UniqueId == "window")).TrySetDataAsync(WindowType.Rectangular));
+        Assert.True(await ((IParameter<int>)groups["Windowing"].Single(p => p.UniqueId == "number_of_harmonics")).TrySetDataAsync(3));
+        Assert.Equal(WindowType.Rectangular, analysis.Analyzers.OfType<ADAQ776XFFTAnalyzer>().Single().Settings.Window);
+        await analysis.CaptureAsync();
+        Assert.InRange(Result(analysis, "CommonFFT", "SNR"), 0, 40); // the rectangular window leaks the tone into the noise
+        Assert.Null(analysis.Results.Single(r => r.Analyzer.Title == "CommonFFT").Values["5F1 Frequency"]!.Value);
+    }
+
+    private static readonly MethodInfo ConvertSamples = typeof(IIOChannelDataProvider).GetMethod("ConvertSamples", BindingFlags.NonPublic | BindingFlags.Static)!;
+
+    [Theory] // ConvertSamples: one case per branch; the second sample of an interleaved pair (start = width, stride = 2 × width).
+    [InlineData("0FF0", 1, false, 4, 0xFL, 0x8L, false, 15.0)] // 1 byte, shift and mask
+    [InlineData("0000FFFF", 2, false, 0, 0xFFFFL, 0x8000L, true, -1.0)] // le:s16/16: sign bit set
+    [InlineData("0000ABC0", 2, true, 4, 0xFFFL, 0x800L, false, 2748.0)] // be:u12/16>>4: unsigned keeps the top bit
+    [InlineData("0000000000FEFFFF", 4, false, 8, 0xFFFFFFL, 0x800000L, true, -2.0)] // le:s24/32>>8
+    [InlineData("000000007FFFFF00", 4, true, 8, 0xFFFFFFL, 0x800000L, true, 8388607.0)] // be:s24/32>>8: sign bit clear
+    public void ConvertSamplesDecodesEachFormat(string hex, int width, bool bigEndian, int shift, long mask, long signBit, bool signed, double expected)
+    {
+        var dest = new double[1];
+        ConvertSamples.Invoke(null, [Convert.FromHexString(hex), dest, width, 2 * width, width, bigEndian, shift, mask, signBit, signed, 1]);
+        Assert.Equal(expected, dest[0]);
+    }
+
+    [Fact]
+    public void ConvertSamplesRefusesAnUnsupportedWidth()
+    {
+        var e = Assert.Throws<TargetInvocationException>(() => ConvertSamples.Invoke(null, [new byte[6], new double[1], 0, 3, 3, false, 0, 0xFFFFFFL, 0x800000L, true, 1]));
+        Assert.IsType<NotSupportedException>(e.InnerException);
+    }
+}
