@@ -98,8 +98,15 @@ public class AttributeTests
         Assert.Equal(Widget.MultiSelect, Rig.Attribute(node, "power_mode").WidgetType);
         Assert.Equal([false, false, true], new[] { "filter_type", "voltage0.offset", "voltage0.scale" }.Select(id => Rig.Attribute(node, id).IsWriteEnabled));
         var source = node.Channels.Single();
-        Assert.Equal(("voltage0", 24), (source.Name, source.Resolution));
+        Assert.Equal(("voltage0", 24, 32000.0), (source.Name, source.Resolution, source.SampleFrequencyHz));
         Assert.Equal(["voltage0.scale", "voltage0.offset"], source.Attributes.Select(a => a.UniqueId));
+
+        // Initializing again rebuilds the parameters, and the tab rebuilds on the published event.
+        var tab = Rig.Tab<IIOAttributesBentoBoxNode>(node);
+        await node.InitializeNodeAsync();
+        Assert.NotSame(rate, Rig.Attribute(node, "sampling_frequency"));
+        Assert.Same(Rig.Attribute(node, "sampling_frequency"), tab.ParameterCollections[0].First());
+        Assert.Single(tab.Toolbars);
     }
 
     [Fact] // H4: the context is asked three times, then the node stays empty

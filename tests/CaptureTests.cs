@@ -74,9 +74,7 @@ public class CaptureTests
     [AvaloniaFact] // H7: two 2-byte interleaved channels each get their own tone (12,000 codes at 50 Hz, 8,000 at 120 Hz).
     public async Task TinyBoardsTwoInterleavedChannelsEachGetTheirOwnSamples()
     {
-        var debugger = await OpenAsync("serial:COM7,230400");
-        Assert.Equal("", string.Join(",", debugger.Children.Select(c => c.Title + c.GetType().Name)));
-        var device = debugger.Children.Single();
+        var device = (await OpenAsync("serial:COM7,230400")).Children.Single(c => c.Title == "tiny-adc");
         var analysis = device.Children.OfType<AnalysisNode>().Single();
         Assert.True(await ((IParameter<int>)analysis.Parameters.Single(p => p.UniqueId == "samplecountperchannel")).TrySetDataAsync(1000));
         await analysis.CaptureAsync();

@@ -371,6 +371,8 @@ namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.PluginSupport
                         dataSources.ForEach(d => d.SampleFrequencyHz = rateHz);
                     }
                 }, sampleFrequency);
+                // Calls back once now, so the data sources start with the board's rate.
+                sampleFreqObserver.Enable(true);
             }
         }
 
