@@ -50,7 +50,7 @@ namespace KitanaHost
             that node, P its number or id; quote words with spaces: "First Fundamental"):
               help | settings | settings add serial PORT BAUD | settings add ethernet HOST | settings disable N
               settings clear | refresh | list | open N | action N NAME | tree [PATH] | set PATH:P VALUE | press PATH:P
-              capture PATH | stop PATH | regs PATH [REGISTER [VALUE]] | doc PATH | unload | quit
+              capture PATH | stop PATH | regs PATH [REGISTER [VALUE]] | doc PATH | run PATH HANDLER [ARG...] | unload | quit
             """;
         private PluginManager plugins;
         private IHardwareService hardware;
@@ -138,6 +138,20 @@ namespace KitanaHost
                 case "doc":
                     var doc = Node(Arg(1)) as MarkdownNode ?? throw new ArgumentException($"{w[1]} is not a documentation node");
                     o.WriteLine($"{doc.FilePath}:\n{doc.Content}");
+                    break;
+                case "run":
+                    // The host's transaction runner: a plug-in's protocol handler run for a node, its parameters typed in.
+                    var handlerType = plugins.Plugins.SelectMany(p => p.Metadata.Assembly.GetTypes())
+                        .FirstOrDefault(t => t.Name == Arg(2) && !t.IsAbstract && typeof(IContextTransaction).IsAssignableFrom(t))
+                        ?? throw new ArgumentException($"no protocol handler {w[2]}");
+                    var handler = (IContextTransaction)Activator.CreateInstance(handlerType)!;
+                    handler.Context = Node(Arg(1));
+                    var parametersType = handlerType.BaseType!.GetGenericArguments()[0];
+                    var ctor = parametersType.GetConstructors().First(c => c.GetParameters().Length == w.Length - 3);
+                    var arguments = ctor.GetParameters().Select((p, i) => TypeDescriptor.GetConverter(p.ParameterType).ConvertFromInvariantString(w[i + 3])).ToArray();
+                    var handlerStub = ((ITransaction)handler).Execute(parametersType == typeof(NoParameters) ? null : (ITransactionParameters)ctor.Invoke(arguments));
+                    await handlerStub;
+                    PrintStub(handlerStub);
                     break;
                 case "unload":
                     foreach (var plugin in plugins.Plugins.Reverse()) { plugins.Unload(plugin); o.WriteLine($"unloaded plugin {plugin.Metadata.Id}"); }
