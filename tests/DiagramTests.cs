@@ -57,7 +57,7 @@ public class DiagramTests
             new() { [7] = new("R", new() { ["TopText"] = new("TopText", "Top", null, "String", AttributeState.Static, null, null, null) }) }))).Message);
     }
 
-    [Fact] // D2
+    [AvaloniaFact] // D2
     public void RegistryKeepsFactoriesAndDefaults()
     {
         var registry = new ElementControlFactoryRegistry();
