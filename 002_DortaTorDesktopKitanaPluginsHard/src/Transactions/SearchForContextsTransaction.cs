@@ -8,7 +8,7 @@ using iio;
 namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Transactions;
 
 /// <summary>
-/// Scans the chosen backends and returns the URI of every IIO context found, e.g. "ip:192.168.2.1".
+/// Scans the chosen backends and returns the URI of every IIO context found, e.g. "ip:127.0.0.1".
 /// </summary>
 internal class SearchForContextsTransaction : Transaction<SearchForContextsTransaction.SearchParameters, IEnumerable<string>>
 {
