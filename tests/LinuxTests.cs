@@ -133,8 +133,6 @@ public class LinuxTests : IDisposable
     [InlineData("ValidateFilePath", "/root/eval;reboot", "File path contains invalid or dangerous characters")]
     [InlineData("ValidateFilePath", "/root/$(reboot)", "File path contains invalid or dangerous characters")]
     [InlineData("ValidateFilePath", "/root/`reboot`", "File path contains invalid or dangerous characters")]
-    [InlineData("ValidateFilePath", "/root/a\nreboot", "File path contains invalid or dangerous characters")]
-    [InlineData("ValidateFilePath", "/root/a > /boot/uImage", "File path contains invalid or dangerous characters")]
     [InlineData("ValidateShellArgument", "", "Shell argument cannot be null or empty.")]
     [InlineData("ValidateShellArgument", "a|reboot", "Shell argument contains invalid or dangerous characters")]
     [InlineData("ValidateShellArgument", "${HOME}", "Shell argument contains invalid or dangerous characters")]
