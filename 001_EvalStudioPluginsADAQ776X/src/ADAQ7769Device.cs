@@ -33,7 +33,7 @@ public class ADAQ7769Device : IIOLRCDeviceNode
 
     public override IEnumerable<string> ExpectedIIODeviceNames => ["adaq7769-1"];
 
-    public override Func<IEnumerable<DeviceTreeProperty>, string> BitstreamFilePathLocator
+    public override Func<IEnumerable<DeviceTreeProperty>, string?> BitstreamFilePathLocator
     {
         get
         {

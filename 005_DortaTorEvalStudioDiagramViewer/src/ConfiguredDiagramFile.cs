@@ -14,7 +14,7 @@ namespace DortaTor.EvalStudioDiagramViewer
 	/// </summary>
 	public static class ConfiguredDiagramFile
 	{
-		public static JsonSerializerOptions Options { get; } = new()
+		static readonly JsonSerializerOptions Options = new()
 		{
 			PropertyNameCaseInsensitive = true,
 			Converters = { new JsonStringEnumConverter() },
@@ -33,8 +33,8 @@ namespace DortaTor.EvalStudioDiagramViewer
 				ConfigData.FromCompatible(compatible.Config ?? throw new NotSupportedException("Config cannot be null")));
 		}
 
-		public static ConfiguredDiagramData FromSvg(string name, string svg, double width = 640, double height = 480) => new(
-			new DiagramData(DiagramData.CurrentVersion, [], [new ElementData(1, ElementData.GetKey("Common", "Svg"), null, 0, 0, width, height, 0, [])], []),
+		public static ConfiguredDiagramData FromSvg(string name, string svg) => new(
+			new DiagramData(DiagramData.CurrentVersion, [], [new ElementData(1, ElementData.GetKey("Common", "Svg"), null, 0, 0, 640, 480, 0, [])], []),
 			new ConfigData(ConfigData.CurrentVersion, [], new()
 			{
 				[1] = new(name, new() { ["Svg"] = new("Svg", "SVG Content", svg, "String", AttributeState.Static) }),

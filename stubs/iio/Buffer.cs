@@ -52,7 +52,7 @@ public class Stream : IDisposable
             var size = (int)channel.format.length / 8;
             offset = (offset + size - 1) / size * size;
             layout.Add((channel, offset));
-            offset += size * (int)channel.format.repeat;
+            offset += size;
             largest = Math.Max(largest, size);
         }
         sampleSize = (offset + largest - 1) / largest * largest;
@@ -87,10 +87,7 @@ public class Stream : IDisposable
                 var value = middle + amplitude * Math.Sin(2 * Math.PI * frequency * time + phase) + noise * Gaussian();
                 var code = (long)Math.Clamp(Math.Round(value), min, max);
                 var stored = ((ulong)code & Mask(f.bits)) << (int)f.shift;
-                for (int r = 0; r < f.repeat; r++)
-                {
-                    Put(data.AsSpan((int)(k * sampleSize) + offset + r * size, size), stored, f.is_be);
-                }
+                Put(data.AsSpan((int)(k * sampleSize) + offset, size), stored, f.is_be);
             }
         }
         produced += samples;
@@ -147,7 +144,7 @@ public class Block
         return count;
     }
 
-    internal byte[] Read(Channel channel, bool raw)
+    internal byte[] Read(Channel channel)
     {
         var entry = layout.FirstOrDefault(l => l.Channel == channel);
         if (entry.Channel is null)
@@ -156,24 +153,16 @@ public class Block
         }
         var f = channel.format;
         var size = (int)f.length / 8;
-        var result = new byte[data.Length / sampleSize * size * f.repeat];
-        for (int k = 0, at = 0; k < data.Length / sampleSize; k++)
+        var result = new byte[data.Length / sampleSize * size];
+        for (int k = 0; k < data.Length / sampleSize; k++)
         {
-            for (int r = 0; r < f.repeat; r++, at += size)
+            var source = data.AsSpan(k * sampleSize + entry.Offset, size);
+            var value = (Stream.Get(source, f.is_be) >> (int)f.shift) & Stream.Mask(f.bits);
+            if (f.is_signed && f.bits < 64 && (value >> (int)(f.bits - 1) & 1) == 1)
             {
-                var source = data.AsSpan(k * sampleSize + entry.Offset + r * size, size);
-                if (raw)
-                {
-                    source.CopyTo(result.AsSpan(at, size));
-                    continue;
-                }
-                var value = (Stream.Get(source, f.is_be) >> (int)f.shift) & Stream.Mask(f.bits);
-                if (f.is_signed && f.bits < 64 && (value >> (int)(f.bits - 1) & 1) == 1)
-                {
-                    value |= ~Stream.Mask(f.bits);
-                }
-                Stream.Put(result.AsSpan(at, size), value, !BitConverter.IsLittleEndian);
+                value |= ~Stream.Mask(f.bits);
             }
+            Stream.Put(result.AsSpan(k * size, size), value, !BitConverter.IsLittleEndian);
         }
         return result;
     }

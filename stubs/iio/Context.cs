@@ -166,12 +166,12 @@ public class Channel
     public void disable(ChannelsMask mask) => mask.enabled[position] = false;
 
     /// <summary>
-    /// This channel's samples from a block. Raw samples are as the board stored them; otherwise each
-    /// is turned to this machine's byte order, shifted down and sign-extended over its storage.
+    /// This channel's samples from a block, each turned to this machine's byte order, shifted down and
+    /// sign-extended over its storage (the callers never ask for raw samples).
     /// </summary>
-    public byte[] read(Block block, bool raw) => block.Read(this, raw);
+    public byte[] read(Block block, bool raw) => block.Read(this);
 
-    /// <summary>The scan format, e.g. <c>le:s24/32&gt;&gt;8</c>: 24 bits stored in 32, shifted up by 8.</summary>
+    /// <summary>The scan format, e.g. <c>le:s24/32&gt;&gt;8</c>: 24 bits stored in 32, shifted up by 8; one sample each.</summary>
     public struct DataFormat
     {
         public uint length;
@@ -186,7 +186,7 @@ public class Channel
 
         internal static DataFormat Parse(string text, Attr? scale)
         {
-            var m = System.Text.RegularExpressions.Regex.Match(text.Trim(), @"^(le|be):([sSuU])(\d+)/(\d+)(?:X(\d+))?>>(\d+)$");
+            var m = System.Text.RegularExpressions.Regex.Match(text.Trim(), @"^(le|be):([sSuU])(\d+)/(\d+)>>(\d+)$");
             if (!m.Success)
             {
                 throw new IIOException($"Unknown scan format {text}", IIOException.InvalidArgument);
@@ -197,8 +197,8 @@ public class Channel
                 is_signed = char.ToLowerInvariant(m.Groups[2].Value[0]) == 's',
                 bits = uint.Parse(m.Groups[3].Value),
                 length = uint.Parse(m.Groups[4].Value),
-                repeat = m.Groups[5].Success ? uint.Parse(m.Groups[5].Value) : 1,
-                shift = uint.Parse(m.Groups[6].Value),
+                repeat = 1,
+                shift = uint.Parse(m.Groups[5].Value),
             };
             format.is_fully_defined = format.bits == format.length;
             format.with_scale = double.TryParse(scale?.Value, System.Globalization.CultureInfo.InvariantCulture, out format.scale);

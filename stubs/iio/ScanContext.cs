@@ -4,11 +4,8 @@ namespace iio;
 
 public class ScanContext : IDisposable
 {
-    /// <summary>
-    /// Scans the given backends, e.g. "usb,ip" (the default); serial ports are not scanned unless
-    /// named.
-    /// </summary>
-    public ScanContext(string backends = "usb,ip")
+    /// <summary>Scans the given backends, e.g. "usb,ip".</summary>
+    public ScanContext(string backends)
     {
         var schemes = backends.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         foreach (var board in Board.All())

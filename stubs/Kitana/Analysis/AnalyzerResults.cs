@@ -12,13 +12,11 @@ public class ResultAttribute : Attribute
     public ResultAttribute(string name, Type type, Unit unit, NumberFormats format)
     {
         Name = name;
-        Type = type;
         Unit = unit;
         Format = format;
     }
 
     public string Name { get; }
-    public Type Type { get; }
     public Unit Unit { get; }
     public NumberFormats Format { get; }
 }

@@ -9,7 +9,7 @@ internal interface IConfigurableParameter
 }
 
 /// <summary>A parameter over a [Configurable] property: a user edit sets the property.</summary>
-public class ConfigurableParameter<T> : VirtualParameter<T>, IConfigurable<T>, IConfigurableParameter
+public class ConfigurableParameter<T> : VirtualParameter<T>, IConfigurableParameter
 {
     private readonly object owner;
     private readonly PropertyInfo property;
@@ -21,9 +21,6 @@ public class ConfigurableParameter<T> : VirtualParameter<T>, IConfigurable<T>, I
         this.property = property;
     }
 
-    /// <summary>The property's current value.</summary>
-    public T Value => (T)property.GetValue(owner)!;
-
     public override async Task<bool> TrySetDataAsync(T value)
     {
         if (!await base.TrySetDataAsync(value)) return false;
@@ -31,5 +28,6 @@ public class ConfigurableParameter<T> : VirtualParameter<T>, IConfigurable<T>, I
         return true;
     }
 
-    void IConfigurableParameter.Refresh() => SoftwareValue = Value;
+    /// <summary>Shows the property's current value.</summary>
+    void IConfigurableParameter.Refresh() => SoftwareValue = (T)property.GetValue(owner)!;
 }

@@ -25,7 +25,6 @@ namespace DortaTor.Desktop.Kitana.Analysis.Enumerations
     /// <summary>How a converter's raw codes encode signed values.</summary>
     public enum BinaryNumberFormat
     {
-        OffsetBinary,
         TwosComplement,
     }
 }

@@ -28,13 +28,11 @@ public class EvalSystem
     public EvalSystem(EvalSystemInfo info, string? hardwareId, IEnumerable<ObjectNode> nodes)
     {
         Info = info;
-        HardwareId = hardwareId;
         Nodes = nodes.ToList();
         foreach (var node in Nodes) node.System = this;
     }
 
     public EvalSystemInfo Info { get; }
-    public string? HardwareId { get; }
     public IReadOnlyList<ObjectNode> Nodes { get; }
     public IController? Controller { get; set; }
 

@@ -6,8 +6,8 @@ namespace DortaTor.Desktop.Kitana.Extensions;
 
 public static class ServiceLocatorExtensions
 {
-    public static T GetServiceOrThrow<T>(this IReadonlyDependencyResolver resolver, string? contract = null) =>
-        resolver.GetService<T>(contract) ?? throw new InvalidOperationException($"No {typeof(T).Name} service is registered.");
+    public static T GetServiceOrThrow<T>(this IReadonlyDependencyResolver resolver) =>
+        resolver.GetService<T>() ?? throw new InvalidOperationException($"No {typeof(T).Name} service is registered.");
 }
 
 public static class ObjectNodeExtensions

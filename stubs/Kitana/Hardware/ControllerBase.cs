@@ -1,11 +1,10 @@
 // Stand-in for the Kitana host's controller base and its lock: one controller per attached board.
 using DortaTor.Desktop.Kitana.EvalSystem;
 using DortaTor.Desktop.Kitana.Hardware.Interfaces;
-using Splat;
 
 namespace DortaTor.Desktop.Kitana.Hardware;
 
-public abstract class ControllerBase : IController, IEnableLogger
+public abstract class ControllerBase : IController
 {
     public string Name { get; protected set; } = string.Empty;
     public abstract string? HardwareId { get; }
@@ -17,8 +16,6 @@ public abstract class ControllerBase : IController, IEnableLogger
 
     /// <summary>Finds what board is attached and sets <see cref="SystemInfo"/>; false when it cannot.</summary>
     public abstract Task<bool> TryBuildSystemInfoAsync();
-
-    public override string ToString() => $"{Name} ({HardwareId})";
 }
 
 /// <summary>An exclusive lock on a controller.</summary>

@@ -13,7 +13,7 @@ public abstract class ControllerFinderBase : ExtensionBase
     /// <summary>The controllers this finder has attached.</summary>
     public IReadOnlyList<IController> ControllerList => controllers.ToList();
 
-    public virtual StartupExtensionPriority StartupPriority => StartupExtensionPriority.Default;
+    public abstract StartupExtensionPriority StartupPriority { get; }
 
     public Task LoadAsync() => DoLoadAsync();
 

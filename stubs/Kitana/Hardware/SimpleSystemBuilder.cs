@@ -13,16 +13,12 @@ namespace DortaTor.Desktop.Kitana.Hardware;
 
 public class SimpleSystemBuilder : ISystemBuilder, IEnableLogger
 {
-    private readonly string? hardwareId;
     private string? controllerCompatibility;
 
+    /// <summary>The controller's hardware id and type are not needed to build its systems.</summary>
     public SimpleSystemBuilder(string? hardwareId, Type controllerType)
     {
-        this.hardwareId = hardwareId;
-        ControllerType = controllerType;
     }
-
-    public Type ControllerType { get; }
 
     private static PluginManager Plugins => Locator.Current.GetService<PluginManager>()
         ?? throw new InvalidOperationException("No plugin manager is registered.");
@@ -67,7 +63,7 @@ public class SimpleSystemBuilder : ISystemBuilder, IEnableLogger
             info.Metadata ??= found.Plugin.Metadata;
             nodes.Add(CreateNode(found.Type));
         }
-        return Task.FromResult<EvalSystem.EvalSystem?>(new EvalSystem.EvalSystem(info, hardwareId, nodes));
+        return Task.FromResult<EvalSystem.EvalSystem?>(new EvalSystem.EvalSystem(info, null, nodes));
     }
 
     /// <summary>Creates a node of the type with, as children, the nodes its extension attributes name (in their order).</summary>

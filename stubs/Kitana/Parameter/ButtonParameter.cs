@@ -49,6 +49,4 @@ public class ButtonParameter : IParameter
     public void Dispose()
     {
     }
-
-    public override string ToString() => $"[{DisplayName}]";
 }

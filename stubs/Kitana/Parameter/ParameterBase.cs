@@ -3,21 +3,16 @@ using System.Reactive.Subjects;
 using DortaTor.Desktop.Kitana.Parameter.Items;
 using DortaTor.Desktop.Toolbox.Enumerations.Numerics;
 using ReactiveUI;
-using Splat;
 
 namespace DortaTor.Desktop.Kitana.Parameter;
 
-public abstract class ParameterBase<T> : ReactiveObject, IParameter<T>, IConfigurable<T>, IEnableLogger
+public abstract class ParameterBase<T> : ReactiveObject, IParameter<T>, IConfigurable<T>
 {
     private readonly Subject<IParameter> changed = new();
     private T softwareValue;
     private bool isWriteEnabled = true;
     private Widget widgetType;
     private IEnumerable<ParameterItem<T>>? itemsSource;
-
-    protected ParameterBase()
-    {
-    }
 
     protected ParameterBase(string uniqueId, string? displayName, T value, T defaultValue, Widget widget = Widget.Default)
     {
@@ -28,8 +23,8 @@ public abstract class ParameterBase<T> : ReactiveObject, IParameter<T>, IConfigu
         widgetType = widget;
     }
 
-    public string UniqueId { get; set; }
-    public string? DisplayName { get; set; }
+    public string UniqueId { get; }
+    public string? DisplayName { get; }
     public T DefaultValue { get; set; }
 
     public T SoftwareValue
@@ -59,8 +54,6 @@ public abstract class ParameterBase<T> : ReactiveObject, IParameter<T>, IConfigu
 
     /// <summary>Called after the software (or, in derived classes, synced) value changed.</summary>
     protected virtual void OnValueChanged() => changed.OnNext(this);
-
-    public override string ToString() => $"{DisplayName} = {SoftwareValue}";
 
     protected virtual void Dispose(bool disposing)
     {

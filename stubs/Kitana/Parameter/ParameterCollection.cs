@@ -1,6 +1,5 @@
 // Stand-in for the Kitana host's parameter collections: named groups of parameters keyed by UniqueId.
 using System.Collections;
-using System.Collections.ObjectModel;
 
 namespace DortaTor.Desktop.Kitana.Parameter;
 
@@ -15,7 +14,7 @@ public interface IParameterCollection : IEnumerable<IParameter>
 
 public class ParameterCollection : IParameterCollection
 {
-    protected readonly ObservableCollection<IParameter> Items = new();
+    private readonly List<IParameter> items = new();
 
     public ParameterCollection(string name)
     {
@@ -24,35 +23,26 @@ public class ParameterCollection : IParameterCollection
 
     public string Name { get; }
 
-    public void Add(IParameter parameter) => Items.Add(parameter);
+    public void Add(IParameter parameter) => items.Add(parameter);
 
-    public void AddRange(IEnumerable<IParameter> parameters)
-    {
-        foreach (var parameter in parameters) Items.Add(parameter);
-    }
+    public void AddRange(IEnumerable<IParameter> parameters) => items.AddRange(parameters);
 
-    public void Clear() => Items.Clear();
+    public void Clear() => items.Clear();
 
     public bool TryGetParameter(string uniqueId, out IParameter? parameter)
     {
-        parameter = Items.FirstOrDefault(p => p.UniqueId == uniqueId);
+        parameter = items.FirstOrDefault(p => p.UniqueId == uniqueId);
         return parameter != null;
     }
 
-    public IEnumerator<IParameter> GetEnumerator() => Items.GetEnumerator();
+    public IEnumerator<IParameter> GetEnumerator() => items.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
-/// <summary>A parameter collection whose changes of membership can be observed.</summary>
-public class ObservableParameterCollection : ParameterCollection, System.Collections.Specialized.INotifyCollectionChanged
+/// <summary>A parameter collection of the host's observable kind (nothing here observes it).</summary>
+public class ObservableParameterCollection : ParameterCollection
 {
     public ObservableParameterCollection(string name) : base(name)
     {
-    }
-
-    public event System.Collections.Specialized.NotifyCollectionChangedEventHandler? CollectionChanged
-    {
-        add => Items.CollectionChanged += value;
-        remove => Items.CollectionChanged -= value;
     }
 }

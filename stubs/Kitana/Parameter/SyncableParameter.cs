@@ -38,10 +38,6 @@ public class SyncableParameter<T> : ParameterBase<T>, ISyncableParameter<T>
 {
     private T syncedValue;
 
-    protected SyncableParameter()
-    {
-    }
-
     public SyncableParameter(string uniqueId, string? displayName, T defaultValue, Widget widget = Widget.Default)
         : base(uniqueId, displayName, defaultValue, defaultValue, widget)
     {

@@ -26,12 +26,10 @@ public static class ControllerInterfaceExtensions
 public enum StartupExtensionPriority
 {
     TitleBarServices,
-    Default,
 }
 
-/// <summary>An extension the host creates and loads when its plugin loads, in order of priority.</summary>
+/// <summary>An extension the host creates and loads when its plugin loads.</summary>
 public interface IStartupExtension
 {
-    StartupExtensionPriority StartupPriority { get; }
     Task LoadAsync();
 }

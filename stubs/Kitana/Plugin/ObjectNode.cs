@@ -7,11 +7,8 @@ namespace DortaTor.Desktop.Kitana.Plugin.Interfaces
 
 public interface IObjectNode
 {
-    string Title { get; set; }
+    string Title { get; }
     IObjectNode? Parent { get; }
-    IEnumerable<IObjectNode> Children { get; }
-    /// <summary>The arguments the extension attribute that created the node gave it.</summary>
-    object[]? OptionalArguments { get; set; }
 }
 
 }
@@ -31,21 +28,20 @@ public abstract class ObjectNode : ExtensionBase, IObjectNode, IDisposable
 
     public ObjectNode? Parent { get; private set; }
     public IReadOnlyList<ObjectNode> Children => children;
+    /// <summary>The arguments the extension attribute that created the node gave it.</summary>
     public object[]? OptionalArguments { get; set; }
-    public bool IsLoaded { get; private set; }
     public bool IsInitialized { get; private set; }
-    public bool IsDisposed { get; private set; }
+    private bool isLoaded, isDisposed;
 
     /// <summary>Set on the root nodes of a built system.</summary>
     internal EvalSystem.EvalSystem? System { get; set; }
 
     IObjectNode? IObjectNode.Parent => Parent;
-    IEnumerable<IObjectNode> IObjectNode.Children => children;
 
     public async Task LoadAsync()
     {
-        if (IsLoaded) return;
-        IsLoaded = true;
+        if (isLoaded) return;
+        isLoaded = true;
         await DoLoadAsync();
     }
 
@@ -95,7 +91,7 @@ public abstract class ObjectNode : ExtensionBase, IObjectNode, IDisposable
             node.Parent = this;
             children.Add(node);
             if (IsInitialized) await node.OpenAsync();
-            else if (IsLoaded) await node.LoadAsync();
+            else if (isLoaded) await node.LoadAsync();
         }
     }
 
@@ -119,12 +115,10 @@ public abstract class ObjectNode : ExtensionBase, IObjectNode, IDisposable
 
     public void Dispose()
     {
-        if (IsDisposed) return;
-        IsDisposed = true;
+        if (isDisposed) return;
+        isDisposed = true;
         foreach (var child in children.ToArray()) child.Dispose();
         DoDispose();
     }
-
-    public override string ToString() => Title;
 }
 }

@@ -1,17 +1,9 @@
 // Stand-in for the Kitana host's toast and message-box services: they write to the host's console instead of showing windows.
 namespace DortaTor.Desktop.Kitana.Services;
 
-public enum ToastType
-{
-    Information,
-    Success,
-    Warning,
-    Error,
-}
-
 public interface IToastService
 {
-    void Show(string title, string message, ToastType type = ToastType.Information);
+    void Show(string title, string message);
 }
 
 /// <summary>Writes each toast as one line.</summary>
@@ -24,22 +16,16 @@ public class ToastService : IToastService
         this.output = output;
     }
 
-    public void Show(string title, string message, ToastType type = ToastType.Information) =>
-        output.WriteLine($"[{type}] {title}: {message}");
+    public void Show(string title, string message) => output.WriteLine($"[toast] {title}: {message}");
 }
 
 public enum MessageBoxButton
 {
     OK,
-    OKCancel,
-    YesNo,
-    YesNoCancel,
 }
 
 public enum MessageBoxType
 {
-    Information,
-    Warning,
     Error,
 }
 
@@ -47,9 +33,6 @@ public enum MessageBoxResult
 {
     None,
     OK,
-    Cancel,
-    Yes,
-    No,
     Custom1,
     Custom2,
 }
@@ -68,8 +51,8 @@ public interface IMessageBoxService
 }
 
 /// <summary>
-/// Shows a message box on text: writes the title, message and the buttons (numbered), then reads the number of the
-/// chosen button from the input. An empty or unknown answer (or the end of the input) is None.
+/// Shows a message box on text: writes the title, message and the buttons (numbered: the custom ones, then OK), then
+/// reads the number of the chosen button from the input. An empty or unknown answer (or the end of the input) is None.
 /// </summary>
 public class ConsoleMessageBoxService : IMessageBoxService
 {
@@ -83,9 +66,9 @@ public class ConsoleMessageBoxService : IMessageBoxService
     }
 
     public IMessageBoxHandle CreateMessageBox(string title, string message, MessageBoxButton buttons) =>
-        new Handle(this, title, message, buttons);
+        new Handle(this, title, message);
 
-    private sealed class Handle(ConsoleMessageBoxService service, string title, string message, MessageBoxButton buttons) : IMessageBoxHandle
+    private sealed class Handle(ConsoleMessageBoxService service, string title, string message) : IMessageBoxHandle
     {
         public string? CustomPrimaryButtonText { get; set; }
         public string? CustomSecondaryButtonText { get; set; }
@@ -96,13 +79,7 @@ public class ConsoleMessageBoxService : IMessageBoxService
             var choices = new List<(string Text, MessageBoxResult Result)>();
             if (CustomPrimaryButtonText != null) choices.Add((CustomPrimaryButtonText, MessageBoxResult.Custom1));
             if (CustomSecondaryButtonText != null) choices.Add((CustomSecondaryButtonText, MessageBoxResult.Custom2));
-            choices.AddRange(buttons switch
-            {
-                MessageBoxButton.OKCancel => [("OK", MessageBoxResult.OK), ("Cancel", MessageBoxResult.Cancel)],
-                MessageBoxButton.YesNo => [("Yes", MessageBoxResult.Yes), ("No", MessageBoxResult.No)],
-                MessageBoxButton.YesNoCancel => [("Yes", MessageBoxResult.Yes), ("No", MessageBoxResult.No), ("Cancel", MessageBoxResult.Cancel)],
-                _ => new[] { ("OK", MessageBoxResult.OK) },
-            });
+            choices.Add(("OK", MessageBoxResult.OK));
 
             service.output.WriteLine($"[{Type}] {title}: {message}");
             for (var i = 0; i < choices.Count; i++) service.output.WriteLine($"  {i + 1}. {choices[i].Text}");

@@ -1,5 +1,4 @@
 // Stand-in for the Kitana host's custom user settings: plugins register settings tabs; the host keeps them in a JSON file.
-using System.Collections;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Splat;
@@ -20,9 +19,10 @@ public class CustomSettingsTabViewModel : IDisposable
     public Action<object?>? WriteTo { get; init; }
     public Action<object?>? ReadFrom { get; init; }
     public object? SettingsSource { get; init; }
-    public bool IsDisposed { get; private set; }
 
-    public void Dispose() => IsDisposed = true;
+    public void Dispose()
+    {
+    }
 }
 
 public interface ICustomUserSettingsService
@@ -46,7 +46,7 @@ public class CustomUserSettingsService : ICustomUserSettingsService, IEnableLogg
         FilePath = filePath;
     }
 
-    public string FilePath { get; set; }
+    public string FilePath { get; }
 
     public void RegisterSettingsTab(CustomSettingsTabViewModel tab)
     {
@@ -94,18 +94,12 @@ public class CustomUserSettingsService : ICustomUserSettingsService, IEnableLogg
         }
     }
 
-    /// <summary>Copies the public properties: settable ones are set, get-only lists get the stored items.</summary>
+    /// <summary>Copies the public settable properties.</summary>
     private static void CopyInto(object from, object to)
     {
-        foreach (var property in to.GetType().GetProperties().Where(p => p.CanRead && p.GetIndexParameters().Length == 0))
+        foreach (var property in to.GetType().GetProperties().Where(p => p.CanWrite && p.GetIndexParameters().Length == 0))
         {
-            var value = property.GetValue(from);
-            if (property.CanWrite) property.SetValue(to, value);
-            else if (property.GetValue(to) is IList list && value is IEnumerable items)
-            {
-                list.Clear();
-                foreach (var item in items) list.Add(item);
-            }
+            property.SetValue(to, property.GetValue(from));
         }
     }
 }

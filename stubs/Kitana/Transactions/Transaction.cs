@@ -19,13 +19,12 @@ public sealed class Nothing
 {
     public static Nothing Default { get; } = new();
     private Nothing() { }
-    public override string ToString() => "Nothing";
 }
 
 /// <summary>A transaction run with untyped parameters (e.g. a tile action's).</summary>
 public interface ITransaction
 {
-    TransactionStub Execute(ITransactionParameters? parameters, CancellationToken ct = default);
+    TransactionStub Execute(ITransactionParameters? parameters);
 }
 
 /// <summary>A transaction that acts on a node of the tree.</summary>
@@ -36,8 +35,7 @@ public interface IContextTransaction
 
 /// <summary>
 /// Every transaction: <see cref="ExecuteAsync"/> runs it and returns at once a stub that completes when it ends.
-/// An exception ends it with Outcome Failure; cancellation with Cancelled. On success onCommit is called with the
-/// result before the stub completes.
+/// An exception ends it with Outcome Failure. On success onCommit is called with the result before the stub completes.
 /// </summary>
 public abstract class TransactionCore<TParameters, TResult> : ITransaction, IEnableLogger, IDisposable
 {
@@ -53,10 +51,6 @@ public abstract class TransactionCore<TParameters, TResult> : ITransaction, IEna
                 stub.Complete(TransactionOutcome.Success);
                 return result;
             }
-            catch (OperationCanceledException e)
-            {
-                stub.Complete(TransactionOutcome.Cancelled, e);
-            }
             catch (Exception e)
             {
                 this.Log().Warn(e, $"Transaction {GetType().Name} failed.");
@@ -65,10 +59,10 @@ public abstract class TransactionCore<TParameters, TResult> : ITransaction, IEna
             return default;
         });
 
-    TransactionStub ITransaction.Execute(ITransactionParameters? parameters, CancellationToken ct) =>
-        ExecuteAsync((TParameters)(object)(parameters ?? NoParameters.Default), null, ct);
+    TransactionStub ITransaction.Execute(ITransactionParameters? parameters) =>
+        ExecuteAsync((TParameters)(object)(parameters ?? NoParameters.Default));
 
-    public virtual void Dispose()
+    public void Dispose()
     {
     }
 }
@@ -85,7 +79,6 @@ public abstract class TransactionWithResult<TResult> : TransactionCore<NoParamet
     protected abstract Task<TResult> DoTransactionAsync(CancellationToken cancellation);
     protected sealed override Task<TResult> RunAsync(NoParameters parameters, CancellationToken cancellation) =>
         DoTransactionAsync(cancellation);
-    public TransactionStub<TResult> ExecuteAsync(CancellationToken ct = default) => ExecuteAsync(NoParameters.Default, null, ct);
 }
 
 public abstract class Transaction : TransactionCore<NoParameters, Nothing>
@@ -96,7 +89,6 @@ public abstract class Transaction : TransactionCore<NoParameters, Nothing>
         await DoTransactionAsync(cancellation);
         return Nothing.Default;
     }
-    public TransactionStub<Nothing> ExecuteAsync(CancellationToken ct = default) => ExecuteAsync(NoParameters.Default, null, ct);
 }
 
 public abstract class TransactionWithParameters<TParameters> : TransactionCore<TParameters, Nothing>

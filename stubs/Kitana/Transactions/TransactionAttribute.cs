@@ -1,4 +1,4 @@
-// Stand-in for the Kitana host's transaction metadata attributes (names and tool descriptions; the stand-in only keeps them).
+// Stand-in for the Kitana host's transaction metadata attributes (names and tool descriptions; nothing here reads them).
 namespace DortaTor.Desktop.Kitana.Transactions;
 
 [AttributeUsage(AttributeTargets.Class)]
@@ -10,22 +10,13 @@ public class TransactionAttribute : Attribute
 
     public TransactionAttribute(string name, bool cancellable = true)
     {
-        Name = name;
-        Cancellable = cancellable;
     }
 
     public TransactionAttribute(bool isScriptable, string? name, string? description, bool cancellable)
     {
-        IsScriptable = isScriptable;
-        Name = name;
-        Description = description;
-        Cancellable = cancellable;
     }
 
-    public string? Name { get; }
-    public string? Description { get; }
-    public bool Cancellable { get; } = true;
-    public bool IsScriptable { get; set; } = true;
+    public bool IsScriptable { get; set; }
     public string? ToolName { get; set; }
     public string? ToolTitle { get; set; }
     public string? ToolDescription { get; set; }

@@ -8,11 +8,10 @@ public enum TransactionOutcome
     Pending,
     Success,
     Failure,
-    Cancelled,
 }
 
 /// <summary>
-/// Awaiting a stub never throws: a failed transaction ends with Outcome Failure (or Cancelled), its exceptions in
+/// Awaiting a stub never throws: a failed transaction ends with Outcome Failure, its exceptions in
 /// <see cref="Exceptions"/> and the default result.
 /// </summary>
 public class TransactionStub

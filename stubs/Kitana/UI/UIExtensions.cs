@@ -10,12 +10,4 @@ public static class ViewRegistrationExtensions
     public static void RegisterViewForViewModel<TViewModel, TView>(this IMutableDependencyResolver resolver)
         where TView : Control, new() =>
         resolver.Register(() => new TView(), typeof(Control), typeof(TViewModel).FullName);
-
-    /// <summary>Creates the registered view of a view model, with the view model as its data context; null when none is registered.</summary>
-    public static Control? CreateViewFor(this IReadonlyDependencyResolver resolver, object viewModel)
-    {
-        var view = resolver.GetService<Control>(viewModel.GetType().FullName);
-        if (view != null) view.DataContext = viewModel;
-        return view;
-    }
 }

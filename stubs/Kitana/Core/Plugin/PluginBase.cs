@@ -21,31 +21,21 @@ public class PluginMetadata
 {
     public required string Id { get; init; }
     public required string Name { get; init; }
-    public string Description { get; init; } = string.Empty;
     public string? Version { get; init; }
     public required Assembly Assembly { get; init; }
     public PluginLoadContext? LoadContext { get; init; }
 }
 
-public abstract class PluginBase : IEnableLogger
+public abstract class PluginBase
 {
     /// <summary>The host's service locator.</summary>
     protected IDependencyResolver serviceLocator => Locator.GetLocator();
 
     public PluginMetadata Metadata { get; internal set; } = null!;
-    public bool IsLoaded { get; private set; }
 
-    internal void Load()
-    {
-        DoLoad();
-        IsLoaded = true;
-    }
+    internal void Load() => DoLoad();
 
-    internal void Unload()
-    {
-        DoUnload();
-        IsLoaded = false;
-    }
+    internal void Unload() => DoUnload();
 
     protected virtual void DoLoad()
     {

@@ -14,25 +14,20 @@ public class PluginManager : IPluginLifecycleService, IEnableLogger
 
     public IReadOnlyList<PluginBase> Plugins => plugins.ToList();
 
-    public IReadOnlyList<IStartupExtension> StartupExtensions => startupExtensions.Values.SelectMany(e => e).ToList();
-
-    public Task<PluginBase> LoadAsync<TPlugin>() where TPlugin : PluginBase, new() => LoadAsync(typeof(TPlugin));
-
     /// <summary>
     /// Creates the plugin, runs its DoLoad, then creates its startup extensions (the IStartupExtension classes of its
-    /// assembly, in order of priority), registers each as a service under its own type and loads it.
+    /// assembly), registers each as a service under its own type and loads it.
     /// </summary>
-    public async Task<PluginBase> LoadAsync(Type pluginType)
+    public async Task<PluginBase> LoadAsync<TPlugin>() where TPlugin : PluginBase, new()
     {
-        var attribute = pluginType.GetCustomAttribute<PluginAttribute>()
-            ?? throw new InvalidOperationException($"{pluginType} has no PluginAttribute.");
-        var plugin = (PluginBase)Activator.CreateInstance(pluginType)!;
-        var assembly = pluginType.Assembly;
+        var attribute = typeof(TPlugin).GetCustomAttribute<PluginAttribute>()
+            ?? throw new InvalidOperationException($"{typeof(TPlugin)} has no PluginAttribute.");
+        var plugin = new TPlugin();
+        var assembly = typeof(TPlugin).Assembly;
         plugin.Metadata = new PluginMetadata
         {
             Id = attribute.Id,
             Name = attribute.Name,
-            Description = attribute.Description,
             Version = attribute.Version,
             Assembly = assembly,
             LoadContext = new PluginLoadContext(Path.GetDirectoryName(assembly.Location) ?? AppContext.BaseDirectory),
@@ -44,7 +39,6 @@ public class PluginManager : IPluginLifecycleService, IEnableLogger
             .Where(t => t.IsClass && !t.IsAbstract && typeof(IStartupExtension).IsAssignableFrom(t)
                         && t.GetCustomAttribute<DisableAutoRegistrationAttribute>() == null)
             .Select(t => (IStartupExtension)Activator.CreateInstance(t)!)
-            .OrderBy(e => e.StartupPriority)
             .ToList();
         startupExtensions[plugin] = extensions;
         foreach (var extension in extensions)
@@ -73,7 +67,7 @@ public class PluginManager : IPluginLifecycleService, IEnableLogger
 
     public Task<bool> TryUninstallPluginsAsync(IEnumerable<PluginIdentity> identities, CancellationToken cancellationToken)
     {
-        var toRemove = plugins.Where(p => identities.Any(i => i.Id == p.Metadata.Assembly.GetName().Name || i.Id == p.Metadata.Id)).ToList();
+        var toRemove = plugins.Where(p => identities.Any(i => i.Id == p.Metadata.Assembly.GetName().Name)).ToList();
         toRemove.ForEach(Unload);
         return Task.FromResult(toRemove.Count > 0);
     }

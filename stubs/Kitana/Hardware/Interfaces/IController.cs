@@ -23,7 +23,6 @@ public enum TransportMode
 
 public interface IController
 {
-    string Name { get; }
     string? HardwareId { get; }
     EvalSystemInfo? SystemInfo { get; }
     ISystemBuilder? SystemBuilder { get; }

@@ -6,22 +6,18 @@ namespace DortaTor.Desktop.Harmonic.Controls;
 
 public enum ButtonKind
 {
-    Primary,
-    Secondary,
     Ghost,
 }
 
 public enum ButtonSize
 {
     Small,
-    Medium,
-    Large,
 }
 
 public class HmcButton : Button
 {
     public static readonly StyledProperty<ButtonKind> KindProperty = AvaloniaProperty.Register<HmcButton, ButtonKind>(nameof(Kind));
-    public static readonly StyledProperty<ButtonSize> SizeProperty = AvaloniaProperty.Register<HmcButton, ButtonSize>(nameof(Size), ButtonSize.Medium);
+    public static readonly StyledProperty<ButtonSize> SizeProperty = AvaloniaProperty.Register<HmcButton, ButtonSize>(nameof(Size));
     public static readonly StyledProperty<string?> RemixIconProperty = AvaloniaProperty.Register<HmcButton, string?>(nameof(RemixIcon));
 
     protected override Type StyleKeyOverride => typeof(Button);

@@ -13,26 +13,25 @@ public class ParameterObserver : IDisposable, IEnableLogger
     private readonly Func<IParameter, Task> callback;
     private readonly IParameter[] parameters;
     private readonly List<IDisposable> subscriptions;
+    private bool isEnabled = true;
 
     public ParameterObserver(Func<IParameter, Task> callback, params IParameter[] parameters)
     {
         this.callback = callback;
         this.parameters = parameters;
-        subscriptions = parameters.Select(p => p.ValueChanged.Subscribe(changed => { if (IsEnabled) _ = InvokeAsync(changed); })).ToList();
+        subscriptions = parameters.Select(p => p.ValueChanged.Subscribe(changed => { if (isEnabled) _ = InvokeAsync(changed); })).ToList();
     }
-
-    public bool IsEnabled { get; private set; } = true;
 
     public void Enable(bool invokeNow)
     {
-        IsEnabled = true;
+        isEnabled = true;
         if (invokeNow)
         {
             foreach (var parameter in parameters) _ = InvokeAsync(parameter);
         }
     }
 
-    public void Disable() => IsEnabled = false;
+    public void Disable() => isEnabled = false;
 
     private async Task InvokeAsync(IParameter parameter)
     {
@@ -48,15 +47,13 @@ public class ParameterObserver : IDisposable, IEnableLogger
 
     public void Dispose()
     {
-        IsEnabled = false;
+        isEnabled = false;
         subscriptions.ForEach(s => s.Dispose());
     }
 }
 
-public interface IParameterObserverCollection : IDisposable
+public interface IParameterObserverCollection
 {
-    void Enable(bool invokeNow);
-    void Disable();
 }
 
 /// <summary>Observers added here stay disabled until the collection is enabled.</summary>
@@ -76,12 +73,4 @@ public class ParameterObserverCollection : IParameterObserverCollection
         enabled = true;
         observers.ForEach(o => o.Enable(invokeNow));
     }
-
-    public void Disable()
-    {
-        enabled = false;
-        observers.ForEach(o => o.Disable());
-    }
-
-    public void Dispose() => observers.ForEach(o => o.Dispose());
 }

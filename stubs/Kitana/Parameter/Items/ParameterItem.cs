@@ -7,12 +7,10 @@ public class ParameterItem<T>
     {
         RawValue = rawValue;
         DisplayName = displayName ?? rawValue?.ToString() ?? string.Empty;
-        IsEnabled = isEnabled;
     }
 
     public T RawValue { get; }
     public string DisplayName { get; }
-    public bool IsEnabled { get; }
 
     public override string ToString() => DisplayName;
 }

@@ -8,7 +8,6 @@ public enum ToolbarPosition
     Top,
     Bottom,
     Left,
-    Right,
 }
 
 public class ParameterToolbar : IEnumerable<IParameter>
@@ -18,11 +17,9 @@ public class ParameterToolbar : IEnumerable<IParameter>
     public ParameterToolbar(string name, ToolbarPosition position)
     {
         Name = name;
-        Position = position;
     }
 
     public string Name { get; }
-    public ToolbarPosition Position { get; }
 
     public void Add(IParameter parameter) => items.Add(parameter);
 

@@ -5,7 +5,6 @@ namespace DortaTor.Desktop.Kitana.Parameter.UI.ViewModels
 {
     public class WizardViewModel
     {
-        public string Title { get; set; } = string.Empty;
         public List<WizardTab> Tabs { get; } = new();
     }
 }
@@ -14,13 +13,11 @@ namespace DortaTor.Desktop.Kitana.Parameter.UI
 {
     public class WizardTab
     {
-        public string Title { get; set; } = string.Empty;
         public List<WizardStep> Steps { get; } = new();
     }
 
     public class WizardStep
     {
-        public string Title { get; set; } = string.Empty;
         public List<IParameter> Parameters { get; } = new();
     }
 }

@@ -46,7 +46,7 @@ public class EvalBoardIdAttribute : Attribute
     public string Name { get; }
 }
 
-/// <summary>Marks a plugin class: its identity and description.</summary>
+/// <summary>Marks a plugin class: its identity (the host keeps its id, name and version).</summary>
 [AttributeUsage(AttributeTargets.Class)]
 public class PluginAttribute : Attribute
 {
@@ -54,17 +54,11 @@ public class PluginAttribute : Attribute
     {
         Id = id;
         Name = name;
-        Description = description;
-        Author = author;
-        IconPath = iconPath;
         Version = version;
     }
 
     public string Id { get; }
     public string Name { get; }
-    public string Description { get; }
-    public string? Author { get; }
-    public string? IconPath { get; }
     public string? Version { get; set; }
 }
 

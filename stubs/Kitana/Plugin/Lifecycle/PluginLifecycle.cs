@@ -3,7 +3,7 @@ namespace DortaTor.Desktop.Kitana.Plugin;
 
 public record PluginVersion(Version Version, string? PreRelease, string? Build);
 
-/// <summary>A plugin by id (its assembly name or PluginAttribute id) and version.</summary>
+/// <summary>A plugin by id (its assembly name) and version.</summary>
 public record PluginIdentity(string Id, PluginVersion Version);
 
 public interface IPluginLifecycleService

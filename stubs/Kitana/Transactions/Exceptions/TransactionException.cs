@@ -1,9 +1,6 @@
-// Stand-in for the Kitana host's transaction exception.
+// Stand-in for the Kitana host's transaction exception (the project only catches it).
 namespace DortaTor.Desktop.Kitana.Transactions.Exceptions;
 
 public class TransactionException : Exception
 {
-    public TransactionException(string message, Exception? inner = null) : base(message, inner)
-    {
-    }
 }
