@@ -1,13 +1,6 @@
 using System.Diagnostics;
-using DortaTor.Desktop.Kitana;
-using DortaTor.Desktop.Kitana.EvalSystem;
-using DortaTor.Desktop.Kitana.Extension;
-using DortaTor.Desktop.Kitana.Hardware;
-using DortaTor.Desktop.Kitana.Hardware.Interfaces;
 using DortaTor.Desktop.Kitana.Parameter;
-using DortaTor.Desktop.Kitana.Plugin.Common.Configuration;
 using DortaTor.Desktop.Kitana.Plugin.Common.MemoryMap;
-using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Common;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Common.AttributeWizardsNode;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Controller;
@@ -15,8 +8,6 @@ using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.PluginSupport;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Protocol;
 using DortaTor.Desktop.Kitana.Transactions;
 using DortaTor.Desktop.Toolbox.Enumerations.Numerics;
-using EvalStudio.Plugins.ADAQ776X;
-using Splat;
 using Xunit;
 
 namespace Tests;
@@ -39,47 +30,6 @@ public class TestMissingDevice : TestAdaq
 
 public class NoContextController : IIOController
 {
-}
-
-static class Rig
-{
-    const string Uri = "usb:3.2.5";
-
-    /// <summary>A copy of the emulated ADAQ7769 (edited as given) in a folder of its own, so its state stays with the test.</summary>
-    public static string Board(Func<string, string>? edit = null)
-    {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "Kitana.slnx"))) root = Path.GetDirectoryName(root)!;
-        var xml = File.ReadAllText(Path.Combine(root, "stubs", "iio", "boards", "adaq7769.xml"));
-        var folder = Directory.CreateTempSubdirectory("attr-board-").FullName;
-        File.WriteAllText(Path.Combine(folder, "adaq7769.xml"), edit?.Invoke(xml) ?? xml);
-        Environment.SetEnvironmentVariable("IIO_BOARDS", folder);
-        return folder;
-    }
-
-    /// <summary>Opens a system of the node type on the controller (by default a controller on the board), as the host does.</summary>
-    public static async Task<T> OpenAsync<T>(IController? controller = null) where T : ObjectNode
-    {
-        var plugins = HostServices.Register(Path.GetTempFileName(), TextReader.Null, TextWriter.Null);
-        await plugins.LoadAsync<HardwareIIOPlugin>();
-        var adaq = await plugins.LoadAsync<ADAQ776XPlugin>();
-        controller ??= await IIOController.CreateAsync(Uri);
-        var node = SimpleSystemBuilder.CreateNode(typeof(T));
-        await Locator.Current.GetService<IHardwareService>()!.OpenSystemAsync(controller!,
-            new EvalSystem(new EvalSystemInfo([]) { Metadata = adaq.Metadata }, Uri, [node]));
-        return (T)node;
-    }
-
-    /// <summary>The board seen through a second context of its own.</summary>
-    public static iio.Device Device() => new iio.Context(Uri).devices.Single();
-
-    public static T Tab<T>(ObjectNode node) => node.Children.OfType<IIODefaultObjectNode>().Single().Children.OfType<T>().Single();
-
-    public static Task<TransactionStub> PressAsync(BentoBoxNode tab, string id) =>
-        ((ButtonParameter)tab.Toolbars.SelectMany(t => t).Single(p => p.UniqueId == id)).PressAsync();
-
-    public static AttributeParameter Attribute(IIODeviceNode node, string id) =>
-        (AttributeParameter)node.Parameters.Single(p => p.UniqueId == id);
 }
 
 public class AttributeTests

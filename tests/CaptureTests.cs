@@ -1,24 +1,16 @@
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using Avalonia.Headless.XUnit;
-using DortaTor.Desktop.Kitana;
-using DortaTor.Desktop.Kitana.Analysis;
-using DortaTor.Desktop.Kitana.Hardware.Interfaces;
 using DortaTor.Desktop.Kitana.Extension;
 using DortaTor.Desktop.Kitana.Parameter;
 using DortaTor.Desktop.Kitana.Plugin.Common.Analysis;
-using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Common;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Controller;
-using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.ControllerFinder;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.PluginSupport;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Settings;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Wrappers;
-using DortaTor.Desktop.Kitana.Settings.UI.CustomUserSettings;
 using DortaTor.Shared.FftAnalysis;
 using EvalStudio.Plugins.ADAQ776X;
 using EvalStudio.Plugins.ADAQ776X.Analyzers;
-using Splat;
 using Xunit;
 
 namespace Tests;
@@ -27,22 +19,11 @@ namespace Tests;
 public class CaptureTests
 {
     /// <summary>Starts the host, finds the boards (COM7: the tiny board) and opens the system of the controller at <paramref name="uri"/>.</summary>
-    private static async Task<ObjectNode> OpenAsync(string uri, [CallerFilePath] string file = "")
+    private static async Task<ObjectNode> OpenAsync(string uri)
     {
-        Environment.SetEnvironmentVariable("IIO_BOARDS", Path.Combine(Path.GetDirectoryName(file)!, "..", "stubs", "iio", "boards"));
-        var plugins = HostServices.Register(Path.Combine(Path.GetTempPath(), $"capture-{Guid.NewGuid()}.json"), TextReader.Null, TextWriter.Null);
-        await plugins.LoadAsync<HardwareIIOPlugin>();
-        await plugins.LoadAsync<ADAQ776XPlugin>();
-        var settings = Locator.Current.GetService<CustomUserSettingsService>()!;
-        var tab = settings.GetCustomSettingsTabs().Single(t => t.Header == HardwareIIOPlugin.IIODevicesSettingsHeader);
-        tab.Items.OfType<SerialPortDevicesSettingsParameter>().Single().Devices.Add(new() { PortName = "COM7", BaudRate = 230400 });
-        settings.Save(tab);
-        await Locator.Current.GetService<IIOControllerFinder>()!.RefreshAsync();
-        var hardware = Locator.Current.GetService<IHardwareService>()!;
-        var controller = hardware.Controllers.OfType<IIOController>().Single(c => c.Context!.Uri == uri);
-        var system = (await controller.SystemBuilder!.BuildSystemAsync(controller.SystemInfo!))!;
-        await hardware.OpenSystemAsync(controller, system);
-        return system.Nodes.Single();
+        Rig.UseBoards();
+        var controllers = await Rig.RefreshAsync<ADAQ776XPlugin>(new DevicesSettings.SerialPortDevice { PortName = "COM7", BaudRate = 230400 });
+        return (await Rig.OpenSystemAsync(controllers.OfType<IIOController>().Single(c => c.Context!.Uri == uri))).Nodes.Single();
     }
 
     private static async Task<(ADAQ7769Device Board, AnalysisNode Analysis)> OpenAdaqAsync()

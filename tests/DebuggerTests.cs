@@ -1,49 +1,30 @@
-using System.Runtime.CompilerServices;
 using Avalonia.Headless.XUnit;
-using DortaTor.Desktop.Kitana;
 using DortaTor.Desktop.Kitana.Hardware;
-using DortaTor.Desktop.Kitana.Hardware.Interfaces;
 using DortaTor.Desktop.Kitana.Parameter;
 using DortaTor.Desktop.Kitana.Plugin.Common.Analysis;
 using DortaTor.Desktop.Kitana.Plugin.Common.Markdown;
-using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Common.AttributeWizardsNode;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Common.GenericIIO;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Controller;
-using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.ControllerFinder;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Settings;
-using DortaTor.Desktop.Kitana.Settings.UI.CustomUserSettings;
 using DortaTor.Desktop.Kitana.Transactions;
 using DortaTor.EvalStudioDiagramViewer.Plugin;
 using EvalStudio.Plugins.ADAQ776X;
-using Splat;
 using Xunit;
 
 namespace Tests;
 
 public class DebuggerTests
 {
-    static async Task<IHardwareService> HostAsync([CallerFilePath] string file = "")
-    {
-        Environment.SetEnvironmentVariable("IIO_BOARDS", Path.Combine(Path.GetDirectoryName(file)!, "..", "stubs", "iio", "boards"));
-        var plugins = HostServices.Register(Path.Combine(Path.GetTempPath(), $"debugger-{Guid.NewGuid()}.json"), TextReader.Null, TextWriter.Null);
-        await plugins.LoadAsync<HardwareIIOPlugin>();
-        await plugins.LoadAsync<ADAQ776XPlugin>();
-        return Locator.Current.GetService<IHardwareService>()!;
-    }
-
     [AvaloniaFact] // H10
     public async Task UnknownBoardAndDebugActionOpenTheDebugger()
     {
-        var hardware = await HostAsync();
-        var settings = Locator.Current.GetService<CustomUserSettingsService>()!;
-        var tab = settings.GetCustomSettingsTabs().Single(t => t.Header == HardwareIIOPlugin.IIODevicesSettingsHeader);
-        tab.Items.OfType<SerialPortDevicesSettingsParameter>().Single().Devices.Add(new() { PortName = "COM9", BaudRate = 115200 });
-        settings.Save(tab);
-        await Locator.Current.GetService<IIOControllerFinder>()!.RefreshAsync();
+        Rig.UseBoards();
+        await Rig.RefreshAsync<ADAQ776XPlugin>(new DevicesSettings.SerialPortDevice { PortName = "COM9", BaudRate = 115200 });
+        var hardware = Rig.Hardware;
         var unknown = hardware.Controllers.OfType<IIOController>().Single(c => c.HardwareId == "serial:COM9,115200");
         Assert.Equal("EVAL-UNKNOWN-1Z (Debug)", unknown.SystemInfo!.Title);
-        await hardware.OpenSystemAsync(unknown, (await unknown.SystemBuilder!.BuildSystemAsync(unknown.SystemInfo))!);
+        await Rig.OpenSystemAsync(unknown);
 
         var adaq = hardware.Controllers.OfType<LinuxIIOController>().Single();
         var stub = await adaq.CustomTileActions.Single(a => a.DisplayText == "Debug").ClickAsync();
@@ -68,7 +49,8 @@ public class DebuggerTests
     [AvaloniaFact] // A4 (and D7 through the board's own [Diagram])
     public async Task BoardDocumentationAndBlockDiagramOpenFromThePluginsFolder()
     {
-        await HostAsync();
+        Rig.UseBoards();
+        await Rig.StartAsync<ADAQ776XPlugin>();
         var builder = new SimpleSystemBuilder(null, typeof(IIOController));
         var system = (await builder.BuildSystemAsync((await builder.BuildSystemInfoAsync(["EV-ADAQ7769-1FMC1Z"]))!))!;
         var board = system.Nodes.Single();

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
 using Avalonia.Headless.XUnit;
@@ -15,19 +14,16 @@ using DortaTor.DiagramViewer.ViewModels.Elements;
 using DortaTor.DiagramViewer.Views;
 using DortaTor.EvalStudioDiagramViewer;
 using DortaTor.EvalStudioDiagramViewer.Data;
-using DortaTor.EvalStudioDiagramViewer.Data.Compatible;
 using DortaTor.EvalStudioDiagramViewer.Elements;
 using DortaTor.EvalStudioDiagramViewer.Plugin;
 using DortaTor.Desktop.Kitana.Extension;
-using DortaTor.Desktop.Kitana.Plugin.Interfaces;
 using Xunit;
 
 namespace Tests;
 
 public class DiagramTests
 {
-    static string Example([CallerFilePath] string f = "") =>
-        System.IO.Path.Combine(System.IO.Path.GetDirectoryName(f)!, "..", "examples", "DiagramViewer", "ExampleDiagram.json");
+    static string Example() => System.IO.Path.Combine(Rig.Root, "examples", "DiagramViewer", "ExampleDiagram.json");
 
     static DiagramCompatible Saved(Version version, double? x = 10) => new(version,
         new() { [1] = new(1, 5, 6, false), [2] = new(2, 50, 6, true) },

@@ -1,14 +1,10 @@
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using Avalonia.Headless.XUnit;
-using DortaTor.Desktop.Kitana;
 using DortaTor.Desktop.Kitana.Core.Plugin;
 using DortaTor.Desktop.Kitana.Hardware.Interfaces;
-using DortaTor.Desktop.Kitana.Hardware.Photonics.Controller;
 using DortaTor.Desktop.Kitana.Plugin.Common.Analysis;
 using DortaTor.Desktop.Kitana.Plugin.Common.Markdown;
 using DortaTor.Desktop.Kitana.Plugin.Common.MemoryMap;
-using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Common;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Common.AttributeWizardsNode;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Common.GenericIIO;
@@ -33,44 +29,17 @@ public class HostTests : IDisposable
     private string Boards => Path.Combine(folder, "boards");
     private string SettingsFile => Path.Combine(folder, "settings.json");
 
-    public HostTests() : this(Path.GetDirectoryName(Path.GetDirectoryName(Here()))!)
-    {
-    }
-
-    private static string Here([CallerFilePath] string file = "") => file;
-
-    private HostTests(string root)
-    {
-        Directory.CreateDirectory(Boards);
-        foreach (var file in Directory.GetFiles(Path.Combine(root, "stubs", "iio", "boards")))
-            File.Copy(file, Path.Combine(Boards, Path.GetFileName(file)));
-        Environment.SetEnvironmentVariable("IIO_BOARDS", Boards);
-    }
+    public HostTests() => Rig.CopyBoards(Boards, null);
 
     public void Dispose() => Directory.Delete(folder, true);
 
-    private static IHardwareService Hardware => Locator.Current.GetService<IHardwareService>()!;
+    private static IHardwareService Hardware => Rig.Hardware;
 
-    private static CustomSettingsTabViewModel Tab => Locator.Current.GetService<ICustomUserSettingsService>()!
-        .GetCustomSettingsTabs().Single(t => t.Header == HardwareIIOPlugin.IIODevicesSettingsHeader);
+    private static CustomSettingsTabViewModel Tab => Rig.DevicesTab;
 
-    private async Task<PluginManager> StartAsync()
-    {
-        var plugins = HostServices.Register(SettingsFile, TextReader.Null, TextWriter.Null);
-        await plugins.LoadAsync<HardwareIIOPlugin>();
-        await plugins.LoadAsync<ADAQ776XPlugin>();
-        return plugins;
-    }
+    private Task<PluginManager> StartAsync() => Rig.StartAsync<ADAQ776XPlugin>(SettingsFile);
 
-    private async Task<IReadOnlyList<IController>> RefreshAsync(params object[] devices)
-    {
-        await StartAsync();
-        Tab.Items.OfType<SerialPortDevicesSettingsParameter>().Single().Devices.AddRange(devices.OfType<SerialPortDevice>());
-        Tab.Items.OfType<EthernetDevicesSettingsParameter>().Single().Devices.AddRange(devices.OfType<EthernetDevice>());
-        Tab.WriteTo!(Tab.SettingsSource);
-        await Locator.Current.GetService<IIOControllerFinder>()!.RefreshAsync();
-        return Hardware.Controllers;
-    }
+    private static Task<IReadOnlyList<IController>> RefreshAsync(params object[] devices) => Rig.RefreshAsync<ADAQ776XPlugin>(devices);
 
     private static IIOController At(IReadOnlyList<IController> controllers, string uri) =>
         controllers.OfType<IIOController>().Single(c => c.Context!.Uri == uri);
@@ -163,8 +132,7 @@ public class HostTests : IDisposable
     public async Task A1_Adaq7769OpensWithItsChildrenAndCaptureSettings()
     {
         var linux = At(await RefreshAsync(), "ip:127.0.0.1");
-        var system = (await linux.SystemBuilder!.BuildSystemAsync(linux.SystemInfo!))!;
-        await Hardware.OpenSystemAsync(linux, system);
+        var system = await Rig.OpenSystemAsync(linux);
 
         var board = Assert.IsType<ADAQ7769Device>(Assert.Single(system.Nodes));
         Assert.True(board.IsInitialized);

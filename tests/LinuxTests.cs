@@ -1,51 +1,28 @@
 using System.Reflection;
 using Avalonia.Headless.XUnit;
-using DortaTor.Desktop.Kitana;
-using DortaTor.Desktop.Kitana.Hardware.Interfaces;
 using DortaTor.Desktop.Kitana.Parameter;
-using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Common.AttributeWizardsNode;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Controller;
-using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.ControllerFinder;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Protocol.Linux;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Settings;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Utility;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Utility.Linux;
-using DortaTor.Desktop.Kitana.Settings.UI.CustomUserSettings;
 using DortaTor.Desktop.Kitana.Transactions;
 using EvalStudio.Plugins.ADAQ776X;
-using Splat;
 using Xunit;
 using static DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Utility.Linux.DeviceTreeProperty;
 
 namespace Tests;
 
 /// <summary>H8: the ADAQ7769 on the Linux carrier over SSH (needs the board stand-in: bash stubs/board/start.sh).</summary>
-public class LinuxTests : IDisposable
+public class LinuxTests
 {
     private const string Carrier = "/root/eval/carriers/zynq_carrier", Active = "/root/eval/evb_active";
-    private readonly string folder = Directory.CreateTempSubdirectory("linux-tests").FullName;
 
-    public LinuxTests() =>
-        Environment.SetEnvironmentVariable("IIO_BOARDS", Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Here()))!, "stubs", "iio", "boards"));
+    public LinuxTests() => Rig.UseBoards();
 
-    private static string Here([System.Runtime.CompilerServices.CallerFilePath] string file = "") => file;
-
-    public void Dispose() => Directory.Delete(folder, true);
-
-    private static IHardwareService Hardware => Locator.Current.GetService<IHardwareService>()!;
-
-    private async Task<LinuxIIOController> RefreshAsync()
-    {
-        var plugins = HostServices.Register(Path.Combine(folder, "settings.json"), TextReader.Null, TextWriter.Null);
-        await plugins.LoadAsync<HardwareIIOPlugin>();
-        await plugins.LoadAsync<ADAQ776XPlugin>();
-        var tab = Locator.Current.GetService<ICustomUserSettingsService>()!.GetCustomSettingsTabs()
-            .Single(t => t.Header == HardwareIIOPlugin.IIODevicesSettingsHeader);
-        tab.Items.OfType<EthernetDevicesSettingsParameter>().Single().Devices.Add(new DevicesSettings.EthernetDevice { Host = "127.0.0.1" });
-        await Locator.Current.GetService<IIOControllerFinder>()!.RefreshAsync();
-        return Hardware.Controllers.OfType<LinuxIIOController>().Single();
-    }
+    private static async Task<LinuxIIOController> RefreshAsync() =>
+        (await Rig.RefreshAsync<ADAQ776XPlugin>(new DevicesSettings.EthernetDevice { Host = "127.0.0.1" })).OfType<LinuxIIOController>().Single();
 
     /// <summary>Empties the board's carrier and active folders (a freshly flashed board), then opens it.</summary>
     private async Task<(LinuxIIOController, ADAQ7769Device)> OpenFreshAsync()
@@ -55,12 +32,8 @@ public class LinuxTests : IDisposable
         return (linux, await OpenAsync(linux));
     }
 
-    private static async Task<ADAQ7769Device> OpenAsync(LinuxIIOController linux)
-    {
-        var system = (await linux.SystemBuilder!.BuildSystemAsync(linux.SystemInfo!))!;
-        await Hardware.OpenSystemAsync(linux, system);
-        return Assert.IsType<ADAQ7769Device>(Assert.Single(system.Nodes));
-    }
+    private static async Task<ADAQ7769Device> OpenAsync(LinuxIIOController linux) =>
+        Assert.IsType<ADAQ7769Device>(Assert.Single((await Rig.OpenSystemAsync(linux)).Nodes));
 
     private static async Task<string> ShellAsync(ADAQ7769Device board, string command)
     {

@@ -1,21 +1,14 @@
-using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using Avalonia.Headless.XUnit;
-using DortaTor.Desktop.Kitana;
 using DortaTor.Desktop.Kitana.Core.Plugin;
-using DortaTor.Desktop.Kitana.Hardware.Interfaces;
 using DortaTor.Desktop.Kitana.Parameter;
 using DortaTor.Desktop.Kitana.Parameter.Items;
 using DortaTor.Desktop.Kitana.Plugin.Interfaces.Attributes;
-using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Common.AttributeWizardsNode;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Controller;
-using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.ControllerFinder;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.PluginSupport;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Settings;
-using DortaTor.Desktop.Kitana.Settings.UI.CustomUserSettings;
 using DortaTor.Desktop.Kitana.Transactions;
-using Splat;
 using Xunit;
 
 namespace Tests;
@@ -50,27 +43,13 @@ public class TinyTests : IDisposable
     }
 
     /// <summary>Finds the tiny board (board file changed by <paramref name="edit"/>) and opens it as TinyTestBoard.</summary>
-    private async Task<(TinyIIOController, TinyTestBoard, IIOSystemConfigBentoBoxNode)> OpenAsync(
-        Func<string, string>? edit = null, [CallerFilePath] string file = "")
+    private async Task<(TinyIIOController, TinyTestBoard, IIOSystemConfigBentoBoxNode)> OpenAsync(Func<string, string>? edit = null)
     {
-        var xml = File.ReadAllText(Path.Combine(Path.GetDirectoryName(file)!, "..", "stubs", "iio", "boards", "tiny.xml")).Replace("iio-emu/tiny-drive", driveName);
-        File.WriteAllText(Path.Combine(folder, "tiny.xml"), edit?.Invoke(xml) ?? xml);
+        Rig.CopyBoards(folder, xml => (edit ?? (x => x))(xml.Replace("iio-emu/tiny-drive", driveName)), "tiny.xml");
         File.WriteAllText(TinyTestBoard.Firmware = Path.Combine(folder, "tiny-fw.bin"), "firmware");
-        Environment.SetEnvironmentVariable("IIO_BOARDS", folder);
-
-        var plugins = HostServices.Register(Path.Combine(folder, "settings.json"), TextReader.Null, TextWriter.Null);
-        await plugins.LoadAsync<HardwareIIOPlugin>();
-        await plugins.LoadAsync<TinyTestPlugin>();
-        var settings = Locator.Current.GetService<CustomUserSettingsService>()!;
-        var tab = settings.GetCustomSettingsTabs().Single(t => t.Header == HardwareIIOPlugin.IIODevicesSettingsHeader);
-        tab.Items.OfType<SerialPortDevicesSettingsParameter>().Single().Devices.Add(new() { PortName = "COM7", BaudRate = 230400 });
-        settings.Save(tab);
-        await Locator.Current.GetService<IIOControllerFinder>()!.RefreshAsync();
-        var hardware = Locator.Current.GetService<IHardwareService>()!;
-        var controller = hardware.Controllers.OfType<TinyIIOController>().Single();
-        var system = (await controller.SystemBuilder!.BuildSystemAsync(controller.SystemInfo!))!;
-        await hardware.OpenSystemAsync(controller, system);
-        var board = (TinyTestBoard)system.Nodes.Single();
+        var controller = (await Rig.RefreshAsync<TinyTestPlugin>(new DevicesSettings.SerialPortDevice { PortName = "COM7", BaudRate = 230400 }))
+            .OfType<TinyIIOController>().Single();
+        var board = (TinyTestBoard)(await Rig.OpenSystemAsync(controller)).Nodes.Single();
         return (controller, board, board.Children.Single().Children.OfType<IIOSystemConfigBentoBoxNode>().Single());
     }
 
