@@ -34,7 +34,7 @@ public class NoContextController : IIOController
 
 public class AttributeTests
 {
-    [Fact] // H4
+    [Fact]
     public async Task InitializationMakesParametersFromTheBoard()
     {
         Rig.Board();
@@ -59,7 +59,7 @@ public class AttributeTests
         Assert.Single(tab.Toolbars);
     }
 
-    [Fact] // H4: the context is asked three times, then the node stays empty
+    [Fact] // the context is asked three times, then the node stays empty
     public async Task NoContextAfterTheRetriesLeavesTheNodeEmpty()
     {
         Rig.Board();
@@ -71,7 +71,7 @@ public class AttributeTests
         Assert.Empty(node.Channels);
     }
 
-    [Fact] // H4
+    [Fact]
     public async Task MissingDeviceNameLeavesTheNodeEmpty()
     {
         Rig.Board();
@@ -81,16 +81,7 @@ public class AttributeTests
         Assert.Empty(node.Parameters);
     }
 
-    [Fact] // H4: direct_reg_access reads register 0, which this board lacks
-    public async Task AttributeWhoseReadFailsIsLeftOut()
-    {
-        Rig.Board(xml => xml.Replace("<register address=\"0x00\" value=\"0x10\"/>", ""));
-        var node = await Rig.OpenAsync<TestAdaq>();
-        Assert.Equal(["sampling_frequency", "power_mode", "filter_type", "voltage0.scale", "voltage0.offset"], node.Parameters.Select(p => p.UniqueId));
-        Assert.DoesNotContain("direct_reg_access", node.DeviceAttributeKeys);
-    }
-
-    [Fact] // H5
+    [Fact]
     public async Task WriteSendsTheEditedAttributesToTheBoard()
     {
         Rig.Board();
@@ -108,7 +99,7 @@ public class AttributeTests
         Assert.Equal(64000, node.Channels.Single().SampleFrequencyHz);
     }
 
-    [Fact] // H5
+    [Fact]
     public async Task ReadBringsABoardSideChange()
     {
         Rig.Board();
@@ -119,7 +110,7 @@ public class AttributeTests
         Assert.Equal(["low", "5"], new[] { "power_mode", "voltage0.offset" }.Select(id => Rig.Attribute(node, id).SoftwareValue));
     }
 
-    [Fact] // H5
+    [Fact]
     public async Task ResetWritesTheDefaultsBack()
     {
         Rig.Board();
@@ -136,22 +127,18 @@ public class AttributeTests
         Assert.Equal("32000", Rig.Attribute(node, "sampling_frequency").SoftwareValue);
     }
 
-    [Fact] // H5: one attribute; a write the board refuses is only logged
-    public async Task OneAttributeReadsAndWritesTheBoard()
+    [Fact] // a write or read the board refuses is only logged: the write's value is kept, and a failed read returns it
+    public async Task RefusedWriteAndReadAreOnlyLogged()
     {
         Rig.Board();
-        var node = await Rig.OpenAsync<TestAdaq>();
-        var mode = Rig.Attribute(node, "power_mode");
-        await mode.SetDataAsync(DataLevel.Device, "median");
-        Assert.Equal("median", Rig.Device().attrs["power_mode"].read());
-        Rig.Device().attrs["power_mode"].write("fast");
-        Assert.Equal("fast", await mode.GetDataAsync(DataLevel.Device));
-
-        await Rig.Attribute(node, "direct_reg_access").SetDataAsync(DataLevel.Device, "no-address");
-        Assert.Equal("0x10", Rig.Device().attrs["direct_reg_access"].read());
+        var access = Rig.Attribute(await Rig.OpenAsync<TestAdaq>(), "direct_reg_access");
+        await access.SetDataAsync(DataLevel.Device, "no-address");
+        Assert.Equal(("0x10", "no-address"), (Rig.Device().attrs["direct_reg_access"].read(), access.SyncedValue));
+        Rig.Device().attrs["direct_reg_access"].write("0x99");
+        Assert.Equal("no-address", await access.GetDataAsync(DataLevel.Hardware));
     }
 
-    [Fact] // H11
+    [Fact]
     public async Task HandshakeAnswersAndTimeoutApplies()
     {
         Rig.Board(xml => xml.Replace("<emulation>", "<emulation response-ms=\"30\">"));

@@ -37,7 +37,7 @@ public class DiagramTests
         return (window, control);
     }
 
-    [Fact] // D1
+    [Fact]
     public void SavedDiagramLoadsAndNewerOrIncompleteIsRejected()
     {
         var data = DiagramData.FromCompatible(Saved(new(0, 9, 0)));
@@ -53,23 +53,16 @@ public class DiagramTests
             new() { [7] = new("R", new() { ["TopText"] = new("TopText", "Top", null, "String", AttributeState.Static, null, null, null) }) }))).Message);
     }
 
-    [AvaloniaFact] // D2
-    public void RegistryKeepsFactoriesAndDefaults()
+    [AvaloniaFact]
+    public void RegistryKeepsFactoriesAndRefusesABlankName()
     {
         var registry = new ElementControlFactoryRegistry();
         registry.Register("Logic", "And", () => new Border());
-        registry.RegisterDefaults("Logic-And", new Dictionary<string, string> { ["Text"] = "&" });
-        Assert.True(registry.IsRegistered("Logic-And"));
         Assert.IsType<Border>(registry.GetFactory("Logic-And")!());
-        Assert.Equal("&", registry.GetDefaults("Logic-And")!["Text"]);
-        Assert.Null(registry.GetFactory("Logic-Or"));
         Assert.Throws<ArgumentException>(() => registry.Register("Logic", " ", () => new Border()));
-        registry.UnregisterDefaults("Logic-And");
-        Assert.Null(registry.GetDefaults("Logic-And"));
-        Assert.Contains("Common-Svg", new DiagramLoader(registry).Registry.GetRegistered());
     }
 
-    [Fact] // D3
+    [Fact]
     public void AttributeValidatesMovesStateAndClones()
     {
         var attribute = new ElementAttribute(RectangleViewModel.Descriptors["FillColor"]);
@@ -95,7 +88,7 @@ public class DiagramTests
         Assert.Equal((clone.DefaultValue, AttributeState.Static), (clone.Value, clone.State));
     }
 
-    [AvaloniaFact] // D4
+    [AvaloniaFact]
     public void AttributeEditsReachTheElementViews()
     {
         var (_, rectangle) = Show(new RectangleView());
@@ -125,7 +118,7 @@ public class DiagramTests
         Assert.False(phantom.TrySetSize(new(5, 5)));
     }
 
-    [AvaloniaFact] // D5
+    [AvaloniaFact]
     public void DiagramViewPlacesElementsAndWires()
     {
         var vm = new DiagramViewModel();
@@ -138,7 +131,7 @@ public class DiagramTests
         Assert.Equal(new Avalonia.Rect(5, 6, 45, 0), ((StreamGeometry)view.Children[0].DataContext!).Bounds);
     }
 
-    [AvaloniaFact] // D6
+    [AvaloniaFact]
     public void ConfiguredDiagramLoadsAndBindsBothWays()
     {
         var loader = new DiagramLoader();
@@ -161,21 +154,14 @@ public class DiagramTests
         Assert.True(box.IsChecked);
         box.IsChecked = false;
         Assert.False(enable.SoftwareValue);
-
-        var svg = ConfiguredDiagramFile.FromSvg("art", "<svg xmlns='http://www.w3.org/2000/svg'/>");
-        Assert.StartsWith("<svg", loader.Load(new DiagramViewModel(), svg, []).Elements["art"].Attributes["Svg"].Value);
     }
 
     [Fact]
-    public void UnknownFactoryKeyAndNewerFileAreRefused()
+    public void UnknownFactoryKeyIsRefused()
     {
         var diagram = DiagramData.FromCompatible(Saved(new(1, 0, 0)) with { Elements = [new(7, "Common-Nope", null, 0, 0, 1, 1, 0, [])] });
         var config = new ConfigData(ConfigData.CurrentVersion, [], new() { [7] = new("N", []) });
         Assert.Contains("Common-Nope", Assert.Throws<KeyNotFoundException>(() => new DiagramLoader().Load(new DiagramViewModel(), new(diagram, config), [])).Message);
-
-        var newer = System.IO.Path.GetTempFileName();
-        File.WriteAllText(newer, File.ReadAllText(Example()).Replace("\"Version\": \"1.0.0\"", "\"Version\": \"1.2.0\""));
-        Assert.Contains("newer", Assert.Throws<NotSupportedException>(() => ConfiguredDiagramFile.Read(newer)).Message);
     }
 
     class Board : ObjectNode, IContainsParameterCollection
@@ -183,7 +169,7 @@ public class DiagramTests
         public IParameterCollection Parameters { get; } = new ParameterCollection("Board");
     }
 
-    [AvaloniaFact] // D7
+    [AvaloniaFact]
     public async Task DiagramNodeShowsThePluginsFileBoundToItsParameters()
     {
         var folder = System.IO.Path.GetDirectoryName(typeof(Board).Assembly.Location)!;

@@ -45,7 +45,7 @@ public class HostTests : IDisposable
         controllers.OfType<IIOController>().Single(c => c.Context!.Uri == uri);
 
     [Fact]
-    public async Task H1_PluginLoadRegistersTinyBoardsAndSettingsTab_SavedReadBack_UnloadUnregisters()
+    public async Task PluginLoadRegistersTinyBoardsAndSettingsTab_SavedReadBack_UnloadUnregisters()
     {
         var before = Locator.Current.GetServices<ITinyIIOControllerBoard>().Count();
         await StartAsync();
@@ -67,7 +67,7 @@ public class HostTests : IDisposable
     }
 
     [Fact]
-    public async Task H2_RefreshFindsSettingsAndScannedBoards_KeepsIpOfPair_DetachesGoneBoard()
+    public async Task RefreshFindsSettingsAndScannedBoards_KeepsIpOfPair_DetachesGoneBoard()
     {
         var controllers = await RefreshAsync(new SerialPortDevice { PortName = "COM9", BaudRate = 115200 }, new EthernetDevice { Host = "127.0.0.1" });
         // The scan finds ip:127.0.0.1 and usb:3.2.5 with one hw_session_id: only the ip one stays.
@@ -80,14 +80,14 @@ public class HostTests : IDisposable
     }
 
     [Fact]
-    public async Task H2_DisabledSettingsEntryIsNotOpened()
+    public async Task DisabledSettingsEntryIsNotOpened()
     {
         var controllers = await RefreshAsync(new SerialPortDevice { PortName = "COM9", BaudRate = 115200, Enabled = false });
         Assert.DoesNotContain(controllers.OfType<IIOController>(), c => c.Context!.Uri.StartsWith("serial:"));
     }
 
     [Fact]
-    public async Task H3_SystemInfoFromMezzanineAndCarrier_StateFromPing_DebugAction()
+    public async Task SystemInfoFromMezzanineAndCarrier_StateFromPing_DebugAction()
     {
         var controllers = await RefreshAsync(new SerialPortDevice { PortName = "COM7" });
         var linux = At(controllers, "ip:127.0.0.1");
@@ -106,7 +106,7 @@ public class HostTests : IDisposable
     }
 
     [Fact]
-    public async Task H3_UnknownMezzanineAndCarrier_GetDebuggerAndUnknownBoard()
+    public async Task UnknownMezzanineAndCarrier_GetDebuggerAndUnknownBoard()
     {
         var tiny = Assert.IsType<TinyIIOController>(At(await RefreshAsync(new SerialPortDevice { PortName = "COM9", BaudRate = 115200 }), "serial:COM9,115200"));
         Assert.Equal("EVAL-UNKNOWN-1Z (Debug)", tiny.SystemInfo!.Title);
@@ -115,7 +115,7 @@ public class HostTests : IDisposable
     }
 
     [Fact]
-    public async Task H3_RefusedUriMakesNoController_FailedUriUpdateReverts()
+    public async Task RefusedUriMakesNoController_FailedUriUpdateReverts()
     {
         var controllers = await RefreshAsync(new SerialPortDevice { PortName = "COM5" });
         Assert.DoesNotContain(controllers.OfType<IIOController>(), c => c.Context!.Uri.StartsWith("serial:"));
@@ -129,7 +129,7 @@ public class HostTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task A1_Adaq7769OpensWithItsChildrenAndCaptureSettings()
+    public async Task Adaq7769OpensWithItsChildrenAndCaptureSettings()
     {
         var linux = At(await RefreshAsync(), "ip:127.0.0.1");
         var system = await Rig.OpenSystemAsync(linux);

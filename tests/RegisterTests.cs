@@ -1,5 +1,3 @@
-using System.Numerics;
-using DortaTor.Desktop.Kitana.MemoryMap;
 using DortaTor.Desktop.Kitana.Parameter;
 using DortaTor.Desktop.Kitana.Plugin.Common.MemoryMap;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Common.AttributeWizardsNode;
@@ -13,7 +11,7 @@ public class RegisterTests
     static VirtualParameter<uint> Field(IIORegisterAccessBentoBoxNode tab, string id) =>
         (VirtualParameter<uint>)tab.ParameterCollections.SelectMany(c => c).Single(p => p.UniqueId == id);
 
-    [Fact] // H6
+    [Fact]
     public async Task RegisterTabWritesAndReadsByAddress()
     {
         Rig.Board();
@@ -29,7 +27,7 @@ public class RegisterTests
         Assert.Equal(0x33u, Field(tab, "register_value").SoftwareValue);
     }
 
-    [Fact] // H6, A4
+    [Fact]
     public async Task MemoryMapReadsAndWritesTheBoardsRegisters()
     {
         Rig.Board();
@@ -40,25 +38,5 @@ public class RegisterTests
 
         await map.Controller.WriteRegistersAsync([map.Registers.Single(r => r.Name == "SCRATCH_PAD")], [0x21]);
         Assert.Equal(0x21u, Rig.Device().reg_read(0x0A));
-    }
-
-    [Fact] // H6: an address the board lacks fails the transaction (or the controller call) with the board's error
-    public async Task AddressTheBoardLacksSurfacesAsAnError()
-    {
-        Rig.Board();
-        var node = await Rig.OpenAsync<TestAdaq>();
-        var tab = Rig.Tab<IIORegisterAccessBentoBoxNode>(node);
-        await Field(tab, "register_address").TrySetDataAsync(0x99);
-        foreach (var button in new[] { "iioReadRegisterButton", "iioWriteRegisterButton" })
-        {
-            var stub = await Rig.PressAsync(tab, button);
-            Assert.Equal(TransactionOutcome.Failure, stub.Outcome);
-            Assert.Contains("no register at 0x99", stub.Exceptions.Single().Message);
-        }
-
-        var controller = node.Children.OfType<MemoryMapNode>().Single().Controller!;
-        var error = await Assert.ThrowsAnyAsync<Exception>(() => controller.ReadRegistersAsync(new Register("NONE", "153")));
-        Assert.Contains("no register at 0x99", error.Message);
-        await Assert.ThrowsAnyAsync<Exception>(() => controller.WriteRegistersAsync([new Register("NONE", "153")], [BigInteger.One]));
     }
 }

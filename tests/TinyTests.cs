@@ -29,7 +29,7 @@ public class TinyTestBoard : IIOTinyDeviceNode, IFirmwareResourceProvider
     public IEnumerable<ParameterItem<string>> GetFirmwareFileLookup() => [new(Firmware)];
 }
 
-/// <summary>H9 on a copy of stubs/iio/boards/tiny.xml whose USB drive is a folder of its own.</summary>
+/// <summary>The tiny board, on a copy of stubs/iio/boards/tiny.xml whose USB drive is a folder of its own.</summary>
 public class TinyTests : IDisposable
 {
     private readonly string folder = Directory.CreateTempSubdirectory("tiny-tests").FullName;

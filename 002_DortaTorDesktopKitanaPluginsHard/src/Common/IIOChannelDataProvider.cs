@@ -151,7 +151,6 @@ public class IIOChannelDataProvider : DataProviderBase
       channelScaleFactor[i] = scale / (1 << channel.Resolution);
       isBigEndian[i] = iioChannelDataFormat.IsBigEndian;
       isSigned[i] = iioChannelDataFormat.IsSigned;
-      channel.SampleCount = SampleCountPerChannel;
       var missingBitsQuirk = iioChannelDataFormat.Length > iioChannelDataFormat.Bits;
       var shrinkBits = (int?)iioChannelDataFormat.Shift;
       shrink[i] = shrinkBits.GetValueOrDefault();

@@ -68,11 +68,8 @@ public class IIORegisterController : ExtensionBase, IRegisterController
       // The address has to be a decimal string that fits a uint; otherwise parsing throws before
       // that register is read.
       var register = uint.Parse(registers[i].Address);
-      var read = ((Transaction<ReadRegisterHandler.ReadRegisterParameters, uint>)reader)
+      var readValue = await ((Transaction<ReadRegisterHandler.ReadRegisterParameters, uint>)reader)
         .ExecuteAsync(new ReadRegisterHandler.ReadRegisterParameters(device, register));
-      var readValue = await read;
-      // A failed read ends the call with the board's error rather than a 0 for that register.
-      if (read.Outcome is not TransactionOutcome.Success) throw read.Exceptions.First();
       readValues[i] = new BigInteger(readValue);
     }
 
@@ -94,10 +91,8 @@ public class IIORegisterController : ExtensionBase, IRegisterController
     {
       // Address parsing follows the same rule as the read path: a decimal uint string.
       var register = uint.Parse(registers[i].Address);
-      var write = ((Transaction<WriteRegisterHandler.WriteRegisterParameters, Nothing?>)writer)
+      await ((Transaction<WriteRegisterHandler.WriteRegisterParameters, Nothing?>)writer)
         .ExecuteAsync(new WriteRegisterHandler.WriteRegisterParameters(device, register, (uint)values[i]));
-      await write;
-      if (write.Outcome is not TransactionOutcome.Success) throw write.Exceptions.First();
     }
   }
 }

@@ -123,7 +123,6 @@ internal class TinyIIOControllerFinder : IEnableLogger
                 uris.Add($"serial:{port},230400");
             }
         }
-        this.Log().Info($"TinyIIO serial ports by VID/PID: {uris.Count} of {ports.Length} serial ports.");
         return uris;
     }
 }

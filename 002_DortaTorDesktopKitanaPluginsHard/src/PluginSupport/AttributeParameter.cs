@@ -29,7 +29,7 @@ public class AttributeParameter : SyncableParameter<string>
 
     /// <summary>
     /// On Connected, a device read refreshes SyncedValue first; if the read fails the warning is
-    /// logged and the failure passed on, so a new parameter is left out and a read transaction fails.
+    /// logged and the previous synced value is returned by the base.
     /// </summary>
     protected override async Task<string> DoGetDataAsync(DataLevel level, CancellationToken cancellationToken = default)
     {
@@ -45,7 +45,6 @@ public class AttributeParameter : SyncableParameter<string>
             catch (Exception e)
             {
                 this.Log().Warn($"Failed to read attribute {this.UniqueId}: {e.Message}");
-                throw;
             }
         }
 

@@ -42,11 +42,8 @@ internal class ReadRegisterTransaction : TransactionWithResult<uint>, IContextTr
 
         // The address is taken when the transaction runs, not when it is built, so it reflects the
         // current input.
-        var read = new ReadRegisterHandler { Context = node }.ExecuteAsync(
+        var value = await new ReadRegisterHandler { Context = node }.ExecuteAsync(
             new ReadRegisterHandler.ReadRegisterParameters(node.Device, getAddress()));
-        var value = await read;
-        // A failed read (e.g. an address the board lacks) fails this transaction with its error.
-        if (read.Outcome is not TransactionOutcome.Success) throw read.Exceptions.First();
 
         // The callback is awaited before the value is returned, so its work finishes before the
         // caller sees the result.

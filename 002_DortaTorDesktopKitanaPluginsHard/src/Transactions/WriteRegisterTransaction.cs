@@ -38,10 +38,8 @@ internal class WriteRegisterTransaction : TransactionWithResult<bool>, IContextT
         }
 
         // Value and address are both read at execution time.
-        var write = new WriteRegisterHandler { Context = node }.ExecuteAsync(
+        await new WriteRegisterHandler { Context = node }.ExecuteAsync(
             new WriteRegisterHandler.WriteRegisterParameters(node.Device, getAddress(), getValue()));
-        await write;
-        if (write.Outcome is not TransactionOutcome.Success) throw write.Exceptions.First();
 
         return true;
     }

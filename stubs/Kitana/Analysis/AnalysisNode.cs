@@ -12,7 +12,8 @@ public record AnalysisResult(Channel Channel, AnalyzerBase Analyzer, AnalyzerRes
 
 /// <summary>
 /// Holds a data provider, its analyzers and the channels they work on. <see cref="CaptureAsync"/> has the
-/// provider fill the channels, then runs every analyzer on each channel that got samples; the results stay
+/// provider fill the channels (each sized by the provider's sample count), then runs every analyzer on each
+/// channel that got samples; the results stay
 /// in each channel's AnalyzedData and are listed in <see cref="Results"/> until the next capture.
 /// Its parameters are the data provider's capture settings.
 /// </summary>
@@ -58,8 +59,11 @@ public class AnalysisNode : ObjectNode, IContainsParameterCollection
     public async Task<IReadOnlyList<AnalysisResult>> CaptureAsync()
     {
         var captured = Channels.ToArray();
+        // Each channel is sized by the provider's configured sample count, where it has one.
+        var sampleCount = DataProvider.Parameters.TryGetParameter("samplecountperchannel", out var count) ? count as IParameter<int> : null;
         foreach (var channel in captured)
         {
+            if (sampleCount != null) channel.SampleCount = sampleCount.SoftwareValue;
             channel.HasSamples = false;
             channel.AnalyzedData.Clear();
         }
