@@ -57,6 +57,11 @@ public class AttributeTests
         Assert.NotSame(rate, Rig.Attribute(node, "sampling_frequency"));
         Assert.Same(Rig.Attribute(node, "sampling_frequency"), tab.ParameterCollections[0].First());
         Assert.Single(tab.Toolbars);
+
+        // A disposed tab no longer rebuilds on the event.
+        tab.Dispose();
+        await node.InitializeNodeAsync();
+        Assert.Empty(tab.ParameterCollections);
     }
 
     [Fact] // the context is asked three times, then the node stays empty

@@ -63,6 +63,13 @@ public class CaptureTests
         var ranges = analysis.Channels.Select(c => c.RawData.Max() - c.RawData.Min()).ToArray();
         Assert.InRange(ranges[0], 23_900, 24_100);
         Assert.InRange(ranges[1], 15_900, 16_100);
+
+        // Asked in reverse order, the first with room for more samples than a capture holds: each still gets its own.
+        var channels = analysis.Channels.ToArray();
+        channels[0].SampleCount = 2000;
+        await analysis.DataProvider.CaptureDataAsync(channels.Reverse());
+        Assert.InRange(channels[0].RawData[..1000].Max() - channels[0].RawData[..1000].Min(), 23_900, 24_100);
+        Assert.InRange(channels[1].RawData.Max() - channels[1].RawData.Min(), 15_900, 16_100);
     }
 
     [AvaloniaFact] // volts through voltage0.scale (0.000488281 mV/code): a 1.953 V amplitude.

@@ -169,13 +169,23 @@ public class DiagramTests
         public IParameterCollection Parameters { get; } = new ParameterCollection("Board");
     }
 
+    /// <summary>A parameter whose write resumes on the caller's context, as a board's does.</summary>
+    class YieldingParameter() : VirtualParameter<bool>("Enable", true)
+    {
+        public override async Task<bool> TrySetDataAsync(bool value)
+        {
+            await Task.Yield();
+            return await base.TrySetDataAsync(value);
+        }
+    }
+
     [AvaloniaFact]
     public async Task DiagramNodeShowsThePluginsFileBoundToItsParameters()
     {
         var folder = System.IO.Path.GetDirectoryName(typeof(Board).Assembly.Location)!;
         File.WriteAllText(System.IO.Path.Combine(folder, "d7.json"), File.ReadAllText(Example()).Replace("\"Virtual\"", "\"Board\""));
         File.WriteAllText(System.IO.Path.Combine(folder, "d7.svg"), "<svg xmlns='http://www.w3.org/2000/svg'/>");
-        var enable = new VirtualParameter<bool>("Enable", false);
+        var enable = new YieldingParameter();
         var board = new Board { Title = "Board" };
         board.Parameters.Add(enable);
         var nodes = new[] { "d7.json", "d7.svg", "missing.json" }.Select(f => (DiagramNode)new DiagramAttribute(f, "Block Diagram").CreateNode()).ToArray();
@@ -185,6 +195,7 @@ public class DiagramTests
         Assert.Equal("Block Diagram", nodes[0].Title);
         Assert.IsType<DiagramView>(nodes[0].View);
         Assert.Same(enable, nodes[0].Parameters["Board.Enable"]);
+        Assert.False(enable.SoftwareValue); // the diagram's value, written on the UI thread
         await enable.TrySetDataAsync(true);
         Assert.Equal("True", nodes[0].Result!.Elements["EnableBox"].Attributes["IsChecked"].Value);
         Assert.StartsWith("<svg", nodes[1].Result!.Elements["d7"].Attributes["Svg"].Value);

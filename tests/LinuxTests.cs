@@ -115,6 +115,8 @@ public class LinuxTests
     [InlineData("ValidateFilePath", "/root/eval;reboot", "File path contains invalid or dangerous characters")]
     [InlineData("ValidateShellArgument", "", "Shell argument cannot be null or empty.")]
     [InlineData("ValidateShellArgument", "a|reboot", "Shell argument contains invalid or dangerous characters")]
+    [InlineData("ValidateFilePath", "/boot/zynq common/uImage", "File path contains invalid or dangerous characters")] // the shell would split it
+    [InlineData("ValidateShellArgument", "$HOME", "Shell argument contains invalid or dangerous characters")] // the shell would expand it
     public void LinuxPathValidatorRefuses(string method, string value, string message)
     {
         var validate = Validator(method);
@@ -129,7 +131,7 @@ public class LinuxTests
         var e = Assert.Throws<TargetInvocationException>(() => Validator("ValidateFilePath").Invoke(null, ["/" + new string('a', 4096), "p"]));
         Assert.StartsWith("File path exceeds maximum length of 4096", e.InnerException!.Message);
         Assert.IsType<ArgumentNullException>(Assert.Throws<TargetInvocationException>(() => Validator("ValidateFilePaths").Invoke(null, [null, "p"])).InnerException);
-        Validator("ValidateFilePaths").Invoke(null, [new[] { "/root/eval/carriers/zynq_carrier/adaq776x/bit/system_top.bit.bin", "/boot/zynq common/uImage" }, "p"]);
+        Validator("ValidateFilePaths").Invoke(null, [new[] { "/root/eval/carriers/zynq_carrier/adaq776x/bit/system_top.bit.bin", "/boot/zynq-common/uImage" }, "p"]);
         Validator("ValidateShellArgument").Invoke(null, ["adi,vcm-output-enable", "p"]);
     }
 

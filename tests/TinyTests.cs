@@ -73,9 +73,12 @@ public class TinyTests : IDisposable
         Assert.Equal("single_shot", await ((AttributeParameter)Setting(tab, "adc_mode")).GetDataAsync(DataLevel.Hardware));
     }
 
-    [AvaloniaFact] // Apply Firmware: the file lands on the board's drive, the board comes back on COM8 and the controller follows
+    [AvaloniaFact] // Apply Firmware: the file lands on the board's drive, the board comes back on COM8 and the controller follows;
+    // a second tiny board on COM70, listed first on USB, is left alone
     public async Task ApplyFirmware_CopiesTheFileToTheDrive_ControllerReconnectsOnTheNewPort()
     {
+        File.WriteAllText(Path.Combine(folder, "a-tiny.xml"), File.ReadAllText(Path.Combine(Rig.Root, "stubs", "iio", "boards", "tiny.xml"))
+            .Replace("COM7,", "COM70,").Replace("COM8,", "COM80,").Replace("EMU0007", "EMU0070").Replace("tiny-drive", "no-drive"));
         var (controller, board, tab) = await OpenAsync();
         var stub = (TransactionStub<bool>)await PressAsync(tab, "applyFirmwareButton");
         Assert.Equal(TransactionOutcome.Success, stub.Outcome);

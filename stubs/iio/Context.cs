@@ -68,6 +68,7 @@ public class Device
         this.xml = xml;
         id = (string?)xml.Attribute("id") ?? string.Empty;
         name = (string?)xml.Attribute("name") ?? string.Empty;
+        label = (string?)xml.Attribute("label") ?? string.Empty;
         attrs = xml.Elements("attribute").Select(a => new Attr(this, a, a.Attribute("filename")?.Value)).ToDictionary(a => a.name);
         debug_attrs = xml.Elements("debug-attribute").Select(a => new Attr(this, a, null)).ToDictionary(a => a.name);
         channels = [.. xml.Elements("channel").Select((c, i) => new Channel(this, c, i))];
@@ -81,6 +82,8 @@ public class Device
     public string id { get; }
 
     public string name { get; }
+
+    public string label { get; }
 
     public Dictionary<string, Attr> attrs { get; }
 

@@ -133,10 +133,10 @@ public class IIOChannelDataProvider : DataProviderBase
     var isBigEndian = new bool[channels.Count()];
     var isSigned = new bool[channels.Count()];
     // Only channels that exist on the device and are also requested take part. Position i in the
-    // arrays below follows this filtered order.
+    // arrays below follows this filtered order, which is the device's channel order.
     IEnumerable<IIOChannel> intersection = device.Channels.Where(c => channels.Any(c1 => c.Index == c1.Index)).ToArray();
     var channelIndexes = intersection.Select(x => x.Index).ToArray();
-    var enabledChannels = channels.Where(ch => channelIndexes.Contains(ch.Index));
+    var enabledChannels = channels.Where(ch => channelIndexes.Contains(ch.Index)).OrderBy(ch => Array.IndexOf(channelIndexes, ch.Index));
     foreach (var (channel, i) in enabledChannels.Select((channel, i) => (channel, i)))
     {
       var iioChannel = device.Channels.Where(c => c.Index == channelIndexes[i]).First();
@@ -207,12 +207,12 @@ public class IIOChannelDataProvider : DataProviderBase
             mask: signMask[i],
             signBit: signBit[i],
             isSigned: isSigned[i],
-            count: enabledChannel.SampleCount);
+            count: Math.Min(enabledChannel.SampleCount, SampleCountPerChannel));
           
-          // The samples are cleared first, so any part beyond SampleCount reads as zero instead of
-          // holding old data.
+          // The samples are cleared first, so any part beyond the captured count reads as zero
+          // instead of holding old data.
           enabledChannel.Samples.AsSpan().Clear();
-          Array.Copy(dest, 0, enabledChannel.Samples, 0, enabledChannel.SampleCount);
+          Array.Copy(dest, 0, enabledChannel.Samples, 0, Math.Min(enabledChannel.SampleCount, SampleCountPerChannel));
           enabledChannel.HasSamples = true;
         }
       }, ct: default);

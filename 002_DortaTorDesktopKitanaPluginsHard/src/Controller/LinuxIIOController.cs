@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Wrappers;
+using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Utility.Linux;
 using DortaTor.Desktop.Toolbox.Extensions;
 using Renci.SshNet;
 using Splat;
@@ -74,7 +75,7 @@ namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Controller
                 this.Log().Info($"Connecting to SSHClient at {ip}...");
                 try
                 {
-                    var connectionInfo = new PasswordConnectionInfo(ip, "root", "<ssh-password>");
+                    var connectionInfo = new PasswordConnectionInfo(ip, "root", LinuxHelpers.BoardPassword("<ssh-password>"));
                     var client = new SshClient(connectionInfo);
                     // Connect is blocking, so it runs off the calling thread.
                     await Task.Run(client.Connect);

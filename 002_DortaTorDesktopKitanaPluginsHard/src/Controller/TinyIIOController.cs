@@ -228,7 +228,9 @@ public class TinyIIOController : IIOController
         }
 
         IEnumerable<UsbDeviceInfo>? devs = WinUsbUtility.GetUsbDeviceInfosFromVidPid(ControllerBoardInfo.VidPid);
-        var dev = devs?.FirstOrDefault(i => i.VidPid?.EqualsOrdinal(ControllerBoardInfo.VidPid) == true);
+        // The device on this controller's port, so a second board of the same type is not taken.
+        var dev = devs?.FirstOrDefault(i => i.VidPid?.EqualsOrdinal(ControllerBoardInfo.VidPid) == true
+                                            && WinUsbUtility.GetComPortNameFromDeviceInfo(i).EqualsOrdinal(COMPortName, true));
         
         if (devs is null || dev is null)
         {
@@ -298,8 +300,12 @@ public class TinyIIOController : IIOController
             // Without a known port, this matches the first device whose caption contains "COM".
             comport = "COM";
         }
+        else
+        {
+            // A known port is matched as "(COM1)", so it does not match a caption containing "(COM10)".
+            comport = $"({comport})";
+        }
 
-        // The match is a substring test, so "COM1" also matches a caption containing "COM10".
         var i = last.FirstOrDefault(i => i.Caption.Contains(comport, StringComparison.OrdinalIgnoreCase));
         return i;
     }

@@ -80,12 +80,19 @@ namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.ControllerFinder
 
             // Subscribe before refreshing: Skip(1) drops the state replayed on subscription so
             // only the answer to the refresh below is awaited. If no new state arrives within
-            // three seconds the token cancels and the await throws.
+            // three seconds the token cancels, and the controller is not taken as detached.
             Task<ControllerAttachmentState> attachmentStateTask = controller.AttachmentStateObservable.Skip(1).FirstAsync().ToTask(new CancellationTokenSource(TimeSpan.FromSeconds(3)).Token);
             // Must run after the task above is created, or the new state could be emitted before
             // anyone is listening.
             controller.RefreshAttachmentState();
-            return await attachmentStateTask == ControllerAttachmentState.Detached;
+            try
+            {
+                return await attachmentStateTask == ControllerAttachmentState.Detached;
+            }
+            catch (OperationCanceledException)
+            {
+                return false;
+            }
         }
 
         private async Task<IEnumerable<IIOController>> GetEthernetAndCOMSettingsControllersAsync()

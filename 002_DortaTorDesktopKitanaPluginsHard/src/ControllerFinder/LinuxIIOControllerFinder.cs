@@ -139,6 +139,11 @@ namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.ControllerFinder
                             // know yet.
                             await existingIpController.TryUpdateFromAsync(newController);
                         }
+                        else
+                        {
+                            // The same board at the same address: the new connection is not needed.
+                            newController.Dispose();
+                        }
                     }
                     else
                     {
@@ -219,7 +224,7 @@ namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.ControllerFinder
                     IIOContext[] updatedContexts;
                     try
                     {
-                        updatedContexts = await Task.WhenAll(updatedDetectedUris.Select(IIOContext.CreateAsync));
+                        updatedContexts = await Task.WhenAll((updatedDetectedUris ?? []).Select(IIOContext.CreateAsync));
                     }
                     catch (Exception ex)
                     {
@@ -258,6 +263,8 @@ namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.ControllerFinder
                     // enumerating controllersList would throw.
                     replacedControllers.ForEach(c => controllersList.Remove(c));
 
+                    // The temporary contexts that matched no controller are released too.
+                    updatedContexts.ForEach(c => c.Dispose());
                     updatedContexts = null;
                     ++i;
                 }

@@ -353,7 +353,8 @@ namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.PluginSupport
             var sampleFrequency = DeviceAttributes.FirstOrDefault(p => p.UniqueId.EqualsOrdinal("sampling_frequency", true));
             if (sampleFrequency != null)
             {
-                // The observer is kept in a field so that DoDispose can release it.
+                // The observer is kept in a field so that DoDispose, or the next binding, can release it.
+                sampleFreqObserver?.Dispose();
                 sampleFreqObserver = new ParameterObserver(async (p) =>
                 {
                     // Changes are pushed only when the parameter is not dirty, so a value the user
@@ -367,6 +368,7 @@ namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.PluginSupport
                         if (!double.TryParse(sampleFreq, out var rateHz))
                         {
                             LogHost.Log(this).Warn($"Could not parse sample frequency value '{sampleFreq}' to double.");
+                            return;
                         }
                         dataSources.ForEach(d => d.SampleFrequencyHz = rateHz);
                     }

@@ -20,14 +20,17 @@ namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Protocol
     {
         protected override async Task<byte[]> InvokeProtocolAsync(ReadBufferParameters parameters, CancellationToken cancellation)
         {
-            // This checks only for zero values and a missing device. Negative sizes and an empty
-            // channel list get through.
+            // This checks only for zero values and a missing device. Negative sizes get through.
             ValidateParameters(parameters);
 
             IIODevice device = parameters.Device;
             // Channels are matched by Index, not by position in the list. Indexes with no matching
             // channel are ignored without an error.
             IIOChannel[] activechannels = device.Channels.Where(c => parameters.EnabledchannelIndexes.Contains(c.Index)).ToArray();
+            if (activechannels.Length == 0)
+            {
+                throw new ArgumentException("No enabled channel matches a channel of the device!");
+            }
 
             ChannelsMask mask = device.CreateChannelsMask();
 
@@ -48,8 +51,7 @@ namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Protocol
             {
                 int numChannels = activechannels.Length;
                 // Integer division floors at each step. With 4096 bytes, 2 bytes per sample and 3
-                // channels: 4096/2 = 2048, then 2048/3 = 682 samples. An empty channel selection
-                // makes this divide by zero, because validation never checks the channel count.
+                // channels: 4096/2 = 2048, then 2048/3 = 682 samples.
                 int numSamples = parameters.CaptureSizeBytes / parameters.BytesPerSample / numChannels;
                 byte[] bytes = new byte[parameters.CaptureSizeBytes];
                 device.BuildBufferAndDequeue(numSamples);

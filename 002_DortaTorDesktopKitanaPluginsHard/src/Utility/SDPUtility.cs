@@ -300,10 +300,16 @@ namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Utility
 
             deviceInfo.DeviceInstancePath = temp;
             
-            // The finally block issues one DevUnlock for the DevLock, even when a transfer throws.
+            // A lock that is not taken throws before any command is sent. The finally block issues
+            // one DevUnlock for the DevLock, even when a transfer throws.
+            var lockErr = DevLock(iDevNum, DEFAULT_REWAIT_TIME);
+            if (lockErr != SdpErr.Success)
+            {
+                throw new InvalidOperationException(GetErrorString(lockErr));
+            }
+
             try
             {
-                DevLock(iDevNum, DEFAULT_REWAIT_TIME);
                 deviceInfo.SapCode = GetEEPROMSAPCode(iDevNum, out int numEeproms, out byte[] eepromBuffer);
                 deviceInfo.MacAddress = GetMACAddress(iDevNum);
             }
@@ -481,6 +487,8 @@ namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Utility
 
                 if (err == SdpErr.XferTimeout)
                 {
+                    // The pending transfer is cancelled, so the next write is not refused.
+                    CancelXferOut(deviceNumber, 1);
                     throw new TimeoutException("Timeout waiting for SDP transfer to complete");
                 }
                 else if(err != SdpErr.Success)

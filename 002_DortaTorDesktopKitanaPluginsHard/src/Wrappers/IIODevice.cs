@@ -46,7 +46,7 @@ public class IIODevice
     /// <summary>
     /// The device's label
     /// </summary>
-    public string Label => device.name;
+    public string Label => device.label;
 
     /// <summary>
     /// List of Device.Channel objects

@@ -49,11 +49,12 @@ namespace DortaTor.EvalStudioDiagramViewer.Binding
             var initialValue = ParseValue(attribute.Value, attribute, parameter);
             // Runs only when the attribute's text parses to a value that differs, so binding to a
             // parameter that already holds that value sends no write. The write is awaited
-            // synchronously, so the parameter holds the diagram value before either subscription
-            // starts.
+            // synchronously, off the calling (UI) thread's context so its inner awaits cannot wait on
+            // the blocked thread, so the parameter holds the diagram value before either
+            // subscription starts.
             if (initialValue is not null && !Equals(GetParameterValue(parameter), initialValue))
             {
-                TrySetParameterAsync(parameter, initialValue).ConfigureAwait(false).GetAwaiter().GetResult();
+                System.Threading.Tasks.Task.Run(() => TrySetParameterAsync(parameter, initialValue)).GetAwaiter().GetResult();
             }
 
             // Parameter → Diagram

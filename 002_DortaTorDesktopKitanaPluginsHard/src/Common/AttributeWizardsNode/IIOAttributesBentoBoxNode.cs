@@ -103,6 +103,7 @@ public class IIOAttributesBentoBoxNode : IIOBentoBoxNodeBase
     protected override void DoDispose()
     {
         this.Clear();
+        base.DoDispose();
     }
 
     public override string Title { get; set; } = "Attributes";

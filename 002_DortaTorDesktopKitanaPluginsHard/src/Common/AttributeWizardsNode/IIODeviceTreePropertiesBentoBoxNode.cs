@@ -27,11 +27,11 @@ public class IIODeviceTreePropertiesBentoBoxNode : IIOBentoBoxNodeBase
                                ?? throw new InvalidOperationException(
                                    $"{nameof(IIODeviceTreePropertiesBentoBoxNode)} requires an {nameof(IIOLRCDeviceNode)}");
 
-        // If LRC setup failed there are no properties to show, so only the base load runs and the
-        // panel stays empty.
+        // If LRC setup failed there are no properties to show, so only the base initialize runs and
+        // the panel stays empty.
         if (!iioLRCNodeParent.IsLRCSetupSuccessful)
         {
-            await base.DoLoadAsync();
+            await base.InitializeNodeAsync();
             return;
         }
 
@@ -78,6 +78,7 @@ public class IIODeviceTreePropertiesBentoBoxNode : IIOBentoBoxNodeBase
     {
         Clear();
         this.ClearToolbars();
+        base.DoDispose();
     }
 
     protected override Task ResetNodeAsync()

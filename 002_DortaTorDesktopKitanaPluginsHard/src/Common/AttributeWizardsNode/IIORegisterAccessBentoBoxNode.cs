@@ -71,6 +71,7 @@ public class IIORegisterAccessBentoBoxNode : IIOBentoBoxNodeBase
     {
         Clear();
         this.ClearToolbars();
+        base.DoDispose();
     }
 
     protected override Task ResetNodeAsync()

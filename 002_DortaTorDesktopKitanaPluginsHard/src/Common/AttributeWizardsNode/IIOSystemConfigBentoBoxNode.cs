@@ -120,6 +120,7 @@ public class IIOSystemConfigBentoBoxNode : IIOBentoBoxNodeBase
     {
         systemConfigParameterObserver?.Dispose();
         Clear();
+        base.DoDispose();
     }
 
     protected override Task ResetNodeAsync()

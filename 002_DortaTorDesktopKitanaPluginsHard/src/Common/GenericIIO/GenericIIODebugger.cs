@@ -37,7 +37,7 @@ public class GenericIIODebugger : ObjectNode
 
     // Unnamed devices are skipped because GenericIIODeviceNode rejects blank names.
     var devices = Context.Devices
-      .Where(d => !string.IsNullOrEmpty(d.Name))
+      .Where(d => !string.IsNullOrWhiteSpace(d.Name))
       .Select(d => new GenericIIODeviceNode(d.Name))
       .ToArray();
 

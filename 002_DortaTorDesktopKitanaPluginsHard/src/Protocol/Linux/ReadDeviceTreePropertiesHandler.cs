@@ -19,7 +19,7 @@ namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Protocol.Linux
     {
         public record ReadDtPropertiesParameters(List<DeviceTreeProperty> Properties) : ITransactionParameters;
 
-        protected override Task<Nothing> InvokeProtocolAsync(ReadDtPropertiesParameters parameters, CancellationToken cancellation)
+        protected override async Task<Nothing> InvokeProtocolAsync(ReadDtPropertiesParameters parameters, CancellationToken cancellation)
         {
             if (Controller is not LinuxIIOController controller)
             {
@@ -38,7 +38,7 @@ namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Protocol.Linux
 
             // Properties are read one after another, and the first exception stops the loop, so
             // earlier properties keep their new values and later ones keep their old.
-            parameters.Properties.ForEach(p =>
+            foreach (var p in parameters.Properties)
             {
                 // Both names are checked before they are put into the shell command line.
                 LinuxPathValidator.ValidateShellArgument(p.NodeName, nameof(p.NodeName));
@@ -72,11 +72,10 @@ namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Protocol.Linux
                         throw new NotSupportedException($"Unsupported data type: {p.PropertyType}");
                 }
 
-                // The returned task is not awaited, so the loop moves on, and the handler returns,
-                // before the value is stored.
-                p.SetDataAsync(DataLevel.Settings, dtResponse);
-            });
-            return Task.FromResult(Nothing.Default);
+                // Each value is stored before the next property is read.
+                await p.SetDataAsync(DataLevel.Settings, dtResponse);
+            }
+            return Nothing.Default;
         }
     }
 }

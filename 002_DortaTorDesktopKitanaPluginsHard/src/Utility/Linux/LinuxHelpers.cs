@@ -71,7 +71,13 @@ internal static class LinuxHelpers
     }
 
     /// <summary>
-    /// Connects as root with fixed credentials. The whole directory is uploaded in one call, and
+    /// The board's root password: the IIO_BOARD_PASSWORD environment variable, else the board image's default.
+    /// </summary>
+    internal static string BoardPassword(string imageDefault) =>
+        Environment.GetEnvironmentVariable("IIO_BOARD_PASSWORD") is { Length: > 0 } password ? password : imageDefault;
+
+    /// <summary>
+    /// Connects as root with the board's password. The whole directory is uploaded in one call, and
     /// any failure throws to the caller.
     /// </summary>
     internal static void WriteFolderToEvb(DirectoryInfo directory, string destinationPath, string ipAddress)
@@ -79,7 +85,7 @@ internal static class LinuxHelpers
         LinuxPathValidator.ValidateFilePath(destinationPath, nameof(destinationPath));
 
         var user = "root";
-        var password = "<password>";
+        var password = BoardPassword("<password>");
 
         using var scp = new ScpClient(ipAddress, user, password);
         scp.Connect();
@@ -96,14 +102,13 @@ internal static class LinuxHelpers
         Splat.LogHost.Default.Info($"Writing {sourceFiles.Count()} Linux config files to SD Card");
 
         var user = "root";
-        var password = "<password>";
+        var password = BoardPassword("<password>");
         using var scp = new ScpClient(ipAddress, user, password);
         scp.Connect();
 
         foreach (var file in sourceFiles)
         {
-            // A failed file is logged and skipped, so the remaining files are still sent. The
-            // caller gets no signal that a file failed.
+            // A failed file is logged and rethrown, so the caller knows the set is incomplete.
             try
             {
                 Splat.LogHost.Default.Info($"SCP: Uploading {file.Name} to {destinationPath}");
@@ -112,6 +117,7 @@ internal static class LinuxHelpers
             catch (Exception e)
             {
                 Splat.LogHost.Default.Error($"Error transfering file {file.Name} over scp {e}.");
+                throw;
             }
         }
     }

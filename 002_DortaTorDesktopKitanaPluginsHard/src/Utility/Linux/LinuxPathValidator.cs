@@ -16,10 +16,11 @@ internal static class LinuxPathValidator
 
     /// <summary>
     /// Regex pattern for dangerous shell metacharacters and escape sequences.
-    /// Matches backticks, command substitution ($(...) and ${...}), and control characters.
+    /// Matches backticks, any $ (variables and command substitution), whitespace, quotes, backslashes,
+    /// wildcards and control characters.
     /// </summary>
     private static readonly Regex DangerousPattern = new Regex(
-        "[`\\x00-\\x1f]|\\$\\(|\\$\\{|[;|&><]",
+        "[`\\x00-\\x1f\\s'\"\\\\$*?\\[]|[;|&><]",
         RegexOptions.Compiled);
 
     /// <summary>
@@ -52,8 +53,8 @@ internal static class LinuxPathValidator
                 $"File path exceeds maximum length of {MaxPathLength}: '{path}'", paramName);
         }
 
-        // Rejects backticks, $( and ${, ; | & > <, and control characters 0x00–0x1F, which include
-        // newline. Spaces and quotes pass, so callers join paths into commands unquoted.
+        // Rejects backticks, $, whitespace, quotes, backslashes, * ? [, ; | & > <, and control
+        // characters 0x00–0x1F, which include newline, so callers can join paths into commands unquoted.
         if (DangerousPattern.IsMatch(path))
         {
             throw new ArgumentException(
