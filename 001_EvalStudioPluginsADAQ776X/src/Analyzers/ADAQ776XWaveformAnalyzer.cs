@@ -74,7 +74,7 @@ public class ADAQ776XWaveformAnalyzer : WaveformAnalyzer
         }
 
         // This RMS includes any DC offset: a constant sample value of 3 gives an RMS of 3.
-        double rmsVal = Math.Sqrt(sumSquares / (double)data.Length);
+        double rmsVal = Math.Sqrt(sumSquares / data.Length);
 
         analyzedData.SetResultParameterIfFinite("Min (V)", minVal * scaleVolts);
         analyzedData.SetResultParameterIfFinite("Max (V)", maxVal * scaleVolts);
