@@ -13,9 +13,9 @@ namespace DortaTor.EvalStudioDiagramViewer
 					// Clamping happens only when a step size is set. Without a step size, the
 					// parsed value is returned as is, even when it is out of range. Example: step
 					// 0.5 with "1.3" gives 2.6, which rounds to 3, giving 1.5.
-					if (stepSize is { } stepSize2)
+					if (stepSize is { } step)
 					{
-						T rounded = T.Round(val / stepSize2) * stepSize2;
+						T rounded = T.Round(val / step) * step;
 						if (minimum is not null && rounded < minimum)
 						{
 							return minimum;
