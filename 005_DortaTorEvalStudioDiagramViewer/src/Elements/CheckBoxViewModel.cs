@@ -25,16 +25,16 @@ public partial class CheckBoxViewModel : ReactiveObject, IElementViewModel<Check
     public CheckBoxViewModel()
     {
         // The key must match the entry in Descriptors, or the lookup throws.
-        ElementAttribute attr = Attributes!["IsChecked"];
+        ElementAttribute attr = Attributes["IsChecked"];
 
         _subscriptions = [
             attr.WhenValueChanged.Subscribe((v) =>
             {
                 // Unparsable attribute text is ignored, and the equality check stops the two
                 // subscriptions from echoing each other in a loop.
-                if (bool.TryParse(v, out bool v_) && v_ != IsChecked)
+                if (bool.TryParse(v, out bool parsed) && parsed != IsChecked)
                 {
-                    IsChecked = v_;
+                    IsChecked = parsed;
                 }
             }),
             this.WhenAnyValue(vm => vm.IsChecked).Subscribe(b =>
