@@ -34,7 +34,7 @@ public interface IElementViewModel<T> : IElementViewModel
     /// Builds a fresh dictionary on each access, so callers may mutate attributes without affecting
     /// other elements.
     /// </summary>
-    public static IReadOnlyDictionary<string, ElementAttribute> EmptyAttributes =>
+    public static IReadOnlyDictionary<string, ElementAttribute> NewAttributes =>
         T.Descriptors
             .ToDictionary(
                 kv => kv.Key,

@@ -18,7 +18,7 @@ public partial class EllipseViewModel : ReactiveObject, IElementViewModel<Ellips
 
     public uint Id { get; set; }
     public IReadOnlyDictionary<string, ElementAttribute> Attributes { get; } =
-        IElementViewModel<EllipseViewModel>.EmptyAttributes;
+        IElementViewModel<EllipseViewModel>.NewAttributes;
 
     [Reactive]
     private string borderColor = "layout-divider-strong";

@@ -16,7 +16,7 @@ public partial class LabelViewModel : ReactiveObject, IElementViewModel<LabelVie
 
     public uint Id { get; set; }
     public IReadOnlyDictionary<string, ElementAttribute> Attributes { get; } =
-        IElementViewModel<LabelViewModel>.EmptyAttributes;
+        IElementViewModel<LabelViewModel>.NewAttributes;
 
     [Reactive]
     private string text = "Label";

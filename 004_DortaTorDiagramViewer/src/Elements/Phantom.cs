@@ -29,6 +29,6 @@ public class PhantomViewModel : ReactiveObject, IElementViewModel<PhantomViewMod
     /// </summary>
     public uint Id { get; set; }
     public IReadOnlyDictionary<string, ElementAttribute> Attributes { get; }
-        = IElementViewModel<PhantomViewModel>.EmptyAttributes;
+        = IElementViewModel<PhantomViewModel>.NewAttributes;
     public Avalonia.Size Size { get; } = new(0, 0);
 }

@@ -18,7 +18,7 @@ public partial class SvgViewModel : ReactiveUI.ReactiveObject, IElementViewModel
     /// Each instance gets its own attribute set built from the Descriptors table, so attribute keys
     /// used below must match its keys exactly.
     /// </summary>
-    public IReadOnlyDictionary<string, ElementAttribute> Attributes { get; } = IElementViewModel<SvgViewModel>.EmptyAttributes;
+    public IReadOnlyDictionary<string, ElementAttribute> Attributes { get; } = IElementViewModel<SvgViewModel>.NewAttributes;
     [Reactive] string backgroundColor = "layout-container";
     [Reactive] string fontColor = "content";
     [Reactive] string foregroundColor = "layout-divider-strong";

@@ -15,7 +15,7 @@ public partial class CheckBoxViewModel : ReactiveObject, IElementViewModel<Check
     public static string Name => "CheckBox";
     public uint Id { get; set; }
     public Size Size { get; } = new(24, 24);
-    public IReadOnlyDictionary<string, ElementAttribute> Attributes { get; } = IElementViewModel<CheckBoxViewModel>.EmptyAttributes;
+    public IReadOnlyDictionary<string, ElementAttribute> Attributes { get; } = IElementViewModel<CheckBoxViewModel>.NewAttributes;
 
     [Reactive]
     private bool isChecked;

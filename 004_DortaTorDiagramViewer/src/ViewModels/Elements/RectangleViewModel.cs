@@ -15,7 +15,7 @@ public partial class RectangleViewModel : ReactiveObject, IElementViewModel<Rect
 
     public uint Id { get; set; }
     public IReadOnlyDictionary<string, ElementAttribute> Attributes { get; } =
-        IElementViewModel<RectangleViewModel>.EmptyAttributes;
+        IElementViewModel<RectangleViewModel>.NewAttributes;
 
     [Reactive] private string borderColor = "layout-divider-strong";
     [Reactive] private string borderStyle = "Solid";
