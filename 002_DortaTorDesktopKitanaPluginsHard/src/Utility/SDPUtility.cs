@@ -475,20 +475,20 @@ namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Utility
                 }
 
                 //request data out transfer
-                err = StartXferOut(deviceNumber, 1, dataPtr, numBytes);
+                err = StartXferOut(deviceNumber, DEFAULTENDPOINT, dataPtr, numBytes);
                 // NoXferPending is accepted alongside Success.
-                if (err != SdpErr.NoXferPending && err != 0)
+                if (err != SdpErr.NoXferPending && err != SdpErr.Success)
                 {
                     throw new InvalidOperationException(GetErrorString(err));
                 }
 
                 //wait for data transfer to be complete
-                err = WaitXferOut(deviceNumber, 1, DEFAULT_REWAIT_TIME, out bytesWritten);
+                err = WaitXferOut(deviceNumber, DEFAULTENDPOINT, DEFAULT_REWAIT_TIME, out bytesWritten);
 
                 if (err == SdpErr.XferTimeout)
                 {
                     // The pending transfer is cancelled, so the next write is not refused.
-                    CancelXferOut(deviceNumber, 1);
+                    CancelXferOut(deviceNumber, DEFAULTENDPOINT);
                     throw new TimeoutException("Timeout waiting for SDP transfer to complete");
                 }
                 else if(err != SdpErr.Success)
@@ -562,7 +562,7 @@ namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Utility
                     throw new InvalidOperationException(GetErrorString(err));
                 }
 
-                err = GetWaitedXferIn(deviceNumber, 1, dataPtr, numBytes, out xferedCnt);
+                err = GetWaitedXferIn(deviceNumber, DEFAULTENDPOINT, dataPtr, numBytes, out xferedCnt);
 
                 if (err != SdpErr.Success)
                 {
