@@ -270,7 +270,7 @@ namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Utility
             int PID;
             string temp;
 
-            var errErr = GetDevInfo(iDevNum, CsaDevInfo.ProductID, out temp);
+            var err = GetDevInfo(iDevNum, CsaDevInfo.ProductID, out temp);
             // The id arrives as decimal text, so 0xB625 is read as "46629".
             PID = int.Parse(temp);
 
@@ -286,11 +286,11 @@ namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Utility
             deviceInfo.Pid = PID;
             deviceInfo.Type = Type;
             
-            errErr = GetDevInfo(iDevNum, CsaDevInfo.VendorID, out temp);
+            err = GetDevInfo(iDevNum, CsaDevInfo.VendorID, out temp);
             deviceInfo.Vid = int.Parse(temp);
 
-            errErr = GetDevInfo(iDevNum, CsaDevInfo.DevicePath, out temp);
-            errErr = GetDevInfo(iDevNum, CsaDevInfo.DevicePath, out temp);
+            err = GetDevInfo(iDevNum, CsaDevInfo.DevicePath, out temp);
+            err = GetDevInfo(iDevNum, CsaDevInfo.DevicePath, out temp);
             
             temp = new String(
                 temp.SkipWhile(c => !char.IsLetterOrDigit(c))
