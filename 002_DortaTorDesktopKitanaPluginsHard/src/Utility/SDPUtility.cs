@@ -382,9 +382,9 @@ namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Utility
             // size, which throws.
             while(idx < descPropsLen)
             {
-                var propId = (int)des[idx+0];
+                var propId = des[idx];
                 var propLen = BitConverter.ToUInt16(des, idx+1);
-                var strLen = (int)propLen - 3;
+                var strLen = propLen - 3;
                 byte[] buffer = new byte[strLen];
 
                 Array.Copy(des, idx + 3, buffer, 0, buffer.Length);
