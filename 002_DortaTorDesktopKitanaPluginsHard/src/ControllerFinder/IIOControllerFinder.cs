@@ -46,9 +46,9 @@ namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.ControllerFinder
                 linuxIIOControllerFinder.GetControllersAsync(ControllerList),
                 GetEthernetAndCOMSettingsControllersAsync());
 
-            // Despite the name, these are the controllers found in this pass; they are excluded
-            // from detaching below and then attached.
-            List<IIOController> controllersToRemove = [.. controllers.SelectMany(c => c)];
+            // The controllers found in this pass; they are excluded from detaching below and then
+            // attached.
+            List<IIOController> foundControllers = [.. controllers.SelectMany(c => c)];
 
             // Detachment checks run in parallel, so the worst case is one three-second timeout
             // rather than one per controller.
@@ -58,7 +58,7 @@ namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.ControllerFinder
 
             // A controller found again in this pass is kept even if its state check reported
             // detached. ToList is needed because Detach changes the collection being enumerated.
-            foreach (IIOController controller in detachedChecks.Where(x => x.IsDetached).Select(x => x.Controller).Except(controllersToRemove).ToList())
+            foreach (IIOController controller in detachedChecks.Where(x => x.IsDetached).Select(x => x.Controller).Except(foundControllers).ToList())
             {
                 // Detach before Dispose so the list never holds a disposed controller.
                 Detach(controller);
@@ -67,7 +67,7 @@ namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.ControllerFinder
 
             // Attach attempts run in parallel; each one is a Try, so a failed attach does not stop
             // the others.
-            await Task.WhenAll(controllersToRemove.Select(TryAttachAsync));
+            await Task.WhenAll(foundControllers.Select(TryAttachAsync));
         }
 
         private async Task<bool> IsControllerDetachedAsync(IIOController controller)
