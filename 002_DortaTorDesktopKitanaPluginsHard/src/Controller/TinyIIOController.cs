@@ -291,7 +291,7 @@ public class TinyIIOController : IIOController
 
     private UsbDeviceInfo? GetCurrentDeviceInfo()
     {
-        var last = (WinUsbUtility.GetUsbDeviceInfosFromVidPid(this.ControllerBoardInfo!.VidPid) ?? [])
+        var devices = (WinUsbUtility.GetUsbDeviceInfosFromVidPid(this.ControllerBoardInfo!.VidPid) ?? [])
             .Union(WinUsbUtility.GetUsbDeviceInfosFromVidPid("VID_0456&PID_B66C") ?? []);
 
         var comport = this.COMPortName;
@@ -306,7 +306,6 @@ public class TinyIIOController : IIOController
             comport = $"({comport})";
         }
 
-        var i = last.FirstOrDefault(i => i.Caption.Contains(comport, StringComparison.OrdinalIgnoreCase));
-        return i;
+        return devices.FirstOrDefault(d => d.Caption.Contains(comport, StringComparison.OrdinalIgnoreCase));
     }
 }
