@@ -152,14 +152,14 @@ public class SDPK1IIOController : TinyIIOController
             {
                 string simpleComPort = comPort.ToUpperInvariant();
 
-                var uriIp = $"serial:{simpleComPort},230400";
+                var uri = $"serial:{simpleComPort},230400";
 
                 try
                 {
                     // A device counts as working only if an IIO context opens on its serial port;
                     // the context is disposed right away so the port is free for the real
                     // connection.
-                    using var context = await IIOContext.CreateAsync(uriIp);
+                    using var context = await IIOContext.CreateAsync(uri);
 
                     if (context != null)
                         return device; // Return the device if IIOContext is functional
