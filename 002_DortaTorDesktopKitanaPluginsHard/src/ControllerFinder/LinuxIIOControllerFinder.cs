@@ -127,7 +127,7 @@ namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.ControllerFinder
                 {
                     // Find existing controller by matching hardware ID
                     var existingIpController = existingControllers
-                        .FirstOrDefault(usb => usb.HardwareId.EqualsOrdinal(newController.HardwareId));
+                        .FirstOrDefault(c => c.HardwareId.EqualsOrdinal(newController.HardwareId));
 
                     if (existingIpController != null)
                     {

@@ -19,7 +19,7 @@ internal class TinyIIOControllerFinder : IEnableLogger
     /// case.
     /// </summary>
     private static readonly List<string> TinyIIOSupportedVidPids = [
-        ..TinyIIOController.ControllerBoards.Select(c => c.VidPid)!.Where(v => !string.IsNullOrEmpty(v)),
+        ..TinyIIOController.ControllerBoards.Select(c => c.VidPid).Where(v => !string.IsNullOrEmpty(v)),
         "VID_0456&PID_B66C"
     ];
 
