@@ -99,7 +99,7 @@ public class SDPK1IIOController : TinyIIOController
 
                 // Throws if no line starts with "Unique ID:", so a Details.txt from another device
                 // ends the search instead of being skipped.
-                var ecid = lines!.First(line => line.StartsWith("Unique ID:", StringComparison.OrdinalIgnoreCase))
+                var ecid = lines.First(line => line.StartsWith("Unique ID:", StringComparison.OrdinalIgnoreCase))
                                 .Split(':')[1]
                                 .Trim(' ');
 
