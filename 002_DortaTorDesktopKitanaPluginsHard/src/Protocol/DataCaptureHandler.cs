@@ -75,7 +75,7 @@ namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Protocol
 
         private void ValidateParameters(ReadBufferParameters parameters)
         {
-            if (Controller is not IIOController iioController)
+            if (Controller is not IIOController)
             {
                 throw new InvalidCastException($"Controller is not an IIOController. Provided {Controller.GetType()}");
             }

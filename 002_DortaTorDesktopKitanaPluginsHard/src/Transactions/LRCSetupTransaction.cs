@@ -22,7 +22,6 @@ public class LRCSetupTransaction : ControllerAwareTransaction<LRCParameters, Not
     private readonly IToastService toast = Locator.Current.GetServiceOrThrow<IToastService>();
     private SshClient? SSHClient;
     private string hwCarrier = string.Empty;
-    private string pluginDir = string.Empty;
     private string pluginResourcesPath = string.Empty;
     private string embeddedCarrierLocation = string.Empty;
     private LinuxIIOController? LinuxController;
@@ -104,8 +103,6 @@ public class LRCSetupTransaction : ControllerAwareTransaction<LRCParameters, Not
         {
             throw new InvalidOperationException("Plugin is not available in the current context.");
         }
-
-        this.pluginDir = pluginDir;
 
         var linuxController = Controller as LinuxIIOController;
 

@@ -184,7 +184,6 @@ public class IIOContext
     private async Task<Context> CreateContextAsync(string uri)
     {
         this.ThrowIfDisposed();
-        using var timeoutSource = new CancellationTokenSource(TimeSpan.FromSeconds(2));
         var transaction = new CreateContextTransaction();
         // The transaction result is awaited as a TransactionStub to read its outcome and collected
         // exceptions.
