@@ -214,20 +214,20 @@ public class LRCSetupTransaction : ControllerAwareTransaction<LRCParameters, Not
         }
     }
 
-    private void CopyDtboToActiveDir(LRCResources Resources)
+    private void CopyDtboToActiveDir(LRCResources resources)
     {
         static string activeDtboPath(string dtbo)
             => $"{EmbeddedPaths.ActiveLocation}/{dtbo.Split('/').LastOrDefault()}";
 
         LinuxPathValidator.ValidateFilePaths(
-            Resources.OverlayFilePaths.Select(dtbo => $"{embeddedCarrierLocation}/{dtbo}"),
-            nameof(Resources.OverlayFilePaths));
+            resources.OverlayFilePaths.Select(dtbo => $"{embeddedCarrierLocation}/{dtbo}"),
+            nameof(resources.OverlayFilePaths));
 
         // If any overlay differs, all overlays are copied again, not only the changed ones.
-        if (!Resources.OverlayFilePaths.All(dtbo =>
+        if (!resources.OverlayFilePaths.All(dtbo =>
                     LinuxHelpers.CompareFilesOnEvb(SSHClient!, $"{embeddedCarrierLocation}/{dtbo}", activeDtboPath(dtbo))))
         {
-            IEnumerable<string> cmds = Resources.OverlayFilePaths.Select(dtbo =>
+            IEnumerable<string> cmds = resources.OverlayFilePaths.Select(dtbo =>
                 $"cp {embeddedCarrierLocation}/{dtbo} {EmbeddedPaths.ActiveLocation}/");
             // Joined with && so that a failing copy stops the ones after it.
             string combinedCmds = string.Join("&&", cmds);
