@@ -19,5 +19,5 @@ internal static class AttributeHelper
     /// are kept.
     /// </summary>
     internal static IEnumerable<AttributeParameter> GetAttributeParametersFromCollections(IEnumerable<Kitana.Parameter.IParameterCollection> collections) =>
-        collections.SelectMany(c => c as IEnumerable<Kitana.Parameter.IParameter>).OfType<AttributeParameter>();
+        collections.SelectMany(c => c).OfType<AttributeParameter>();
 }

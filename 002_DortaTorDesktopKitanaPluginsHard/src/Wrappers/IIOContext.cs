@@ -187,7 +187,7 @@ public class IIOContext
         var transaction = new CreateContextTransaction();
         // The transaction result is awaited as a TransactionStub to read its outcome and collected
         // exceptions.
-        var stub = transaction.ExecuteAsync(new CreateContextTransaction.CreateContextParameters(uri)) as TransactionStub<Context>;
+        var stub = transaction.ExecuteAsync(new CreateContextTransaction.CreateContextParameters(uri));
         var context = await stub;
         // Any non-success outcome or a null context becomes a HardwareIIOException, which
         // TrySetURIAsync turns into false.

@@ -54,7 +54,7 @@ public class WriteDeviceTreePropertiesHandler : ProtocolHandler<WriteDeviceTreeP
         if (property.PropertyType == DeviceTreeProperty.DtDataType.Boolean)
         {
             // Ordinal comparison, so only the exact lowercase "false" counts as false.
-            if (((ParameterBase<string>)property).SoftwareValue.EqualsOrdinal("false"))
+            if (property.SoftwareValue.EqualsOrdinal("false"))
             {
                 return $"{ScriptPaths.SetDtProperty} -r {property.NodeName} {property.Name}";
             }
@@ -62,7 +62,7 @@ public class WriteDeviceTreePropertiesHandler : ProtocolHandler<WriteDeviceTreeP
             return $"{ScriptPaths.SetDtProperty} {property.NodeName} {property.Name}";
         }
 
-        string dtValue = ((ParameterBase<string>)property).SoftwareValue;
+        string dtValue = property.SoftwareValue;
         LinuxPathValidator.ValidateShellArgument(dtValue, "value");
 
         // Maps the type to the script's -t flag; any other type throws before a command is built.
