@@ -80,7 +80,7 @@ public class IIOChannelDataProvider : DataProviderBase
     channels = channels.Where(c => c.Enabled).ToArray();
 
     var reader = new DataCaptureHandler() { Context = Parent! };
-    var device = (((ControllerAwareTransaction<DataCaptureHandler.ReadBufferParameters, byte[]>)reader)
+    var device = (reader
       .Controller as IIOController)!.Context!.Devices.FirstOrDefault(d => d.Name.EqualsOrdinal(iioDeviceName)) ?? throw new InvalidOperationException("iio device not found.");
     iioDevice = device;
     var attrTransaction = new ReadAttributeHandler() { Context = Parent! };
@@ -89,7 +89,7 @@ public class IIOChannelDataProvider : DataProviderBase
     // TransactionException just means the attribute is absent.
     try
     {
-      var osf = await ((Transaction<ReadAttributeHandler.ReadAttributeParameters, string>)attrTransaction)
+      var osf = await attrTransaction
         .ExecuteAsync(new ReadAttributeHandler.ReadAttributeParameters(device.Attributes.FirstOrDefault(a => a.Name.EqualsOrdinal("oversampling_frequency"))));
       osfAttribAvailable = true;
     }
@@ -178,7 +178,7 @@ public class IIOChannelDataProvider : DataProviderBase
       byte[]? result = null;
       // The sample count is capped by both the configured count and the largest channel's
       // SampleCount.
-      var transactionStub = ((Transaction<DataCaptureHandler.ReadBufferParameters, byte[]>)transaction).ExecuteAsync(
+      var transactionStub = transaction.ExecuteAsync(
         new DataCaptureHandler.ReadBufferParameters
         (
           Device: device,

@@ -60,7 +60,7 @@ public class IIORegisterController : ExtensionBase, IRegisterController
   public async Task<BigInteger[]> ReadRegistersAsync(params IRegister[] registers)
   {
     var reader = new ReadRegisterHandler() { Context = Parent! };
-    var device = (((ControllerAwareTransaction<ReadRegisterHandler.ReadRegisterParameters, uint>)reader)
+    var device = (reader
       .Controller as IIOController)!.Context!.Devices.FirstOrDefault(d => d.Name.EqualsOrdinal(iioDeviceName)) ?? throw new InvalidOperationException($"Device '{iioDeviceName}' not found.");
     var readValues = new BigInteger[registers.Length];
     for (var i = 0; i < registers.Length; i++)
@@ -68,7 +68,7 @@ public class IIORegisterController : ExtensionBase, IRegisterController
       // The address has to be a decimal string that fits a uint; otherwise parsing throws before
       // that register is read.
       var register = uint.Parse(registers[i].Address);
-      var readValue = await ((Transaction<ReadRegisterHandler.ReadRegisterParameters, uint>)reader)
+      var readValue = await reader
         .ExecuteAsync(new ReadRegisterHandler.ReadRegisterParameters(device, register));
       readValues[i] = new BigInteger(readValue);
     }
@@ -84,14 +84,14 @@ public class IIORegisterController : ExtensionBase, IRegisterController
   public async Task WriteRegistersAsync(IRegister[] registers, BigInteger[] values)
   {
     var writer = new WriteRegisterHandler() { Context = Parent! };
-    var device = (((ControllerAwareTransaction<WriteRegisterHandler.WriteRegisterParameters, Nothing?>)writer)
+    var device = (writer
       .Controller as IIOController)!.Context!.Devices.FirstOrDefault(d => d.Name.EqualsOrdinal(iioDeviceName))
       ?? throw new InvalidOperationException($"Device '{iioDeviceName}' not found.");
     for (var i = 0; i < registers.Length; i++)
     {
       // Address parsing follows the same rule as the read path: a decimal uint string.
       var register = uint.Parse(registers[i].Address);
-      await ((Transaction<WriteRegisterHandler.WriteRegisterParameters, Nothing?>)writer)
+      await writer
         .ExecuteAsync(new WriteRegisterHandler.WriteRegisterParameters(device, register, (uint)values[i]));
     }
   }
