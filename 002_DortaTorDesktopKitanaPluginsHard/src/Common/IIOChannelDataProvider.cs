@@ -89,7 +89,7 @@ public class IIOChannelDataProvider : DataProviderBase
     // TransactionException just means the attribute is absent.
     try
     {
-      var osf = await attrTransaction
+      await attrTransaction
         .ExecuteAsync(new ReadAttributeHandler.ReadAttributeParameters(device.Attributes.FirstOrDefault(a => a.Name.EqualsOrdinal("oversampling_frequency"))));
       osfAttribAvailable = true;
     }
@@ -152,8 +152,7 @@ public class IIOChannelDataProvider : DataProviderBase
       isBigEndian[i] = iioChannelDataFormat.IsBigEndian;
       isSigned[i] = iioChannelDataFormat.IsSigned;
       var missingBitsQuirk = iioChannelDataFormat.Length > iioChannelDataFormat.Bits;
-      var shrinkBits = (int?)iioChannelDataFormat.Shift;
-      shrink[i] = shrinkBits.GetValueOrDefault();
+      shrink[i] = (int)iioChannelDataFormat.Shift;
       if (missingBitsQuirk)
       {
         offsets[i] = (int)(mask << (int)(iioChannelDataFormat.Bits % (8 * BytesPerSample)));
@@ -174,11 +173,9 @@ public class IIOChannelDataProvider : DataProviderBase
 
     using (var transaction = new DataCaptureHandler() { Context = Parent! })
     {
-      var commit = true;
-      byte[]? result = null;
       // The sample count is capped by both the configured count and the largest channel's
       // SampleCount.
-      var transactionStub = transaction.ExecuteAsync(
+      await transaction.ExecuteAsync(
         new DataCaptureHandler.ReadBufferParameters
         (
           Device: device,
@@ -192,9 +189,6 @@ public class IIOChannelDataProvider : DataProviderBase
       onCommit: captured =>
       {
         // The commit callback fills every enabled channel from the captured byte buffer.
-        if (!commit)
-          return;
-
         var dest = new double[SampleCountPerChannel];
         foreach (var (enabledChannel, i) in enabledChannels.Select((channel, i) => (channel, i)))
         {
@@ -216,12 +210,6 @@ public class IIOChannelDataProvider : DataProviderBase
           enabledChannel.HasSamples = true;
         }
       }, ct: default);
-
-      await transactionStub;
-      if (transactionStub.Outcome is TransactionOutcome.Success)
-      {
-        result = transactionStub.Result;
-      }
     }
   }
 
