@@ -125,7 +125,7 @@ public class IIOChannelDataProvider : DataProviderBase
     // All-ones mask as wide as one sample. With BytesPerSample 2 it is 0xFFFF.
     var mask = (long)((1ul << BytesPerSample * 8) - 1);
 
-    var shrink = new int[channels.Count()];
+    var shifts = new int[channels.Count()];
     var strides = new int[channels.Count()];
     var offsets = new int[channels.Count()];
     var signMask = new long[channels.Count()];
@@ -152,7 +152,7 @@ public class IIOChannelDataProvider : DataProviderBase
       isBigEndian[i] = iioChannelDataFormat.IsBigEndian;
       isSigned[i] = iioChannelDataFormat.IsSigned;
       var missingBitsQuirk = iioChannelDataFormat.Length > iioChannelDataFormat.Bits;
-      shrink[i] = (int)iioChannelDataFormat.Shift;
+      shifts[i] = (int)iioChannelDataFormat.Shift;
       if (missingBitsQuirk)
       {
         offsets[i] = (int)(mask << (int)(iioChannelDataFormat.Bits % (8 * BytesPerSample)));
@@ -197,7 +197,7 @@ public class IIOChannelDataProvider : DataProviderBase
             stride: strides[i],
             bytesPerSample: BytesPerSample,
             isBigEndian: isBigEndian[i],
-            shift: shrink[i],
+            shift: shifts[i],
             mask: signMask[i],
             signBit: signBit[i],
             isSigned: isSigned[i],
