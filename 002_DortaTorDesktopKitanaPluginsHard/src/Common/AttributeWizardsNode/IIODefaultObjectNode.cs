@@ -70,14 +70,14 @@ public class IIODefaultObjectNode : ObjectNode
     {
         // Tiny devices get a System tab when they have system configuration parameters;
         // LRC devices get a device tree properties tab when they have any such properties.
-        if (IIONode is Plugins.Hardware.IIO.PluginSupport.IIOTinyDeviceNode tinyNode)
+        if (IIONode is IIOTinyDeviceNode tinyNode)
         {
             if (tinyNode.SystemConfigParameterLookup.Any())
             {
                 await this.AddTabbedChildAsync(new IIOSystemConfigBentoBoxNode());
             }
         }
-        else if (IIONode is Plugins.Hardware.IIO.PluginSupport.IIOLRCDeviceNode lrcNode
+        else if (IIONode is IIOLRCDeviceNode lrcNode
             && lrcNode.LRCInfo.DTProperties?.Any() == true)
         {
             await this.AddTabbedChildAsync(new IIODeviceTreePropertiesBentoBoxNode());
