@@ -27,7 +27,7 @@ public class IIORegisterAccessBentoBoxNode : IIOBentoBoxNodeBase
         // toolbars.
         await ResetNodeAsync();
 
-        var iioDeviceParent = this.GetParentOfType<IIODefaultObjectNode>()?.IIONode as IIODeviceNode
+        var iioDeviceParent = this.GetParentOfType<IIODefaultObjectNode>()?.IIONode
                               ?? throw new InvalidOperationException(
                                   $"{nameof(IIORegisterAccessBentoBoxNode)} requires an {nameof(IIODefaultObjectNode)} parent with an {nameof(IIODeviceNode)}");
 
