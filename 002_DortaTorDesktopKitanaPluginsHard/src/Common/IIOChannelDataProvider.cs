@@ -192,6 +192,7 @@ public class IIOChannelDataProvider : DataProviderBase
         var dest = new double[SampleCountPerChannel];
         foreach (var (enabledChannel, i) in enabledChannels.Select((channel, i) => (channel, i)))
         {
+          var count = Math.Min(enabledChannel.SampleCount, SampleCountPerChannel);
           ConvertSamples(captured, dest, 
             start: IsInterleaved ? i * BytesPerSample : offsets[i],
             stride: strides[i],
@@ -201,12 +202,12 @@ public class IIOChannelDataProvider : DataProviderBase
             mask: signMask[i],
             signBit: signBit[i],
             isSigned: isSigned[i],
-            count: Math.Min(enabledChannel.SampleCount, SampleCountPerChannel));
+            count: count);
           
           // The samples are cleared first, so any part beyond the captured count reads as zero
           // instead of holding old data.
           enabledChannel.Samples.AsSpan().Clear();
-          Array.Copy(dest, 0, enabledChannel.Samples, 0, Math.Min(enabledChannel.SampleCount, SampleCountPerChannel));
+          Array.Copy(dest, 0, enabledChannel.Samples, 0, count);
           enabledChannel.HasSamples = true;
         }
       }, ct: default);

@@ -49,9 +49,8 @@ namespace DortaTor.EvalStudioDiagramViewer.Binding
             var initialValue = ParseValue(attribute.Value, attribute, parameter);
             // Runs only when the attribute's text parses to a value that differs, so binding to a
             // parameter that already holds that value sends no write. The write is awaited
-            // synchronously, off the calling (UI) thread's context so its inner awaits cannot wait on
-            // the blocked thread, so the parameter holds the diagram value before either
-            // subscription starts.
+            // synchronously, so the parameter holds the diagram value before either subscription
+            // starts; it runs off the calling (UI) thread, whose inner awaits could not resume there.
             if (initialValue is not null && !Equals(GetParameterValue(parameter), initialValue))
             {
                 System.Threading.Tasks.Task.Run(() => TrySetParameterAsync(parameter, initialValue)).GetAwaiter().GetResult();
